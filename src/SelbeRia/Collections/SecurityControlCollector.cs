@@ -1,0 +1,354 @@
+using AppPaths;
+using SelbeRia.Modules;
+using Json;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Services;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace SelbeRia.Collections
+{
+    public class SecurityControlCollector
+    {
+        Thread t;
+        private bool isPowerShell7Available;
+
+        public SecurityControlCollector()
+        {
+            var ps7Check = Path.Combine(PathProvider.GetDataDirectory(), "isps7avil.txt");
+            isPowerShell7Available = File.Exists(ps7Check) && File.ReadAllText(ps7Check).Trim().ToLower() == "avil";
+            
+            String msg = "[Security Control Collector] Initialized";
+            System.Console.WriteLine(msg);
+        }
+
+        public void Collect()
+        {
+            t = new Thread(Job);
+            t.Name = "Security Control Collector";
+            t.IsBackground = true;
+            t.Start();
+        }
+
+        private void Job()
+        {
+            AVLog.Log(Utils.LogSource.SecurityControlCollector, "Enter in Probe", false);
+
+            try
+            {
+                AVLog.Log(Utils.LogSource.SecurityControlCollector, "Begin check Security Control", true);
+
+                var deviceGuid = SettingsProvider.GetDeviceGuid();
+                AVLog.Log(Utils.LogSource.SecurityControlCollector, "Device GUID = " + deviceGuid + ". ", false);
+
+                if (string.IsNullOrEmpty(deviceGuid))
+                {
+                    AVLog.Log(Utils.LogSource.SecurityControlCollector, "Device guid is empty, cant get the folder", false);
+                    return;
+                }
+
+                AVLog.Log(Utils.LogSource.SecurityControlCollector, "Getting scripts from server", true);
+                var getScriptApiUrl = SettingsProvider.GetInstance().GetSetting("SecurityControlScriptApi");
+                
+                JObject getScriptRequest = new JObject();
+                getScriptRequest.Add("", "");
+                getScriptRequest.Add("deviceguid", deviceGuid);
+                getScriptRequest.Add("ip", "");
+                getScriptRequest.Add("under", "");
+                JArray getScriptApiArr = null;
+
+                ApiResult getScriptApiResult = new APIClient(getScriptApiUrl).Call(getScriptRequest);
+                
+                if (getScriptApiResult.Success && !string.IsNullOrWhiteSpace(getScriptApiResult.Result)) {
+                    try
+                    {
+                        getScriptApiArr = JArray.Parse(getScriptApiResult.Result);
+                    }
+                    catch
+                    {
+                        // Falha silenciosa
+                    }
+                }
+
+                if (getScriptApiArr == null || getScriptApiArr.Count == 0)
+                {
+                    AVLog.Log(Utils.LogSource.SecurityControlCollector, "Security Control scripts were not found, exit the probe", false);
+                    return;
+                }
+
+                // Obtém informações necessárias
+                Task<string> userNameTask = AsyncQueries.GetUserName();
+                userNameTask.Wait();
+                var userName = userNameTask.Result;
+                Task<string> ipTask = AsyncQueries.GetExternalIP();
+                ipTask.Wait();
+                var ip = ipTask.Result;
+                
+                // Caminhos para os scripts e seus resultados
+                string runnerPath = Path.Combine(PathProvider.GetDataDirectory(), "DORDETOSecurityBenchmark.exe");
+                string sensorsFolder = Path.Combine(PathProvider.GetDataDirectory(), "sensors");
+                string baseFolder = Path.Combine(PathProvider.GetDataDirectory(), "assessments");
+
+                AVLog.Log(Utils.LogSource.SecurityControlCollector, "Base folder: " + runnerPath, true);
+                AVLog.Log(Utils.LogSource.SecurityControlCollector, $"Security Control count {getScriptApiArr.Count}", false);
+
+                foreach (var itemOfArr in getScriptApiArr)
+                {
+                    try
+                    {
+                        var bObj = itemOfArr as JObject;
+
+                        if (bObj != null)
+                        {
+                            string bundleName = JObjectExtensions.FindStringValue(bObj, "name");
+                            
+                            AVLog.Log(Utils.LogSource.SecurityControlCollector, "Processing script: " + bundleName, true);
+
+                            JObject oJo = JObjectExtensions.FindObject(bObj, "oJo");
+
+                            if (oJo == null)
+                            {
+                                AVLog.Log(Utils.LogSource.SecurityControlCollector, "Security Control Bundle options not found: \"" + bundleName + "\"", false);
+                                continue;
+                            }
+
+                            Scheduler.SetSecurityBenchmarkInterval(JObjectExtensions.FindStringValue(oJo, "time"));
+                            
+                            // Processamento dos scripts principais (opcao 0)
+                            JArray eJa = new JArray();
+                            if (oJo["0"]?.Type == JTokenType.Array)
+                            {
+                                eJa = (JArray)oJo["0"];
+                            }
+                            
+                            if (eJa == null || eJa.Count == 0)
+                            {
+                                AVLog.Log(Utils.LogSource.SecurityControlCollector, "Security Control Bundle: " + bundleName + " has no getObjects in bundle to be processed. exit probe", false);
+                            }
+                            
+                            foreach (JToken d in eJa)
+                            {
+                                try
+                                {
+                                    var bObjA = d as JObject;
+                                    if (bObjA != null)
+                                    {
+                                        var fileId = JObjectExtensions.FindStringValue(bObjA, "fileId");
+
+                                        string tempSaveFilePath = EnsureInsideFolder(baseFolder, Path.Combine(PathProvider.GetDataDirectory(), $"assessments\\{bundleName}\\{fileId}.ps1"));
+                                        string tempSaveFilePathResults = EnsureInsideFolder(baseFolder, Path.Combine(PathProvider.GetDataDirectory(), $"assessments\\{bundleName}\\{fileId}_results.json"));
+                                        string tempSaveFilePathLogs = EnsureInsideFolder(baseFolder, Path.Combine(PathProvider.GetDataDirectory(), $"assessments\\{bundleName}\\{fileId}_logs.json"));
+                                        
+                                        AVLog.Log(Utils.LogSource.SecurityControlCollector, "Extracting script: " + tempSaveFilePath, true);
+
+                                        // Object file to .ps1 file to be executed
+                                        ProcessStartInfo pstart = new ProcessStartInfo(runnerPath);
+                                        
+                                        if (File.Exists(tempSaveFilePath))
+                                            File.Delete(tempSaveFilePath);
+                                            
+                                        if (File.Exists(tempSaveFilePathResults))
+                                            File.Delete(tempSaveFilePathResults);
+                                            
+                                        if (File.Exists(tempSaveFilePathLogs))
+                                            File.Delete(tempSaveFilePathLogs);
+
+                                        AVLog.Log(Utils.LogSource.SecurityControlCollector, "Create temp ps1 file: " + tempSaveFilePathResults, true);
+
+                                        JObject tempJson = new JObject();
+                                        tempJson.Add("MappedDriveFolder", "");
+                                        tempJson.Add("URL", SettingsProvider.GetInstance().GetSetting("SecurityControlScriptApi"));
+                                        tempJson.Add("ip", DeviceInfo._staticData.IP);
+                                        tempJson.Add("ManagedDevice", Environment.MachineName);
+                                        tempJson.Add("deviceguid", deviceGuid);
+                                        tempJson.Add("LogFile", tempSaveFilePathLogs);
+                                        tempJson.Add("OutputFile", tempSaveFilePathResults);
+                                        tempJson.Add("isps7avil", true);
+                                        tempJson.Add("sendToServer", true);
+                                        tempJson.Add("FolderToPS1", baseFolder);
+                                        tempJson.Add("Bot", d);
+
+                                        File.WriteAllText(tempSaveFilePath, tempJson.ToString(Formatting.None));
+                                        AVLog.Log(Utils.LogSource.SecurityControlCollector, "Temp file created", true);
+                                        AVLog.Log(Utils.LogSource.SecurityControlCollector, "Starting Security Benchmark", true);
+                                        
+                                        pstart.Arguments = $"-scriptJsonFile \"{tempSaveFilePath}\"";
+                                        pstart.UseShellExecute = false;
+                                        pstart.CreateNoWindow = true;
+                                        Process process = Process.Start(pstart);
+                                        process.WaitForExit();
+                                        AVLog.Log(Utils.LogSource.SecurityControlCollector, "Security Benchmark finished", true);
+                                        
+                                        // Log de status final
+                                        if (isPowerShell7Available && File.Exists(tempSaveFilePathLogs))
+                                        {
+                                            string psLog = File.ReadAllText(tempSaveFilePathLogs);
+                                            AVLog.Log(Utils.LogSource.SecurityControlCollector, "PowerShell log", true);
+                                            AVLog.Log(Utils.LogSource.SecurityControlCollector, psLog, true);
+                                        }
+                                        
+                                        process.Dispose();
+                                    }
+                                }
+                                catch (Exception ex)
+                                {
+                                    AVLog.Log(Utils.LogSource.SecurityControlCollector, "[getObjects - fileId] Exception: ", false);
+                                    AVLog.Log(Utils.LogSource.SecurityControlCollector, ex.Message ?? "", false);
+                                    AVLog.Log(Utils.LogSource.SecurityControlCollector, ex.StackTrace ?? "", false);
+                                }
+                            }
+
+                            // Processamento dos scripts de sensors (opcao 1)
+                            JArray dJa = new JArray();
+                            if (oJo["1"]?.Type == JTokenType.Array)
+                            {
+                                dJa = (JArray)oJo["1"];
+                            }
+                            
+                            if (dJa == null || dJa.Count == 0)
+                            {
+                                AVLog.Log(Utils.LogSource.SecurityControlCollector, "Security Control Bundle: " + bundleName + " has no sensors in bundle to be processed.", false);
+                            }
+
+                            foreach (JToken d in dJa)
+                            {
+                                try
+                                {
+                                    var bObjA = d as JObject;
+                                    if (bObjA != null)
+                                    {
+                                        var sensorId = JObjectExtensions.FindStringValue(bObjA, "sensorid");
+                                        string tempSaveFilePath = EnsureInsideFolder(baseFolder, Path.Combine(PathProvider.GetDataDirectory(), $"assessments\\{bundleName}\\{sensorId}.ps1"));
+                                        string tempSaveFilePathResults = EnsureInsideFolder(baseFolder, Path.Combine(PathProvider.GetDataDirectory(), $"assessments\\{bundleName}\\{sensorId}_results.json"));
+                                        string tempSaveFilePathLogs = EnsureInsideFolder(baseFolder, Path.Combine(PathProvider.GetDataDirectory(), $"assessments\\{bundleName}\\{sensorId}_logs.json"));
+
+                                        AVLog.Log(Utils.LogSource.SecurityControlCollector, "Extracting script: " + tempSaveFilePath, true);
+
+                                        getScriptRequest = new JObject();
+                                        getScriptRequest.Add("", "");
+                                        getScriptRequest.Add("botStartCode", sensorId);
+                                        getScriptRequest.Add("ip", ip);
+                                        getScriptRequest.Add("under", userName);
+
+                                        JArray x = new JArray();
+                                        ApiResult y = new APIClient(getScriptApiUrl).Call(getScriptRequest);
+                                        
+                                        if (y.Success && !string.IsNullOrWhiteSpace(y.Result)) {
+                                            try
+                                            {
+                                                x = JArray.Parse(y.Result);
+                                            }
+                                            catch
+                                            {
+                                                // Falha silenciosa
+                                            }
+                                        }
+
+                                        if (x == null || x.Count == 0)
+                                        {
+                                            AVLog.Log(Utils.LogSource.SecurityControlCollector, "Security Control Bundle: " + bundleName + " did not return any script from backend: " + sensorId + ", is this the script? ", false);
+                                            continue;
+                                        }
+
+                                        ProcessStartInfo pstart = new ProcessStartInfo(runnerPath);
+                                        
+                                        if (File.Exists(tempSaveFilePath))
+                                            File.Delete(tempSaveFilePath);
+                                            
+                                        if (File.Exists(tempSaveFilePathResults))
+                                            File.Delete(tempSaveFilePathResults);
+                                            
+                                        if (File.Exists(tempSaveFilePathLogs))
+                                            File.Delete(tempSaveFilePathLogs);
+
+                                        AVLog.Log(Utils.LogSource.SecurityControlCollector, "Create temp ps1 file: " + tempSaveFilePathResults, true);
+
+                                        JObject tempJson2 = new JObject();
+                                        tempJson2.Add("MappedDriveFolder", "");
+                                        tempJson2.Add("URL", SettingsProvider.GetInstance().GetSetting("SecurityControlScriptApi"));
+                                        tempJson2.Add("ip", DeviceInfo._staticData.IP);
+                                        tempJson2.Add("ManagedDevice", Environment.MachineName);
+                                        tempJson2.Add("deviceguid", deviceGuid);
+                                        tempJson2.Add("LogFile", tempSaveFilePathLogs);
+                                        tempJson2.Add("OutputFile", tempSaveFilePathResults);
+                                        tempJson2.Add("isps7avil", true);
+                                        tempJson2.Add("sendToServer", false);
+                                        tempJson2.Add("Header", sensorsFolder);
+                                        tempJson2.Add("Debug", false);
+                                        tempJson2.Add("Bot", x);
+                                        
+                                        File.WriteAllText(tempSaveFilePath, tempJson2.ToString(Formatting.None));
+                                        AVLog.Log(Utils.LogSource.SecurityControlCollector, "Temp file created", true);
+                                        AVLog.Log(Utils.LogSource.SecurityControlCollector, "Starting Security Benchmark", true);
+
+                                        pstart.Arguments = $"-scriptJsonFile \"{tempSaveFilePath}\"";
+                                        pstart.UseShellExecute = false;
+                                        pstart.CreateNoWindow = true;
+                                        Process process = Process.Start(pstart);
+                                        process.WaitForExit();
+                                        AVLog.Log(Utils.LogSource.SecurityControlCollector, "Security Benchmark finished", true);
+                                        
+                                        // Log de status final
+                                        if (isPowerShell7Available && File.Exists(tempSaveFilePathLogs))
+                                        {
+                                            string psLog = File.ReadAllText(tempSaveFilePathLogs);
+                                            AVLog.Log(Utils.LogSource.SecurityControlCollector, "PowerShell log", true);
+                                            AVLog.Log(Utils.LogSource.SecurityControlCollector, psLog, true);
+                                        }
+
+                                        process.Dispose();
+                                    }
+                                }
+                                catch (Exception ex)
+                                {
+                                    AVLog.Log(Utils.LogSource.SecurityControlCollector, "[sensors] Exception: ", false);
+                                    AVLog.Log(Utils.LogSource.SecurityControlCollector, ex.Message ?? "", false);
+                                    AVLog.Log(Utils.LogSource.SecurityControlCollector, ex.StackTrace ?? "", false);
+                                }
+                            }
+                        }
+
+                        bObj = null;
+                    }
+                    catch (Exception ex)
+                    {
+                        AVLog.Log(Utils.LogSource.SecurityControlCollector, "[getScriptApiArr] Exception: ", false);
+                        AVLog.Log(Utils.LogSource.SecurityControlCollector, ex.Message ?? "", false);
+                        AVLog.Log(Utils.LogSource.SecurityControlCollector, ex.StackTrace ?? "", false);
+                    }
+                }
+
+                if (getScriptApiArr != null)
+                {
+                    getScriptApiArr.Clear();
+                    getScriptApiArr = null;
+                }
+
+                getScriptApiResult = null;
+                getScriptRequest = null;
+            }
+            catch (Exception ex)
+            {
+                AVLog.Log(Utils.LogSource.SecurityControlCollector, "[Main] Exception: ", false);
+                AVLog.Log(Utils.LogSource.SecurityControlCollector, ex.Message ?? "", false);
+                AVLog.Log(Utils.LogSource.SecurityControlCollector, ex.StackTrace ?? "", false);
+            }
+
+            AVLog.Log(Utils.LogSource.SecurityControlCollector, "Exit Probe", false);
+        }
+
+        private static string EnsureInsideFolder(string baseFolder, string path)
+        {
+            string root = Path.GetFullPath(baseFolder);
+            if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                root += Path.DirectorySeparatorChar;
+            if (!Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                throw new IOException("Path is outside the assessments folder: " + path);
+            return path;
+        }
+    }
+}

@@ -1,0 +1,346 @@
+using AppPaths;
+using Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+
+namespace SelbeRia.Autoruns
+{
+    public class InventoryCollector
+    {
+        public class Inventory
+        {
+            public string Type { get; set; }
+
+            public string SettingsPath { get; set; }
+
+            public string ResultsPath { get; set; }
+
+            public string LogsPath { get; set; }
+
+            public string PolicyEvent { get; set; }
+
+            public string PolicyModule { get; set; }
+        }
+
+        private List<Inventory> inventories;
+
+        private Thread collectionThread;
+
+        public InventoryCollector()
+        {
+            inventories = new List<Inventory>();
+
+            inventories.Add(new Inventory
+            {
+                Type = "MSPublisher",
+                SettingsPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\MSPublisher.settings.json"),
+                ResultsPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\ICS\Data\PRISM\MSPublisher\dc8bc33b-ec9e-4a7e-b8c0-f2e02b6e12de.json"),
+                LogsPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\PRISM\InvQTestCollect.log"),
+                PolicyModule = "PRISM",
+                PolicyEvent = "MS Publisher Inventory"
+            });
+
+            inventories.Add(new Inventory
+            {
+                Type = "PowerShellModules",
+                SettingsPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\PowerShell.settings.json"),
+                ResultsPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\ICS\Data\PRISM\PowerShell\dc8bc33b-ec9e-4a7e-b8c0-f2e02b6e12de.json"),
+                LogsPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\PRISM\PowerShellInventory.log"),
+                PolicyModule = "PRISM",
+                PolicyEvent = "Powershell Inventory"
+            });
+
+            inventories.Add(new Inventory
+            {
+                Type = "Startup",
+                SettingsPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\Startup.settings.json"),
+                ResultsPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\ICS\Data\PRISM\Startup\dc8bc33b-ec9e-4a7e-b8c0-f2e02b6e12de.json"),
+                LogsPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\PRISM\StartupInventory.log"),
+                PolicyModule = "PRISM",
+                PolicyEvent = "Startup Apps Inventory"
+            });
+
+            inventories.Add(new Inventory
+            {
+                Type = "WindowsUpdate",
+                SettingsPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\WindowsUpdate.settings.json"),
+                ResultsPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\ICS\Data\PRISM\WindowsUpdate\dc8bc33b-ec9e-4a7e-b8c0-f2e02b6e12de.json"),
+                LogsPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\PRISM\WindowsUpdateInventory.log"),
+                PolicyModule = "PRISM",
+                PolicyEvent = "WindowsUpdate Inventory"
+            });
+
+            inventories.Add(new Inventory
+            {
+                Type = "Firewall",
+                SettingsPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\Firewall.settings.json"),
+                ResultsPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\ICS\Data\PRISM\Firewall\dc8bc33b-ec9e-4a7e-b8c0-f2e02b6e12de.json"),
+                LogsPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\PRISM\FirewallInventory.log"),
+                PolicyModule = "PRISM",
+                PolicyEvent = "Firewall Inventory"
+            });
+
+            inventories.Add(new Inventory
+            {
+                Type = "ListeningPorts",
+                SettingsPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\ListeningPort.settings.json"),
+                ResultsPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\ICS\Data\PRISM\ListeningPorts\dc8bc33b-ec9e-4a7e-b8c0-f2e02b6e12de.json"),
+                LogsPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\PRISM\ListeningPortInventory.log"),
+                PolicyModule = "PRISM",
+                PolicyEvent = "Network Port Inventory"
+            });
+
+            inventories.Add(new Inventory
+            {
+                Type = "ComputerHealth",
+                SettingsPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\ComputerHealth.settings.json"),
+                ResultsPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\ICS\Data\PRISM\ComputerHealth\dc8bc33b-ec9e-4a7e-b8c0-f2e02b6e12de.json"),
+                LogsPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\PRISM\ComputerHealthInventory.log"),
+                PolicyModule = "PRISM",
+                PolicyEvent = "Computer Health Inventory"
+            });
+
+            Console.WriteLine("InventoryCollector");
+        }
+
+        public void Collect()
+        {
+            collectionThread = new Thread(new ThreadStart(ThreadCollection));
+            collectionThread.Name = "InventoryThread";
+            collectionThread.IsBackground = true;
+            collectionThread.Start();
+        }
+
+        public void ThreadCollection()
+        {
+            // Log
+            AVLog.Log(Autoruns.LogSource.InventoryCollector, "*** Start collecting inventories", false);
+
+            try
+            {
+                AVLog.Log(Autoruns.LogSource.InventoryCollector, "Get device guid", true);
+
+                var deviceGuid = SettingsProvider.GetDeviceGuid();
+
+                AVLog.Log(Autoruns.LogSource.InventoryCollector, "Device guid is " + deviceGuid + ".", false);
+
+                if (string.IsNullOrEmpty(deviceGuid))
+                {
+                    AVLog.Log(Autoruns.LogSource.InventoryCollector, "Device guid is empty!", false);
+                    return;
+                }
+
+                // Inventory path
+                var rootPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\ICS\InvQTestCollect.exe");
+
+                AVLog.Log(Autoruns.LogSource.InventoryCollector, "InventoryCollector path " + rootPath, true);
+
+                // each app
+                foreach (var inventory in this.inventories)
+                {
+                    AVLog.Log(Autoruns.LogSource.InventoryCollector, "Collecting Type " + inventory.Type, true);
+
+                    AVLog.Log(Autoruns.LogSource.InventoryCollector, "*** Get inventory interval on the server", true);
+
+                    // Get url from settings file.
+                    var url = SettingsProvider.GetInstance().GetSetting("Url");
+
+                    var request = new JObject();
+
+                    request.Add("SoftwareTitle", "CensusInv");
+
+                    request.Add("InvGuid", deviceGuid);
+
+                    request.Add("PolicyModule", inventory.PolicyModule);
+
+                    request.Add("PolicyEvent", inventory.PolicyEvent);
+
+                    JArray inventoryIntervals = null;
+
+                    var response = new APIClient(url).Call(request);
+                    if (response.Success && !string.IsNullOrWhiteSpace(response.Result))
+                    {
+                        try
+                        {
+                            inventoryIntervals = JArray.Parse(response.Result);
+                        }
+                        catch
+                        {
+
+                        }
+                    }
+
+                    if (inventoryIntervals == null || inventoryIntervals.Count == 0)
+                    {
+                        AVLog.Log(Autoruns.LogSource.InventoryCollector, "API didn't return inventory intervals for type " + inventory.Type + ", skipping collecting.", false);
+                        continue;
+                    }
+                    else
+                    {
+                        AVLog.Log(Autoruns.LogSource.InventoryCollector, $"Found {inventoryIntervals.Count} intervals", false);
+                    }
+
+                    foreach (var inventoryIntervalToken in inventoryIntervals)
+                    {
+                        try
+                        {
+                            var inventoryIntervalData = inventoryIntervalToken as JObject;
+                            if (inventoryIntervalData != null && inventoryIntervalData != null)
+                            {
+                                // set scheduler interval
+                                var intervalObject = JObjectExtensions.FindObject(inventoryIntervalData, "IntervalSeconds");
+                                var intervalSeconds = intervalObject == null ? null : JObjectExtensions.FindStringValue(intervalObject, "Value");
+                                Scheduler.SetInventoryInterval(intervalSeconds);
+
+                                if (File.Exists(inventory.SettingsPath))
+                                {
+                                    File.Delete(inventory.SettingsPath);
+                                }
+
+                                if (File.Exists(inventory.ResultsPath))
+                                {
+                                    File.Delete(inventory.ResultsPath);
+                                }
+
+                                if (File.Exists(inventory.LogsPath))
+                                {
+                                    File.Delete(inventory.LogsPath);
+                                }
+
+                                var autorunSettings = new JObject();
+
+                                autorunSettings.Add("Type", inventory.Type);
+
+                                autorunSettings.Add("OutputFullPathFileName", inventory.ResultsPath);
+
+                                autorunSettings.Add("InvGuid", deviceGuid);
+
+                                autorunSettings.Add("Mode", "Full");
+
+                                autorunSettings.Add("LogPathFileName", inventory.LogsPath);
+
+                                // Log
+                                AVLog.Log(Autoruns.LogSource.InventoryCollector, "settings file " + inventory.SettingsPath, true);
+
+                                AVLog.Log(Autoruns.LogSource.InventoryCollector, "results path " + inventory.ResultsPath, true);
+
+                                File.WriteAllText(inventory.SettingsPath, autorunSettings.ToString(Newtonsoft.Json.Formatting.None));
+
+                                autorunSettings = null;
+
+                                // Log
+                                AVLog.Log(Autoruns.LogSource.InventoryCollector, "Start collecting the inventory", true);
+
+                                // Collect autorun inv
+                                AVLog.Log(Autoruns.LogSource.InventoryCollector, "inventory ", true);
+
+                                // Start collecting the inventory
+                                var process = Process.Start(new ProcessStartInfo(rootPath)
+                                {
+                                    Arguments = " -f " + inventory.SettingsPath + " -WaitInterval 0",
+                                    UseShellExecute = false,
+                                    CreateNoWindow = true
+                                });
+
+                                process.WaitForExit();
+
+                                process.Dispose();
+
+                                // Log
+                                AVLog.Log(Autoruns.LogSource.InventoryCollector, "Finish collecting the inventory of type " + inventory.Type + ".", true);
+
+                                if (File.Exists(inventory.ResultsPath))
+                                {
+                                    var resultContent = File.ReadAllText(inventory.ResultsPath);
+
+                                    JObject result = null;
+
+                                    try
+                                    {
+                                        result = JObject.Parse(resultContent);
+                                    }
+                                    catch (Exception)
+                                    {
+                                    }
+
+                                    // Log
+                                    AVLog.Log(Autoruns.LogSource.InventoryCollector, "Torslash helper", true);
+
+                                    if (result != null)
+                                    {
+                                        result["IPAddress"] = SelbeRia.Modules.DeviceInfo.GetInstance().GetIPAddress();
+
+                                        var invDataRequest = new JObject();
+
+                                        invDataRequest.Add("SoftwareTitle", "CensusInvData");
+
+                                        invDataRequest.Add("InvData", result);
+
+                                        var torslashResponse = new APIClient(SettingsProvider.GetInstance().FindSetting("Url")).Call(invDataRequest);
+
+                                        if (!torslashResponse.Success)
+                                        {
+                                            AVLog.Log(Autoruns.LogSource.InventoryCollector, "Could not call API!", false);
+                                            AVLog.Log(Autoruns.LogSource.InventoryCollector, "Result: " + (torslashResponse.Result ?? torslashResponse.Raw), false);
+                                        }
+                                        else
+                                        {
+                                            AVLog.Log(Autoruns.LogSource.InventoryCollector, "Sent inventory " + inventory.Type + " to API", false);
+                                        }
+
+                                        invDataRequest = null;
+
+                                        torslashResponse = null;
+                                    }
+                                    else
+                                    {
+                                        AVLog.Log(Autoruns.LogSource.InventoryCollector, "Could not parse JSON!", false);
+                                    }
+
+                                    if (result != null)
+                                    {
+                                        result = null;
+                                    }
+                                }
+
+                                process.Dispose();
+                                process = null;
+
+                                autorunSettings = null;
+                                inventoryIntervalData = null;
+                            }
+                        }
+                        catch (Exception e)
+                        {
+                            AVLog.Log(Autoruns.LogSource.InventoryCollector, "Inventory was not collected!", false);
+                            AVLog.Log(Autoruns.LogSource.InventoryCollector, e.Message ?? "", false);
+                            AVLog.Log(Autoruns.LogSource.InventoryCollector, e.StackTrace ?? "", false);
+                        }
+                    }
+
+                    if (inventoryIntervals != null)
+                    {
+                        inventoryIntervals.Clear();
+                        inventoryIntervals = null;
+                    }
+
+                    response = null;
+                    request = null;
+                }
+            }
+            catch (Exception e)
+            {
+                AVLog.Log(Autoruns.LogSource.InventoryCollector, "Could not collect inventory!", false);
+                AVLog.Log(Autoruns.LogSource.InventoryCollector, e.Message ?? "", false);
+                AVLog.Log(Autoruns.LogSource.InventoryCollector, e.StackTrace ?? "", false);
+            }
+
+            // Log
+            AVLog.Log(Autoruns.LogSource.InventoryCollector, "*** Finish collecting inventories", false);
+        }
+    }
+}
