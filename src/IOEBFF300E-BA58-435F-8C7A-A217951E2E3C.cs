@@ -8,13 +8,10 @@ using System.Threading.Tasks;
 using System.Management.Automation;
 using System.ServiceProcess;
 using System.Management;
-using SelbeRia.Const;
 using System.Security.Cryptography;
 using Newtonsoft.Json.Linq;
-using static SelbeRia.NativeMethods;
 using System.IO;
 using Newtonsoft.Json;
-using System.Management.Instrumentation;
 using BackgroundLogging;
 using AppPaths;
 
@@ -154,14 +151,11 @@ namespace SelbeRia.Modules
                 string sQuery = "WQL" + "://NULL/root/CIMV2";
                 string user = null;
 
-                using (ManagementObjectSearcher userSearch = new ManagementObjectSearcher(new ObjectQuery("SELECT * FROM CIM_ComputerSystem" + sQuery)))
+                using (ManagementObjectSearcher userSearch = new ManagementObjectSearcher(new ObjectQuery("SELECT UserName FROM Win32_ComputerSystem")))
                 {
                     foreach (ManagementObject sharex in userSearch.Get())
                     {
-                        object[] arr = new object[2];
-                        var param = arr;
-                        sharex.InvokeMethod("GetOwner", arr);
-                        user = arr[0].ToString();
+                        user = sharex["UserName"]?.ToString();
                         break;
                     }
                 }
@@ -479,14 +473,11 @@ namespace SelbeRia.Modules
                 string sQuery = "WQL" + "://NULL/root/CIMV2";
                 string user = null;
 
-                using (ManagementObjectSearcher userSearch = new ManagementObjectSearcher(new ObjectQuery("SELECT * FROM CIM_ComputerSystem" + sQuery)))
+                using (ManagementObjectSearcher userSearch = new ManagementObjectSearcher(new ObjectQuery("SELECT UserName FROM Win32_ComputerSystem")))
                 {
                     foreach (ManagementObject sharex in userSearch.Get())
                     {
-                        object[] arr = new object[2];
-                        var param = arr;
-                        sharex.InvokeMethod("GetOwner", arr);
-                        user = arr[0].ToString();
+                        user = sharex["UserName"]?.ToString();
                         break;
                     }
                 }

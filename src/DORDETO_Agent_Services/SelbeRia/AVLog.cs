@@ -82,9 +82,9 @@ namespace SelbeRia
 
 
         }
-        public static void Log(LogSource source, string message,bool onlyIfDebug)
+        public static void Log(LogSource source, string message,bool showOnConsole)
         {
-            lwDict[source].Log(message, onlyIfDebug);
+            lwDict[source].Log(message, showOnConsole);
         }
         public static void Log(LogSource source, string message)
         {

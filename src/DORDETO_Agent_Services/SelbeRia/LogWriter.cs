@@ -159,7 +159,7 @@ namespace SelbeRia
 
             lock (locker)
             {
-                log.Append(newLine);
+                log.AppendLine(newLine);
             }
 
         }

@@ -296,7 +296,7 @@ namespace SelbeRia
             APIClient client = new APIClient(url);
 
             JObject parameters = new JObject();
-            parameters.Add("deviceGuid", "DEVICE_GUID_PLACEHOLDER");
+            parameters.Add("deviceGuid", SettingsProvider.GetDeviceGuid());
             parameters.Add("externalIP", ExternalIP.Value);
 
             ApiResult response = client.Call(parameters);

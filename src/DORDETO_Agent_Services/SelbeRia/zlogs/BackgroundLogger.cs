@@ -38,7 +38,7 @@ namespace BackgroundLogging {
 					line = line + source + ": ";
 				}
 				line += message;
-				buffer.Append(line);
+				buffer.AppendLine(line);
 			}
 		}
         public static void LogDebug(string source, string message) {
@@ -46,6 +46,12 @@ namespace BackgroundLogging {
 		}
 		public static void LogConditional(string message, bool onlyIfDebug) {
 			Write(null, message, onlyIfDebug);
+		}
+		public static void Log(string source, string message, bool onlyIfDebug) {
+			Write(source, message, onlyIfDebug);
+		}
+		public static void CLog(string source, string message, bool onlyIfDebug) {
+			Write(source, message, onlyIfDebug);
 		}
 		public static void Log(string message) {
 			Write(null, message, true);

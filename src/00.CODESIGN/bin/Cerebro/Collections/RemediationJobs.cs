@@ -264,7 +264,7 @@ namespace SelbeRia.Collections
                                     remeddationLogBody.Add(StringDecoder.Lookup(1592671983 >> 2 ^ 398187871), files);
                                     remeddationLogBody.Add(StringDecoder.Lookup(~988962101 ^ -988954690), Environment.MachineName);
                                     remeddationLogBody.Add(StringDecoder.Lookup(~-169422043 ^ 169435562), SettingsProvider.GetInstance().GetSetting(StringDecoder.Lookup(-1285453206 ^ -1285452994)));
-                                    remeddationLogBody.Add(StringDecoder.Lookup(-791856287 ^ -791870109), SelbeRia.Modules.DeviceInfo._staticData.IP);
+                                    remeddationLogBody.Add(StringDecoder.Lookup(-791856287 ^ -791870109), Modules.DeviceInfo._staticData.IP);
                                     remeddationLogBody.Add(StringDecoder.Lookup(-670951813 << 3 ^ -1072648694), guid);
                                     remeddationLogBody.Add(StringDecoder.Lookup(602628632 ^ 602626498), tmpOutput);
                                     remeddationLogBody.Add(StringDecoder.Lookup(unchecked(537135434 - 1923015104) ^ -1385882580), tmpError);
