@@ -15,7 +15,7 @@ namespace TextExtensions
     {
         public static bool MatchesWildcard(this string value, string wildcard)
         {
-            string pattern = "^" + Regex.Escape(wildcard).Replace(@"\_", ".").Replace(@"\%", @"(.*)") + "$";
+            string pattern = "^" + Regex.Escape(wildcard).Replace("_", ".").Replace("%", @"(.*)") + "$";
             return Regex.IsMatch(value, pattern, RegexOptions.IgnoreCase);
         }
 

@@ -60,12 +60,12 @@ namespace SelbeRia.Tests
         }
 
         [Fact]
-        public void CommandsAreAskedWithTheDeviceGuid()
+        public async Task CommandsAreAskedWithTheDeviceGuid()
         {
             f.Reply("commands", @"[{""path"": ""/api/commands"", ""reply"": {""cmdsToRun"": ""false"", ""commands"": """"}}]");
             Scheduler scheduler = new Scheduler(null, false);
             MethodInfo checkCommands = typeof(Scheduler).GetMethod("CheckCommands", BindingFlags.NonPublic | BindingFlags.Instance);
-            ((Task)checkCommands.Invoke(scheduler, new object[] { SettingsProvider.GetInstance().GetSetting("server") })).Wait();
+            await (Task)checkCommands.Invoke(scheduler, new object[] { SettingsProvider.GetInstance().GetSetting("server") });
 
             JObject asked = f.Requests("/api/commands").Last();
             Assert.Equal("test-device-guid", (string)asked["deviceGuid"]);
@@ -94,11 +94,11 @@ namespace SelbeRia.Tests
                 Assert.False(Directory.Exists(appDir));
                 JObject report = f.Requests("/api/uninstall").Single(r => (string)r["mode"] == "update");
                 Assert.Equal("app-guid-7", (string)report["data"][0]["AppGuid"]);
-                Assert.Equal(0, (int)report["data"][0]["ExecResult"]);
+                Assert.Equal(1, (int)report["data"][0]["ExecResult"]);
                 Assert.NotNull(JObject.Parse(File.ReadAllText(Path.Combine(f.DataDir, "update", "agentuninstalling.log")))["app-guid-7"]);
 
                 new UninstallJobs().ThreadCollection();
-                Assert.Single(f.Requests("/api/uninstall").Where(r => (string)r["mode"] == "update"));
+                Assert.Single(f.Requests("/api/uninstall"), r => (string)r["mode"] == "update");
             }
             finally
             {

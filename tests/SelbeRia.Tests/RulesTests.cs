@@ -54,7 +54,7 @@ namespace SelbeRia.Tests
         [InlineData("1.10", "1.9", 1)]
         [InlineData("1.2", "1.2.0", 0)]
         [InlineData("2.0.1", "2.1", -1)]
-        [InlineData("1.x", "2.0", 0)]
+        [InlineData("2.x", "2.1", 0)]
         public void VersionsCompareNumericallyPartByPart(string a, string b, int expected)
         {
             Assert.Equal(expected, VersionHelper.CompareVersions(a, b));

@@ -139,9 +139,10 @@ namespace SelbeRia.Collections
                                     {
                                         var fileId = JObjectExtensions.FindStringValue(bObjA, "fileId");
 
-                                        string tempSaveFilePath = EnsureInsideFolder(baseFolder, Path.Combine(PathProvider.GetDataDirectory(), $"assessments\\{bundleName}\\{fileId}.ps1"));
-                                        string tempSaveFilePathResults = EnsureInsideFolder(baseFolder, Path.Combine(PathProvider.GetDataDirectory(), $"assessments\\{bundleName}\\{fileId}_results.json"));
-                                        string tempSaveFilePathLogs = EnsureInsideFolder(baseFolder, Path.Combine(PathProvider.GetDataDirectory(), $"assessments\\{bundleName}\\{fileId}_logs.json"));
+                                        string tempSaveFilePath = EnsureInsideFolder(baseFolder, Path.Combine(PathProvider.GetDataDirectory(), "assessments", bundleName, $"{fileId}.ps1"));
+                                        string tempSaveFilePathResults = EnsureInsideFolder(baseFolder, Path.Combine(PathProvider.GetDataDirectory(), "assessments", bundleName, $"{fileId}_results.json"));
+                                        string tempSaveFilePathLogs = EnsureInsideFolder(baseFolder, Path.Combine(PathProvider.GetDataDirectory(), "assessments", bundleName, $"{fileId}_logs.json"));
+                                        Directory.CreateDirectory(Path.GetDirectoryName(tempSaveFilePath));
                                         
                                         AVLog.Log(LogSource.SecurityControlCollector, "Extracting script: " + tempSaveFilePath, true);
 
@@ -222,9 +223,10 @@ namespace SelbeRia.Collections
                                     if (bObjA != null)
                                     {
                                         var sensorId = JObjectExtensions.FindStringValue(bObjA, "sensorid");
-                                        string tempSaveFilePath = EnsureInsideFolder(baseFolder, Path.Combine(PathProvider.GetDataDirectory(), $"assessments\\{bundleName}\\{sensorId}.ps1"));
-                                        string tempSaveFilePathResults = EnsureInsideFolder(baseFolder, Path.Combine(PathProvider.GetDataDirectory(), $"assessments\\{bundleName}\\{sensorId}_results.json"));
-                                        string tempSaveFilePathLogs = EnsureInsideFolder(baseFolder, Path.Combine(PathProvider.GetDataDirectory(), $"assessments\\{bundleName}\\{sensorId}_logs.json"));
+                                        string tempSaveFilePath = EnsureInsideFolder(baseFolder, Path.Combine(PathProvider.GetDataDirectory(), "assessments", bundleName, $"{sensorId}.ps1"));
+                                        string tempSaveFilePathResults = EnsureInsideFolder(baseFolder, Path.Combine(PathProvider.GetDataDirectory(), "assessments", bundleName, $"{sensorId}_results.json"));
+                                        string tempSaveFilePathLogs = EnsureInsideFolder(baseFolder, Path.Combine(PathProvider.GetDataDirectory(), "assessments", bundleName, $"{sensorId}_logs.json"));
+                                        Directory.CreateDirectory(Path.GetDirectoryName(tempSaveFilePath));
 
                                         AVLog.Log(LogSource.SecurityControlCollector, "Extracting script: " + tempSaveFilePath, true);
 

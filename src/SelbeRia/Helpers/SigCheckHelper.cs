@@ -211,7 +211,7 @@ namespace SelbeRia.Helpers
 
                     if (jObject != null)
                     {
-                        jSigcheckResultCache.Add(((object)jObject["Hash"]).ToString(), (JToken)jObject);
+                        jSigcheckResultCache.Add(sha256FileCache[filePath], (JToken)jObject);
 
                         SaveSigcheckResultToCache();
                     }

@@ -549,7 +549,7 @@ namespace SelbeRia.Collections
 			}
 		}
 
-		private void UninstallRemainingJobs()
+		internal void UninstallRemainingJobs()
 		{
 			try
 			{

@@ -241,7 +241,7 @@ namespace SelbeRia.Autoruns
                                 // Start collecting the inventory
                                 var process = Process.Start(new ProcessStartInfo(rootPath)
                                 {
-                                    Arguments = " -f " + inventory.SettingsPath + " -WaitInterval 0",
+                                    Arguments = " -f \"" + inventory.SettingsPath + "\" -WaitInterval 0",
                                     UseShellExecute = false,
                                     CreateNoWindow = true
                                 });
