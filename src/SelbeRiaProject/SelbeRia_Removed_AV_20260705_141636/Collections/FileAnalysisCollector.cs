@@ -298,7 +298,7 @@ namespace SelbeRia.Collections
                     if (!TextNormalizer.IsBlank(Period))
                         try
                         {
-                            var parts = Period.Split(new char[1] { '-' });
+                            var parts = System.Text.RegularExpressions.Regex.Split(Period, "(?<=:[0-9]{2})-");
                             if (parts.Length == 2)
                             {
                                 var periodStart =
