@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using AppPaths;
+using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using SelbeRia;
 using SelbeRia.Modules;
@@ -71,6 +72,13 @@ namespace SelbeRia.Tests
         {
             if (!File.Exists(recordPath)) return new List<JObject>();
             return File.ReadAllLines(recordPath).Select(JObject.Parse).Where(r => (string)r["path"] == path).Select(r => r["body"] as JObject).ToList();
+        }
+
+        // Both Uninstall keys the uninstall and remediation jobs search; apps go under the 64-bit one
+        public static RegistryKey UninstallKey()
+        {
+            RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).CreateSubKey(@"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall").Dispose();
+            return RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
         }
 
         public static bool WaitFor(Func<bool> condition, int seconds = 20)

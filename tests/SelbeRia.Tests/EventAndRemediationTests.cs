@@ -82,8 +82,7 @@ namespace SelbeRia.Tests
         {
             string appDir = Directory.CreateDirectory(Path.Combine(f.DataDir, "remtest-app")).FullName;
             File.WriteAllText(Path.Combine(appDir, "app.bin"), "app");
-            RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).CreateSubKey(@"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall").Dispose();
-            RegistryKey uninstall = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
+            RegistryKey uninstall = AgentFixture.UninstallKey();
             using (RegistryKey app = uninstall.CreateSubKey("RemTestApp"))
             {
                 app.SetValue("DisplayName", "RemTest App");
