@@ -49,6 +49,7 @@ class Handler(BaseHTTPRequestHandler):
         self.send_response(status)
         self.send_header("Content-Type", "application/json")
         self.send_header("Content-Length", str(len(data)))
+        self.send_header("Connection", "close")  # else a client may send its next request on this closed socket
         self.end_headers()
         self.wfile.write(data)
 
