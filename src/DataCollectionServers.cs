@@ -111,7 +111,7 @@ namespace SelbeRia
                 string hostPart = hostStart >= 0 ? normalizedUrl.Substring(hostStart + 2) : normalizedUrl;
                 if (!hostPart.Contains(":"))
                 {
-                    normalizedUrl = $"{normalizedUrl}:{currentServerUrl[2].Split(':')[1]}/{string.Join("/", currentServerUrl.Skip(3))}";
+                    normalizedUrl = $"{normalizedUrl}:{currentServerUrl[3]}/{currentServerUrl[4]}";
                 }
             }
             catch (Exception ex)
