@@ -2,14 +2,7 @@
 // not have at all. Only the types EventLogCollector names, so that its code loads; nothing here reads event logs.
 namespace System.Diagnostics.Eventing.Reader
 {
-    public class EventLogNotFoundException : Exception
-    {
-        public EventLogNotFoundException() { }
-
-        public EventLogNotFoundException(string message) : base(message) { }
-
-        public EventLogNotFoundException(string message, Exception innerException) : base(message, innerException) { }
-    }
+    public class EventLogNotFoundException : Exception { }
 
     public abstract class EventRecord
     {

@@ -1,5 +1,5 @@
 // Stands in for Windows PowerShell's hosting API (System.Management.Automation), which Mono does not have.
-// Only what InDepthAnalysis.Scan calls: the commands and parameters given are run by PowerShell 7 (pwsh, found on
+// Only what InDepthAnalysis.Scan calls: the command and its script-block parameter are run by PowerShell 7 (pwsh, found on
 // PATH, else /opt/pwsh/pwsh) in its own process, and each line it writes to standard output comes back as a PSObject.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 
 namespace System.Management.Automation
 {
-    public enum RunspaceMode { CurrentRunspace, NewRunspace }
+    public enum RunspaceMode { NewRunspace }
 
     public class PSObject
     {
@@ -45,17 +45,15 @@ namespace System.Management.Automation
 
         public static PowerShell Create(RunspaceMode runspace) => new PowerShell();
 
-        // Commands added one after another form a pipeline
         public PowerShell AddCommand(string cmdlet)
         {
-            script.Append(script.Length > 0 ? " | " : "").Append("& '").Append(cmdlet.Replace("'", "''")).Append("'");
+            script.Append("& '").Append(cmdlet.Replace("'", "''")).Append("'");
             return this;
         }
 
-        public PowerShell AddParameter(string parameterName, object value)
+        public PowerShell AddParameter(string parameterName, ScriptBlock value)
         {
-            string arg = value is ScriptBlock ? "{" + value + "}" : "'" + Convert.ToString(value).Replace("'", "''") + "'";
-            script.Append(" -").Append(parameterName).Append(" ").Append(arg);
+            script.Append(" -").Append(parameterName).Append(" {").Append(value).Append("}");
             return this;
         }
 

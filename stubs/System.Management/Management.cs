@@ -8,9 +8,9 @@ using System.Text.RegularExpressions;
 
 namespace System.Management
 {
-    public enum CimType { SInt16 = 2, SInt32 = 3, String = 8, Boolean = 11, UInt8 = 17, UInt16 = 18, UInt32 = 19, UInt64 = 21, DateTime = 101 }
+    public enum CimType { String = 8, Boolean = 11, UInt8 = 17, UInt16 = 18, UInt32 = 19, UInt64 = 21, DateTime = 101 }
 
-    public enum ImpersonationLevel { Default, Anonymous, Identify, Impersonate, Delegate }
+    public enum ImpersonationLevel { Impersonate }
 
     public class ManagementException : SystemException
     {
@@ -39,14 +39,14 @@ namespace System.Management
     {
         public ManagementPath(string path) { ClassName = path.Substring(path.LastIndexOf(':') + 1); }
 
-        public string ClassName { get; set; }
+        public string ClassName { get; }
     }
 
     public class ObjectQuery
     {
         public ObjectQuery(string query) { QueryString = query; }
 
-        public string QueryString { get; set; }
+        public string QueryString { get; }
     }
 
     public class SelectQuery : ObjectQuery
