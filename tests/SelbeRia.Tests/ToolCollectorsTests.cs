@@ -206,7 +206,8 @@ namespace SelbeRia.Tests
             JObject first = SigCheckHelper.GetSigcheckResultFromCache(file);
             JObject second = SigCheckHelper.GetSigcheckResultFromCache(file);
 
-            Assert.Equal("Unsigned", (string)first["Verified"]);
+            Assert.Equal("Unsigned", (string)first["Verified"]); // a file no Debian package records
+            Assert.Equal("n/a", (string)first["Publisher"]);
             Assert.Same(first, second);
             JObject saved = (JObject)JObject.Parse(File.ReadAllText(DataFile("update", "YW1haW4", "mainCache.json")))[sha];
             Assert.Equal((DateTime)first["Added"], (DateTime)saved["Added"]);
