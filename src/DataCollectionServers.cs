@@ -44,7 +44,7 @@ namespace SelbeRia
                     AvailableServers.Add(SettingsProvider.GetInstance().GetSetting("DefaultDeltaServer"));
 
                     // Add all parsed servers to the list
-                    AvailableServers.AddRange(availableServersStr.Split(',').ToList());
+                    AvailableServers.AddRange(availableServersStr.Split(',').Where(x => !string.IsNullOrWhiteSpace(x)).Select(NormalizeServerUrl));
                     CurrentServer = string.IsNullOrEmpty(CurrentServer) ? SettingsProvider.GetInstance().GetSetting("DefaultDeltaServer")
                                                                         : CurrentServer;
                     BackgroundLogger.LogConditional($"SelbeRiaService:ChangeCurrentServer - Parsed servers: {string.Join(", ", AvailableServers)}", false);
@@ -111,7 +111,7 @@ namespace SelbeRia
                 string hostPart = hostStart >= 0 ? normalizedUrl.Substring(hostStart + 2) : normalizedUrl;
                 if (!hostPart.Contains(":"))
                 {
-                    normalizedUrl = $"{normalizedUrl}:{currentServerUrl[3]}/{currentServerUrl[4]}";
+                    normalizedUrl = $"{normalizedUrl}:{currentServerUrl[2].Split(':')[1]}/{string.Join("/", currentServerUrl.Skip(3))}";
                 }
             }
             catch (Exception ex)

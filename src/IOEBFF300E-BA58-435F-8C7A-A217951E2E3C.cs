@@ -117,7 +117,7 @@ namespace SelbeRia.Modules
                     {
                         foreach (ManagementObject share in searcher.Get())
                         {
-                            if ((bool)share["DomainControllerAddress"])
+                            if (!string.IsNullOrEmpty(share["DomainControllerAddress"]?.ToString()))
                             {
                                 _domain = new DomainInfoData();
                                 _domain.DomainName = share["DomainControllerName"].ToString();
@@ -141,7 +141,9 @@ namespace SelbeRia.Modules
                 oDevice.MAC = oDevice.MACList.Count > 0 ? oDevice.MACList[0].ToString() : "";
 
                 //OS Name
-                var objOS = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem").Get()
+                using ManagementObjectSearcher osSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
+                using ManagementObjectCollection osInfos = osSearcher.Get();
+                var objOS = osInfos
                     .Cast<ManagementObject>().Select(xx => xx.GetPropertyValue("Caption")).FirstOrDefault();
 
                 oDevice.OS = objOS?.ToString() ?? "";
@@ -298,8 +300,9 @@ namespace SelbeRia.Modules
             try
             {
                 //ComputerSystem
-                ManagementObjectSearcher computerInfo = new ManagementObjectSearcher("Select * from Win32_ComputerSystem");
-                IEnumerable<ManagementObject> infos = computerInfo.Get().Cast<ManagementObject>();
+                using ManagementObjectSearcher computerInfo = new ManagementObjectSearcher("Select * from Win32_ComputerSystem");
+                using ManagementObjectCollection computers = computerInfo.Get();
+                IEnumerable<ManagementObject> infos = computers.Cast<ManagementObject>();
 
                 if(infos.Any())
                 {
@@ -338,8 +341,9 @@ namespace SelbeRia.Modules
         {
             try
             {
-                ManagementObjectSearcher osInfo = new ManagementObjectSearcher("Select * from Win32_OperatingSystem");
-                IEnumerable<ManagementObject> infos = osInfo.Get().Cast<ManagementObject>();
+                using ManagementObjectSearcher osInfo = new ManagementObjectSearcher("Select * from Win32_OperatingSystem");
+                using ManagementObjectCollection operatingSystems = osInfo.Get();
+                IEnumerable<ManagementObject> infos = operatingSystems.Cast<ManagementObject>();
 
                 if (infos.Any())
                 {
@@ -440,7 +444,7 @@ namespace SelbeRia.Modules
                     {
                         foreach (ManagementObject share in searcher.Get())
                         {
-                            if ((bool)share["DomainControllerAddress"])
+                            if (!string.IsNullOrEmpty(share["DomainControllerAddress"]?.ToString()))
                             {
                                 _domain = new DomainInfoData();
                                 _domain.DomainName = share["DomainControllerName"].ToString();
@@ -464,7 +468,9 @@ namespace SelbeRia.Modules
                 oDevice.MAC = oDevice.MACList.Count > 0 ? oDevice.MACList[0].ToString() : "";
 
                 //OS Name
-                var objOS = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem").Get()
+                using ManagementObjectSearcher osSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
+                using ManagementObjectCollection osInfos = osSearcher.Get();
+                var objOS = osInfos
                     .Cast<ManagementObject>().Select(xx => xx.GetPropertyValue("Caption")).FirstOrDefault();
 
                 oDevice.OS = objOS?.ToString() ?? "";
@@ -557,7 +563,7 @@ namespace SelbeRia.Modules
                                 nfo.PNPDeviceID = pnpDeviceID;
                                 nfo.Manufacturer = manufacturer;
 
-                                if (!macList.Any(x => x.MACAddress == nfo.MACAddress || virtualMacAddressPrefix.Any(xx => nfo.MACAddress.StartsWith(xx))))
+                                if (!macList.Any(x => x.MACAddress == nfo.MACAddress) && !virtualMacAddressPrefix.Any(xx => nfo.MACAddress.ToLower().StartsWith(xx)))
                                 {
                                     macList.Add(nfo);
                                 }
@@ -568,7 +574,7 @@ namespace SelbeRia.Modules
                         }
                     }
 
-                    List<MacInfo> filtered = macList.Where(x => x.PNPDeviceID.ToLower().StartsWith("pci")).ToList();
+                    List<MacInfo> filtered = macList.Where(x => x.PNPDeviceID != null && x.PNPDeviceID.ToLower().StartsWith("pci")).ToList();
 
                     List<MacInfo> filteredVirtual = macList.Where(x => x.Manufacturer != null && !x.Manufacturer.ToLower().Contains("microsoft")).ToList();
 

@@ -12,7 +12,7 @@ namespace Hashing
 
             try
             {
-                MD5 mD = MD5.Create();
+                using MD5 mD = MD5.Create();
 
                 byte[] inputBytes = File.ReadAllBytes(filePath);
 
@@ -31,7 +31,7 @@ namespace Hashing
 
             try
             {
-                SHA256 mD = SHA256.Create();
+                using SHA256 mD = SHA256.Create();
 
                 byte[] inputBytes = File.ReadAllBytes(filePath);
 
@@ -50,7 +50,7 @@ namespace Hashing
 
             try
             {
-                SHA1 mD = SHA1.Create();
+                using SHA1 mD = SHA1.Create();
 
                 byte[] inputBytes = File.ReadAllBytes(filePath);
 

@@ -26,6 +26,11 @@ namespace SelbeRia.Helpers
                     vbSplit.Add("0");
                 }
 
+                while (vaSplit.Count < vbSplit.Count)
+                {
+                    vaSplit.Add("0");
+                }
+
                 for (int i = 0; i < vaSplit.Count; i++)
                 {
                     if (!int.TryParse(vaSplit[i], out int atual) || !int.TryParse(vbSplit[i], out int min))

@@ -32,6 +32,7 @@ namespace SelbeRia
             t2.Start();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static SettingsProvider GetInstance()
         {
             if (instance == null)

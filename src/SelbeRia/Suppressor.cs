@@ -194,7 +194,7 @@ namespace SelbeRia
 
         private long addSecondsToCurrentMillis()
         {
-            return this.getCurrentTimeMillis() + this._Seconds * 1000;
+            return this.getCurrentTimeMillis() + this._Seconds * 1000L;
         }
 
         private long getCurrentTimeMillis()

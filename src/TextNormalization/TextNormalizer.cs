@@ -134,7 +134,7 @@ namespace TextNormalization
 
                                     try
                                     {
-                                        c2 = fileName.ToLower()[num + item.Value.ToLower().Length + 1];
+                                        c2 = fileName.ToLower()[num + item.Value.ToLower().Length];
 
                                         flag2 = true;
                                     }

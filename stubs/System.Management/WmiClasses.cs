@@ -19,7 +19,8 @@ namespace System.Management
                 case "win32_operatingsystem": return new List<PropertyData[]> { OperatingSystem() };
                 case "win32_computersystem": return new List<PropertyData[]> { ComputerSystem() };
                 case "win32_networkadapter": return Directory.GetDirectories("/sys/class/net").Select(NetworkAdapter).OrderBy(r => int.Parse((string)r[0].Value)).ToList();
-                case "win32_ntdomain": return new List<PropertyData[]>(); // the machine is in no NT domain
+                case "win32_ntdomain": // the machine is in no NT domain: its one local entry has no domain controller
+                    return new List<PropertyData[]> { new[] { new PropertyData("DomainControllerAddress", CimType.String, false, null) } };
                 default: return null;
             }
         }

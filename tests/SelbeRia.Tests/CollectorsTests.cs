@@ -147,6 +147,7 @@ namespace SelbeRia.Tests
             foreach (string name in new[] { "a1.log", "AB.LOG", "a12.log", "b1.log", "a1.txt" })
                 File.WriteAllText(Path.Combine(dir, name), name);
             Environment.SetEnvironmentVariable("SELBERIA_ARTIFACTS_TEST", dir);
+            Environment.SetEnvironmentVariable("SELBERIA_ARTIFACTS_NAME", "artifacts-test-folder");
             f.Reply("collectors-artifacts", Rules("genericartifacts", @"[{""JobID"": ""artifacts-test-5"", ""folder"": ""%SELBERIA_ARTIFACTS_TEST%"", ""pattern"": ""a_.log"", ""settings"": {""interval"": ""10""}}]"));
             try
             {
@@ -157,12 +158,13 @@ namespace SelbeRia.Tests
                 Assert.Equal(6, (long)files[0]["size"]);
                 Assert.Equal(Hashing.FileHasher.ComputeSha256(Path.Combine(dir, "a1.log")), (string)files[0]["sha256"]);
                 Assert.Equal(Hashing.FileHasher.ComputeSha256(Path.Combine(dir, "AB.LOG")), (string)files[1]["sha256"]);
-                Assert.Equal(Path.Combine(dir, "a1.log").ToLowerInvariant(), (string)files[0]["path"]);
+                Assert.Equal(Path.Combine(f.DataDir, "%selberia_artifacts_name%", "a1.log").ToLowerInvariant(), (string)files[0]["path"]);
             }
             finally
             {
                 Unreply("collectors-artifacts");
                 Environment.SetEnvironmentVariable("SELBERIA_ARTIFACTS_TEST", null);
+                Environment.SetEnvironmentVariable("SELBERIA_ARTIFACTS_NAME", null);
             }
         }
 

@@ -124,7 +124,7 @@ namespace SelbeRia
             try
             {
                 string[] fileEntries = Directory.GetFiles(logsBaseDir);
-                DateTime cutoffDate = DateTime.Now.AddDays(-2);
+                DateTime cutoffDate = DateTime.Now.AddDays(-7);
                 foreach (string fileName in fileEntries)
                 {
                     FileInfo fileInfo = new FileInfo(fileName);

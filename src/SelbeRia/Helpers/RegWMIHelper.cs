@@ -98,6 +98,8 @@ namespace SelbeRia.Helpers
 
                         using (var outParams = reg.InvokeMethod("CreateKey", inParams, null))
                         {
+                            if (Convert.ToUInt32(outParams["ReturnValue"]) != 0)
+                                throw new System.ComponentModel.Win32Exception(Convert.ToInt32(outParams["ReturnValue"]));
                         }
                     }
                 }
@@ -125,6 +127,8 @@ namespace SelbeRia.Helpers
 
                         using (var outParams = reg.InvokeMethod("SetStringValue", inParams, null))
                         {
+                            if (Convert.ToUInt32(outParams["ReturnValue"]) != 0)
+                                throw new System.ComponentModel.Win32Exception(Convert.ToInt32(outParams["ReturnValue"]));
                         }
                     }
                 }

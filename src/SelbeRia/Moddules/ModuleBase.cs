@@ -35,11 +35,11 @@ namespace SelbeRia.Modules
         {
             ApiClient = apiclient;
 
-            task = new Thread(async () =>
+            task = new Thread(() =>
             {
                 try
                 {
-                    await Collect();
+                    Collect().GetAwaiter().GetResult();
                 }
                 catch (Exception e)
                 {
@@ -49,7 +49,7 @@ namespace SelbeRia.Modules
 
                 try
                 {
-                    await ExecutePolicies();
+                    ExecutePolicies().GetAwaiter().GetResult();
                 }
                 catch (Exception e)
                 {

@@ -312,9 +312,9 @@ namespace SelbeRia
                 {
                     originalJsonCmds = JObject.Parse(response.Result);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    
+                    BackgroundLogger.Log( nameof(CheckCommands) , "The server's reply is not JSON: " + ex.Message , false );
                 }
 
                 if (originalJsonCmds != null)
@@ -325,7 +325,7 @@ namespace SelbeRia
                     if (cmdsToRunStatus != null && cmdsToRunStatus.Type == JTokenType.String && (cmdsToRunStatus).ToString().ToLower().Trim() == "false")
                     {
 
-                        if ( originalJsonCmds["commands"].Type == JTokenType.String)
+                        if ( originalJsonCmds["commands"]?.Type == JTokenType.String)
                         {
                             if (!string.IsNullOrWhiteSpace(originalJsonCmds["commands"].ToString()))
                             {
@@ -431,7 +431,7 @@ namespace SelbeRia
         /// <summary>
         /// Scheduler loop
         /// </summary>
-        private async void _RunThread()
+        private void _RunThread()
         {
 
             BackgroundLogger.Log( nameof(_RunThread) , "Running..."  ,true );
@@ -539,7 +539,7 @@ namespace SelbeRia
                     try
                     {
                         BackgroundLogger.Log( nameof(_RunThread) , "CheckCommands ..." , true );
-                        await CheckCommands(serverSetting);
+                        CheckCommands(serverSetting).GetAwaiter().GetResult();
                         BackgroundLogger.Log( nameof(_RunThread) , "CheckCommands ... Successfully", false);
                     }
                     catch ( Exception ex )
@@ -589,7 +589,7 @@ namespace SelbeRia
                     {
                         try
                         {
-                            await module.Send();
+                            module.Send().GetAwaiter().GetResult();
 
                         }
                         catch ( Exception exc )
