@@ -74,10 +74,11 @@ namespace SelbeRia.Tests
             return File.ReadAllLines(recordPath).Select(JObject.Parse).Where(r => (string)r["path"] == path).Select(r => r["body"] as JObject).ToList();
         }
 
-        // Both Uninstall keys the uninstall and remediation jobs search; apps go under the 64-bit one
+        // The Uninstall key the uninstall and remediation jobs search second, where apps go; the 32-bit one they search
+        // first is missing, as on a 32-bit system
         public static RegistryKey UninstallKey()
         {
-            RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).CreateSubKey(@"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall").Dispose();
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall", false);
             return RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
         }
 

@@ -83,8 +83,14 @@ namespace SelbeRia.Tests
                 app.SetValue("DisplayName", "Uninstall Test App");
                 app.SetValue("UninstallString", "rm -rf " + appDir);
             }
+            using (RegistryKey app = uninstall.CreateSubKey("UninstallFailingApp"))
+            {
+                app.SetValue("DisplayName", "Uninstall Failing App");
+                app.SetValue("UninstallString", "exit 3");
+            }
             f.Reply("uninstall", @"[
-                {""path"": ""/api/uninstall"", ""match"": {""mode"": ""get""}, ""reply"": [{""JobID"": 7, ""AppGuid"": ""app-guid-7"", ""AppName"": ""Uninstall Test App"", ""ResponseParam"": ""p""}]},
+                {""path"": ""/api/uninstall"", ""match"": {""mode"": ""get""}, ""reply"": [{""JobID"": 7, ""AppGuid"": ""app-guid-7"", ""AppName"": ""Uninstall Test App"", ""ResponseParam"": ""p""},
+                  {""JobID"": 8, ""AppGuid"": ""app-guid-8"", ""AppName"": ""Uninstall Failing App"", ""ResponseParam"": ""p""}]},
                 {""path"": ""/api/uninstall"", ""match"": {""mode"": ""update""}, ""reply"": ""OK""}]");
             try
             {
@@ -94,6 +100,8 @@ namespace SelbeRia.Tests
                 JObject report = f.Requests("/api/uninstall").Single(r => (string)r["mode"] == "update");
                 Assert.Equal("app-guid-7", (string)report["data"][0]["AppGuid"]);
                 Assert.Equal(1, (int)report["data"][0]["ExecResult"]);
+                Assert.Equal(0, (int)report["data"][1]["ExecResult"]);
+                Assert.Contains("3", (string)report["data"][1]["ExecMsg"]);
                 Assert.NotNull(JObject.Parse(File.ReadAllText(Path.Combine(f.DataDir, "update", "agentuninstalling.log")))["app-guid-7"]);
 
                 new UninstallJobs().ThreadCollection();
@@ -101,7 +109,8 @@ namespace SelbeRia.Tests
             }
             finally
             {
-                uninstall.DeleteSubKeyTree("UninstallTestApp");
+                AgentFixture.UninstallKey().DeleteSubKeyTree("UninstallTestApp");
+                AgentFixture.UninstallKey().DeleteSubKeyTree("UninstallFailingApp");
             }
         }
         [Fact]

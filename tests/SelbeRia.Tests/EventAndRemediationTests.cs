@@ -88,12 +88,18 @@ namespace SelbeRia.Tests
                 app.SetValue("DisplayName", "RemTest App");
                 app.SetValue("QuietUninstallString", "rm -rf " + appDir);
             }
+            using (RegistryKey app = uninstall.CreateSubKey("RemTestFailingApp"))
+            {
+                app.SetValue("DisplayName", "RemTest Failing App");
+                app.SetValue("QuietUninstallString", "exit 2");
+            }
             try
             {
                 WithReplies("rem-app", @"[
                     {""path"": ""/api/collector"", ""match"": {""FunctionName"": ""GetRemediationJobs""}, ""reply"": [{""Key"": ""remtest-app-1"", ""JobName"": ""Remove"",
                       ""RemediationDetails"": {""JobType"": ""UninstallApplication"", ""AlertId"": ""alert-remtest"", ""ThreatCategory"": ""PUA""},
-                      ""Files"": [{""Name"": ""app"", ""AppDisplayName"": ""RemTest App""}]}]},
+                      ""Files"": [{""Name"": ""app"", ""AppDisplayName"": ""RemTest App""}]},
+                      {""Key"": ""remtest-app-2"", ""RemediationDetails"": {""JobType"": ""UninstallApplication""}, ""Files"": [{""Name"": ""app"", ""AppDisplayName"": ""RemTest Failing App""}]}]},
                     {""path"": ""/api/collector"", ""match"": {""FunctionName"": ""UpdateApplicationRemediation""}, ""reply"": ""OK""}]", () =>
                 {
                     new RemediationJobs().ThreadCollection();
@@ -102,12 +108,14 @@ namespace SelbeRia.Tests
             }
             finally
             {
-                uninstall.DeleteSubKeyTree("RemTestApp");
+                AgentFixture.UninstallKey().DeleteSubKeyTree("RemTestApp");
+                AgentFixture.UninstallKey().DeleteSubKeyTree("RemTestFailingApp");
             }
 
             Assert.False(Directory.Exists(appDir));
             JObject report = f.Requests("/api/collector").Single(r => (string)r["FunctionName"] == "UpdateApplicationRemediation" && (string)r["RemediationJobKey"] == "remtest-app-1");
             Assert.Equal(3, (int)report["ExecResult"]);
+            Assert.Equal(2, (int)f.Requests("/api/collector").Single(r => (string)r["RemediationJobKey"] == "remtest-app-2")["ExecResult"]);
             Assert.Equal("alert-remtest", (string)report["AlertId"]);
             Assert.NotNull(JObject.Parse(File.ReadAllText(Path.Combine(f.DataDir, "update", "AppRemediationLogs.json")))["remtest-app-1"]);
         }

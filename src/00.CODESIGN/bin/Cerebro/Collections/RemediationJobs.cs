@@ -109,7 +109,7 @@ namespace SelbeRia.Collections
 
                             if (jobj[StringDecoder.Lookup(unchecked(1187672242 - 1287709366) ^ -100017036)]?[StringDecoder.Lookup(-1487514625 ^ -1487535973)]?.ToString() == StringDecoder.Lookup(unchecked(-1899953114 + 775286547) ^ -1124687695))
                             {
-                                var shuCode = files[0]?[StringDecoder.Lookup(-284679129 ^ -284657695)]?.ToString();
+                                var shuCode = files.FirstOrDefault()?[StringDecoder.Lookup(-284679129 ^ -284657695)]?.ToString();
                                 if (TextNormalizer.IsBlank(shuCode))
                                 {
                                     AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(unchecked(-(1190254165)) ^ -1190233535), false);
@@ -237,8 +237,8 @@ namespace SelbeRia.Collections
 
                                     body = new Newtonsoft.Json.Linq.JObject();
                                     body.Add(StringDecoder.Lookup(1846854503 ^ 1846854963), StringDecoder.Lookup(unchecked(-1273779542 - -1184824843) ^ -88935183));
-                                    body.Add(StringDecoder.Lookup(1638134320 ^ 1638116938), files[0]?[StringDecoder.Lookup(unchecked(-(2092558609)) ^ -2092545409)]?.ToString());
-                                    body.Add(StringDecoder.Lookup(-159799360 ^ -159777930), files[0]?[StringDecoder.Lookup(1951205958 >> 1 ^ 975624597)]?.ToString());
+                                    body.Add(StringDecoder.Lookup(1638134320 ^ 1638116938), files.FirstOrDefault()?[StringDecoder.Lookup(unchecked(-(2092558609)) ^ -2092545409)]?.ToString());
+                                    body.Add(StringDecoder.Lookup(-159799360 ^ -159777930), files.FirstOrDefault()?[StringDecoder.Lookup(1951205958 >> 1 ^ 975624597)]?.ToString());
                                     body.Add(StringDecoder.Lookup(-2141673400 ^ -2141653882), processName);
                                     body.Add(StringDecoder.Lookup(-1864913736 ^ -1864896426), certificateThumbprintValue);
 
@@ -251,7 +251,7 @@ namespace SelbeRia.Collections
 
                                     if (fileBackup == null || fileBackup.Count == 0)
                                     {
-                                        AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(-1466845147 ^ -1466833611) + files[0]?[StringDecoder.Lookup(unchecked(-(366693574)) ^ -366698056)]?.ToString() + StringDecoder.Lookup(752126120 ^ 752126438), false);
+                                        AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(-1466845147 ^ -1466833611) + files.FirstOrDefault()?[StringDecoder.Lookup(unchecked(-(366693574)) ^ -366698056)]?.ToString() + StringDecoder.Lookup(752126120 ^ 752126438), false);
                                         continue;
                                     }
 
@@ -380,7 +380,8 @@ namespace SelbeRia.Collections
                     {
                         localKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
                     }
-                    localKey = localKey.OpenSubKey(rKey, true);
+                    using (var hive = localKey) localKey = hive.OpenSubKey(rKey, true);
+                    if (localKey == null) continue;
 
                     var soft = localKey.GetSubKeyNames();
 
@@ -394,6 +395,7 @@ namespace SelbeRia.Collections
                             key = k;
                             break;
                         }
+                        k.Dispose();
                     }
 
                     if (key != null)
@@ -404,6 +406,8 @@ namespace SelbeRia.Collections
                             res.Add(a, key.GetValue(a).ToString());
                         }
                         res.Add(StringDecoder.Lookup(unchecked(-(-978300602)) ^ 978319492), key.ToString());
+                        key.Dispose();
+                        localKey.Dispose();
                         break;
                     }
 
@@ -432,6 +436,11 @@ namespace SelbeRia.Collections
                 if (!proc.WaitForExit(60000))
                 {
                     proc.Kill();
+                    result = "The command did not end within 60 seconds.";
+                }
+                else if (proc.ExitCode != 0)
+                {
+                    result = "The command exited with code " + proc.ExitCode + ".";
                 }
                 proc.Dispose();
                 proc = null;
@@ -465,7 +474,7 @@ namespace SelbeRia.Collections
                         {
                             foreach (Process proc in runningProcesses)
                             {
-                                proc.Kill();
+                                using (proc) proc.Kill();
                             }
                         }
                         runningProcesses = null;
@@ -497,7 +506,7 @@ namespace SelbeRia.Collections
                     System.Threading.Thread.Sleep(1000);
                     foreach (var l in temp)
                     {
-                        try { MoveFileEx(l.FullName, null, MoveFileFlags.MOVEFILE_DELAY_UNTIL_REBOOT); } catch (Exception ex)
+                        try { if (!MoveFileEx(l.FullName, null, MoveFileFlags.MOVEFILE_DELAY_UNTIL_REBOOT)) throw new System.ComponentModel.Win32Exception(); } catch (Exception ex)
                         {
                             BackgroundLogger.LogDebug(StringDecoder.Lookup(-1484690923 ^ -1484714317), StringDecoder.Lookup(-896672989 ^ -896680417) + l.FullName + StringDecoder.Lookup(-125319632 ^ -125319298));
                             BackgroundLogger.LogDebug(StringDecoder.Lookup(unchecked(-1312105224 + -608503691) ^ -1920618037), ex.Message ?? "");

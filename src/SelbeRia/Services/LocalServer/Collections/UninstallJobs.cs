@@ -226,7 +226,8 @@ namespace SelbeRia.Collections
 						baseReg = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 					}
 
-					baseReg = baseReg.OpenSubKey(path, true);
+					using (RegistryKey hive = baseReg) baseReg = hive.OpenSubKey(path, true);
+					if (baseReg == null) continue;
 
 					String[] subKeys = baseReg.GetSubKeyNames();
 					RegistryKey regInfo = null;
@@ -238,6 +239,7 @@ namespace SelbeRia.Collections
 							regInfo = tmpReg;
 							break;
 						}
+						tmpReg.Dispose();
 					}
 
 					if (regInfo != null)
@@ -248,6 +250,8 @@ namespace SelbeRia.Collections
 							rowobj.Add(valueName, regInfo.GetValue(valueName).ToString());
 						}
 						rowobj.Add("RegPath", regInfo.ToString());
+						regInfo.Dispose();
+						baseReg.Dispose();
 						break;
 					}
 
@@ -292,6 +296,11 @@ namespace SelbeRia.Collections
 				if (!proc.WaitForExit(60000))
 				{
 					proc.Kill();
+					ret = "The uninstaller did not end within 60 seconds.";
+				}
+				else if (proc.ExitCode != 0)
+				{
+					ret = "The uninstaller exited with code " + proc.ExitCode + ".";
 				}
 
 				proc.Dispose();
@@ -329,7 +338,7 @@ namespace SelbeRia.Collections
 						{
 							foreach (var p in processes)
 							{
-								p.Kill();
+								using (p) p.Kill();
 							}
 						}
 
@@ -369,7 +378,8 @@ namespace SelbeRia.Collections
 					{
 						try
 						{
-							MoveFileEx(fi.FullName, null, MoveFileFlags.MOVEFILE_DELAY_UNTIL_REBOOT);
+							if (!MoveFileEx(fi.FullName, null, MoveFileFlags.MOVEFILE_DELAY_UNTIL_REBOOT))
+								throw new System.ComponentModel.Win32Exception();
 						}
 						catch (Exception eInner)
 						{
@@ -424,7 +434,7 @@ namespace SelbeRia.Collections
 					var reg = Registry.LocalMachine.OpenSubKey(regPath.Replace(@"HKEY_LOCAL_MACHINE\", ""), true);
 					if (reg != null)
 					{
-						Registry.LocalMachine.DeleteSubKey(regPath.Replace(@"HKEY_LOCAL_MACHINE\", ""));
+						Registry.LocalMachine.DeleteSubKeyTree(regPath.Replace(@"HKEY_LOCAL_MACHINE\", ""));
 					}
 
 					reg?.Dispose();
@@ -479,7 +489,7 @@ namespace SelbeRia.Collections
 							{ "CreateDTime", iso }
 						};
 
-						jsonObj.Add(((string)json["AppGuid"]).ToString(), jsondata);
+						jsonObj[((string)json["AppGuid"]).ToString()] = jsondata;
 
 						jsondata = null;
 					}
@@ -490,7 +500,9 @@ namespace SelbeRia.Collections
 				}
 				else
 				{
-					JObject jsonObj = JsonConvert.DeserializeObject(File.ReadAllText(this._jobfile)) as JObject;
+					JObject jsonObj = null;
+					try { jsonObj = JsonConvert.DeserializeObject(File.ReadAllText(this._jobfile)) as JObject; } catch { }
+					jsonObj = jsonObj ?? new JObject();
 
 					foreach (JToken jsondata in appendcontents)
 					{
@@ -499,7 +511,7 @@ namespace SelbeRia.Collections
 							{ "CreateDTime", iso }
 						};
 
-						jsonObj.Add(((string)jsondata["AppGuid"]).ToString(), rowObj);
+						jsonObj[((string)jsondata["AppGuid"]).ToString()] = rowObj;
 
 						rowObj = null;
 					}
