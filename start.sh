@@ -11,7 +11,7 @@ cp -a "$repo/src/bin/Debug/net48/." "$install/"
 cp -a "$repo/stubs/tools/." "$install/"
 cp /usr/bin/mono-sgen "$install/SelbeRia"      # MainModule is then the install folder (PLATFORM.md)
 echo debug > "$install/debug.aeit"             # the agent's own switch for its detailed log lines
-mkdir -p "$install/replies" "$install/demoapp" "$install/srkdemo/srkdemo"
+mkdir -p "$install/replies" "$install/demoapp" "$install/srkdemo"
 cp "$repo/stubs/backend/replies/"*.json "$install/replies/"
 echo "demo file" > "$install/demoapp/app.bin"
 mkdir -p "$install/remediationdemo/app" "$install/remediationdemo/backup"
@@ -21,7 +21,7 @@ echo "clean copy" > "$install/remediationdemo/backup/infected.bin"
 mkdir -p "$install/update" "$install/uninstall-leftover/bin"                # a folder an uninstall left, for CleanupJobs
 echo "left behind by an uninstall" > "$install/uninstall-leftover/bin/app.dll"
 echo "$install/uninstall-leftover" > "$install/update/undeleted.log"
-echo "scanned by InDepthAnalysis" > "$install/srkdemo/srkdemo/sample.txt"
+echo "scanned by InDepthAnalysis" > "$install/srkdemo/sample.txt"
 
 # settings.cfg and the backend's GetSettings reply, encrypted with the agent's own Crypto; the registry keys the jobs look up
 csharp -r:"$install/Agent.exe" -r:"$install/Newtonsoft.Json.dll" <<CS
@@ -47,13 +47,9 @@ foreach (var view in new[] { RegistryView.Registry32, RegistryView.Registry64 })
 }
 CS
 
-# InDepthAnalysis scans every fixed drive: as root, a small folder bound under /mnt is one it can finish in 10 seconds
-mounted=""
-if [ "$(id -u)" = 0 ] && mkdir -p /mnt/selberia-demo && mount --bind "$install/srkdemo" /mnt/selberia-demo; then mounted=/mnt/selberia-demo; fi
-
 python3 "$repo/stubs/backend/backend.py" 8750 "$install/replies" "$install/backend-requests.log" &
 backend=$!
-trap 'kill $backend 2>/dev/null; [ -n "$mounted" ] && umount "$mounted"; true' EXIT
+trap 'kill $backend 2>/dev/null; true' EXIT
 echo "SelbeRia installed in $install; backend stand-in on 127.0.0.1:8750 (pid $backend). Ctrl+C stops."
 cd "$install"
 PATH="$install:/opt/pwsh:$PATH" ./SelbeRia /usr/lib/mono/4.5/mono-service.exe -d:"$install" -l:"$install/agent.lock" "$install/Agent.exe"

@@ -86,8 +86,8 @@ namespace SelbeRia.Collections
                                                     joFile1.Add("FileSize", joLst1["FileSize"] != null ? joLst1["FileSize"].ToString() : "");
                                                     joFile1.Add("Company", joLst1["Company"] != null ? joLst1["Company"].ToString() : "");
                                                     joFile1.Add("Signer", joLst1["Signer"] != null ? joLst1["Signer"].ToString() : "");
-                                                    joFile1.Add("LastWriteTimeUtc", (joLst1["LastWriteTimeUtc"] != null ? Convert.ToDateTime(joLst1["LastWriteTimeUtc"].ToString()) : new DateTime()).ToUniversalTime());
-                                                    joFile1.Add("CreationTimeUtc", (joLst1["CreationTimeUtc"] != null ? Convert.ToDateTime(joLst1["CreationTimeUtc"].ToString()) : new DateTime()).ToUniversalTime());
+                                                    joFile1.Add("LastWriteTimeUtc", (joLst1["LastWriteTimeUtc"] != null ? (DateTime)joLst1["LastWriteTimeUtc"] : new DateTime()).ToUniversalTime());
+                                                    joFile1.Add("CreationTimeUtc", (joLst1["CreationTimeUtc"] != null ? (DateTime)joLst1["CreationTimeUtc"] : new DateTime()).ToUniversalTime());
 
                                                     int iInputId;
                                                     int.TryParse(joAttr_A["InDepthAnalysis_Input_Id"].ToString(), out iInputId);
@@ -168,7 +168,7 @@ namespace SelbeRia.Collections
 
         private JArray Scan(string sTarget, string drive = "C:\\")
         {
-            int iScanMaxWaitTime = 10000;
+            int iScanMaxWaitTime = 600000;
 
             JArray collectData = null;
             try
@@ -206,7 +206,7 @@ namespace SelbeRia.Collections
 
 
                 IAsyncResult result = ps.BeginInvoke();
-                if (result.AsyncWaitHandle.WaitOne(iScanMaxWaitTime)) // Timespan 10 Sec
+                if (result.AsyncWaitHandle.WaitOne(iScanMaxWaitTime)) // Timespan 10 Min
                 {
                     List<PSObject> list = ps.EndInvoke(result).Cast<PSObject>().ToList();
 
@@ -275,7 +275,7 @@ namespace SelbeRia.Collections
                             switch (joA["Operator"].ToString())
                             {
                                 case "AND":
-                                    cmd += "(" + c + "|" + o + ")";
+                                    cmd += "^(?=.*" + c + ")(?=.*" + o + ")";
                                     break;
                                 case "OR":
                                     cmd += "(" + c + "|" + o + ")";

@@ -114,39 +114,35 @@ namespace SelbeRia.Tests
             }
         }
         [Fact]
-        public void InDepthAnalysisScansAFixedDriveInPowerShellAndPostsTheMatchingFiles()
+        public void InDepthAnalysisScansTheFixedDrivesInPowerShellAndPostsTheFilesMatchingBothConditions()
         {
-            string drive = Directory.CreateDirectory(Path.Combine(f.DataDir, "indepth-drive", "srktest")).Parent.FullName;
-            File.WriteAllText(Path.Combine(drive, "srktest", "sample.txt"), "sample");
-            Directory.CreateDirectory("/mnt/selberia-test");
-            Assert.Equal(0, Run("mount", "--bind " + drive + " /mnt/selberia-test"));
+            string folder = Directory.CreateDirectory(Path.Combine(f.DataDir, "indepth-drive", "srktest")).FullName;
+            File.WriteAllText(Path.Combine(folder, "sample.txt"), "sample");
+            File.WriteAllText(Path.Combine(folder, "other.txt"), "other");
             f.Reply("indepth", @"[
                 {""path"": ""/api/indepth"", ""match"": {""type"": ""InDepthAnalysis_Input""}, ""reply"": [{""Id"": ""srktest"", ""ServiceName"": ""SrkService"", ""InDepthAnalysis_Input_Id"": 3,
-                  ""Attribute"": {""ServiceName"": ""SrkService"", ""Path"": ""Folder"", ""Attribute"": [""srktest""], ""Quoted"": false, ""ArgU"": """"}}]},
+                  ""Attribute"": {""Operator"": ""AND"", ""Attribute"": [{""ServiceName"": ""SrkService"", ""Path"": ""Folder"", ""Attribute"": [""srktest""], ""Quoted"": false, ""ArgU"": """"},
+                                                                   {""ServiceName"": ""SrkService"", ""Path"": ""Folder"", ""Attribute"": [""sample""], ""Quoted"": false, ""ArgU"": """"}]}}]},
                 {""path"": ""/api/indepth"", ""match"": {""type"": ""InDepthAnalysis_File""}, ""reply"": ""OK""}]");
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Kolkata"); // times must stay UTC on a machine that is not
+            TimeZoneInfo.ClearCachedData();
             try
             {
                 new InDepthAnalysis().ThreadCollection();
             }
             finally
             {
-                Run("umount", "/mnt/selberia-test");
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
             }
 
             JArray items = JArray.Parse((string)f.Requests("/api/indepth").Single(r => (string)r["type"] == "InDepthAnalysis_File")["Items"]);
-            JObject found = (JObject)items.Single()["FileInfo"];
-            Assert.Equal("/mnt/selberia-test/srktest/sample.txt", (string)found["FullPath"]);
-            Assert.Equal(Hashing.FileHasher.ComputeSha256(Path.Combine(drive, "srktest", "sample.txt")), (string)found["Sha256Hash"]);
+            Assert.All(items, i => Assert.EndsWith("/srktest/sample.txt", (string)i["FileInfo"]["FullPath"]));
+            JObject found = (JObject)items.Single(i => (string)i["FileInfo"]["FullPath"] == Path.Combine(folder, "sample.txt"))["FileInfo"];
+            Assert.Equal(Hashing.FileHasher.ComputeSha256(Path.Combine(folder, "sample.txt")), (string)found["Sha256Hash"]);
+            Assert.True(Math.Abs((File.GetLastWriteTimeUtc(Path.Combine(folder, "sample.txt")) - (DateTime)found["LastWriteTimeUtc"]).TotalSeconds) < 1);
             Assert.Equal(3, (int)items[0]["InDepthAnalysis_Input_Id"]);
-        }
-
-        static int Run(string file, string arguments)
-        {
-            using (var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(file, arguments) { UseShellExecute = false }))
-            {
-                process.WaitForExit();
-                return process.ExitCode;
-            }
         }
     }
 }

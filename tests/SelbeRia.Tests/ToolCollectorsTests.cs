@@ -121,15 +121,18 @@ namespace SelbeRia.Tests
             string db = DataFile("update", "FileAnalysisDB.json");
             Directory.CreateDirectory(Path.GetDirectoryName(db));
             JObject seeded = File.Exists(db) ? JObject.Parse(File.ReadAllText(db)) : new JObject();
-            foreach (string name in new[] { "fa-daily-due", "fa-weekly-not-due" })
+            foreach (string name in new[] { "fa-daily-due", "fa-weekly-not-due", "fa-no-frequency" })
                 seeded[name] = new JObject { { "LastScanDate", DateTime.UtcNow.AddDays(-3) } };
             File.WriteAllText(db, seeded.ToString());
             string Period(int from, int to) => string.Join("-", new[] { from, to }.Select(h => DateTime.Now.AddHours(h).ToString("dd'/'MM'/'yyyy'-'HH':'mm")));
 
-            AnalyseFiles(Entry("fa-daily-due", "daily", "", "1"), Entry("fa-weekly-not-due", "weekly", "", "1"),
+            JObject noFrequency = Entry("fa-no-frequency", null, "", "1");
+            ((JObject)noFrequency["status"]).Remove("Freq");
+            AnalyseFiles(noFrequency, Entry("fa-daily-due", "daily", "", "1"), Entry("fa-weekly-not-due", "weekly", "", "1"),
                 Entry("fa-period-now", "daily", Period(-1, 1), "1"), Entry("fa-period-past", "daily", Period(-48, -24), "1"),
                 Entry("fa-period-malformed", "daily", "yesterday-tomorrow", "1"), Entry("fa-escape", "daily", "", "/../../fa-escape"));
 
+            Assert.True(ScannedNow("fa-no-frequency"));
             Assert.True(ScannedNow("fa-daily-due"));
             Assert.False(ScannedNow("fa-weekly-not-due"));
             Assert.True(ScannedNow("fa-period-now"));
@@ -146,13 +149,15 @@ namespace SelbeRia.Tests
             WithReplies("tc-nic", @"[
                 {""path"": ""/api/networkadapters"", ""match"": {""method"": ""GetNetworkAdapters""}, ""reply"": [
                   {""guid"": ""tc-nic-1"", ""schedule"": {""interval"": ""10""}}, {""guid"": ""tc-nic-2"", ""schedule"": {""interval"": ""10""}}]},
-                {""path"": ""/api/networkadapters"", ""match"": {""command"": ""GetConfiguration""}, ""reply"": {""xmlOutput"": true}}]",
+                {""path"": ""/api/networkadapters"", ""match"": {""command"": ""GetConfiguration""}, ""reply"": {""xmlOutput"": true, ""csvOutput"": false}}]",
                 () => new NetworkAdapterTrackingCollector().ThreadCollection());
 
             JObject written = JObject.Parse(File.ReadAllText(data));
             Assert.Equal("tc-nic-2", (string)written["arguments"]["guid"]);
             Assert.Contains(written["adapters"], a => (string)a["Name"] == "lo");
-            Assert.True((bool)JObject.Parse(File.ReadAllText(DataFile("networkadapter-script.ps1")))["xmlOutput"]);
+            JObject config = JObject.Parse(File.ReadAllText(DataFile("networkadapter-script.ps1")));
+            Assert.True((bool)config["xmlOutput"]);
+            Assert.False((bool)config["csvOutput"]);
         }
 
         const string SecurityAnswers = @"
@@ -177,6 +182,7 @@ namespace SelbeRia.Tests
             Assert.Equal("tc-S1", (string)sensor["sensorid"]);
             Assert.Equal("Pass", (string)sensor["Results"][0]["Status"]);
             Assert.Empty(SecurityResults("tc-S1", "sensorid"));
+            Assert.False((bool)JObject.Parse(File.ReadAllText(DataFile("assessments", "tc-bundle", "tc-F1.ps1")))["isps7avil"]);
         }
 
         [Fact]

@@ -157,6 +157,11 @@ namespace SelbeRia.Collections
                         AVLog.Log(LogSource.EventLogCollector, e.Message ?? "", false);
                         AVLog.Log(LogSource.EventLogCollector, e.StackTrace ?? "", false);
                     }
+                    catch (Exception e)
+                    {
+                        AVLog.Log(LogSource.EventLogCollector, e.Message ?? "", false);
+                        AVLog.Log(LogSource.EventLogCollector, e.StackTrace ?? "", false);
+                    }
                 }
 
                 if (queryConfigList != null)
@@ -283,7 +288,7 @@ namespace SelbeRia.Collections
                 else
                 {
                     result = 1;
-                    AVLog.Log(LogSource.EventLogCollector, String.Format(Strings.StringDecoder.Lookup(unchecked(-1458075738 + -1213736838) ^ 1623178182), eventLogs.Count - 1), false);
+                    AVLog.Log(LogSource.EventLogCollector, String.Format(Strings.StringDecoder.Lookup(unchecked(-1458075738 + -1213736838) ^ 1623178182), eventLogs.Count), false);
                 }
 
                 //Clear up
@@ -313,7 +318,7 @@ namespace SelbeRia.Collections
             String tmpTime;
 
             DateTime theTime = System.DateTime.Now;
-            theTime = theTime.AddMilliseconds(-1 * this.delayUserLoggedInSeconds);
+            theTime = theTime.AddSeconds(-1 * this.delayUserLoggedInSeconds);
             tmpTime = result + DateTimeExt.ToJSONTime(theTime.ToUniversalTime()) + Strings.StringDecoder.Lookup(53167413 ^ 53169913);
 
             try

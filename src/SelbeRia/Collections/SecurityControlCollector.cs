@@ -169,7 +169,7 @@ namespace SelbeRia.Collections
                                         tempJson.Add("deviceguid", deviceGuid);
                                         tempJson.Add("LogFile", tempSaveFilePathLogs);
                                         tempJson.Add("OutputFile", tempSaveFilePathResults);
-                                        tempJson.Add("isps7avil", true);
+                                        tempJson.Add("isps7avil", isPowerShell7Available);
                                         tempJson.Add("sendToServer", true);
                                         tempJson.Add("FolderToPS1", baseFolder);
                                         tempJson.Add("Bot", d);
@@ -278,7 +278,7 @@ namespace SelbeRia.Collections
                                         tempJson2.Add("deviceguid", deviceGuid);
                                         tempJson2.Add("LogFile", tempSaveFilePathLogs);
                                         tempJson2.Add("OutputFile", tempSaveFilePathResults);
-                                        tempJson2.Add("isps7avil", true);
+                                        tempJson2.Add("isps7avil", isPowerShell7Available);
                                         tempJson2.Add("sendToServer", false);
                                         tempJson2.Add("Header", sensorsFolder);
                                         tempJson2.Add("Debug", false);

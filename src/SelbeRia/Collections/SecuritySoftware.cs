@@ -54,7 +54,7 @@ namespace SelbeRia.Collections
                     {
                         products = JArray.Parse(apiResult.Result);
                     }
-                    catch { }
+                    catch (Exception e) { AVLog.Log(LogSource.SecuritySoftware, "The product list is not a JSON array: " + e.Message, false); }
                 }
 
                 if (products == null || products.Count == 0)

@@ -55,7 +55,7 @@ namespace SelbeRia.Collections
                     {
                         jobs = JArray.Parse(apiResult.Result);
                     }
-                    catch { }
+                    catch (Exception e) { AVLog.Log(LogSource.ThorAnalysisCollector, "The Thor job list is not a JSON array: " + e.Message, false); }
                 }
 
                 if (jobs == null || jobs.Count == 0)
@@ -124,7 +124,7 @@ namespace SelbeRia.Collections
                             {
                                 result = JObject.Parse(File.ReadAllText(outputPath));
                             }
-                            catch { }
+                            catch (Exception e) { AVLog.Log(LogSource.ThorAnalysisCollector, "The Thor output is not JSON: " + e.Message, false); }
                         }
 
                         if (result != null)
@@ -153,7 +153,7 @@ namespace SelbeRia.Collections
                         }
                         else
                         {
-                            AVLog.Log(LogSource.ThorAnalysisCollector, "No Thor output for job " + job["JobID"], false);
+                            AVLog.Log(LogSource.ThorAnalysisCollector, "No usable Thor output for job " + job["JobID"], false);
                         }
 
                         input = null;

@@ -68,8 +68,9 @@ namespace SelbeRia.Collections
                     {
                         NetworkAdapters = JArray.Parse(res.Result);
                     }
-                    catch
+                    catch (Exception e)
                     {             
+                        AVLog.Log(LogSource.NetworkAdapterTrackingCollector, "The adapter list is not a JSON array: " + e.Message);
                     }
                 }
 
@@ -157,8 +158,8 @@ namespace SelbeRia.Collections
                         device.Add("hostName", DeviceInfo._staticData.HostName);
                         device.Add("guid", guid);
                         device.Add("macAddresses", DeviceInfo._staticData.MAC);
-                        device.Add("xmlOutput", !(agentConfig?["xmlOutput"] == null));
-                        device.Add("csvOutput", !(agentConfig?["csvOutput"] == null));
+                        device.Add("xmlOutput", (bool?)agentConfig?["xmlOutput"] == true);
+                        device.Add("csvOutput", (bool?)agentConfig?["csvOutput"] == true);
                         device.Add("nasPath", dataFileNAS);
                         device.Add("dataPath", dataFile);
                         device.Add("debug", SettingsProvider.GetInstance().GetSetting("ApiUrl"));

@@ -63,7 +63,7 @@ namespace SelbeRia.Autoruns
                     {
                         jAsumption = JArray.Parse(api_result.Result);
                     }
-                    catch { }
+                    catch (Exception e) { AVLog.Log(LogSource.AutorunsCollector, "The cloud reply is not a JSON array: " + e.Message, false); }
                 }
 
                 if (jAsumption == null || jAsumption.Count == 0)
@@ -114,10 +114,10 @@ namespace SelbeRia.Autoruns
                                     File.Delete(outputfile_path);
                                 }
 
-                                if (File.Exists(resultdir_path))
+                                if (Directory.Exists(resultdir_path))
                                 {
 
-                                    File.Delete(resultdir_path);
+                                    Directory.Delete(resultdir_path, true);
 
                                    
                                 }
@@ -164,8 +164,8 @@ namespace SelbeRia.Autoruns
                                     try
                                     {
                                         result = JObject.Parse(outputfile_content);
-                                    } catch (Exception){
-
+                                    } catch (Exception e){
+                                        AVLog.Log(LogSource.AutorunsCollector, "The scanner output is not JSON: " + e.Message, false);
                                     }
 
                                     AVLog.Log(LogSource.AutorunsCollector, "STEP8", false);

@@ -64,8 +64,9 @@ namespace SelbeRia.Collections
                     {
                         filesArray = JArray.Parse(apiResult.Result);
                     }
-                    catch
+                    catch (Exception e)
                     {
+                        AVLog.Log(LogSource.FileAnalysisCollector, "FileAnalysisCollector - The configuration reply is not a JSON array: " + e.Message);
                     }
 
                 if (filesArray == null || filesArray.Count == 0)
@@ -278,11 +279,11 @@ namespace SelbeRia.Collections
                 if (!TextNormalizer.IsBlank(last_scantime))
                 {
                     var dateTime = DateTime.Parse(last_scantime);
-                    if (Frequency.Equals("monthly"))
+                    if (Frequency == "monthly")
                         result = DateTime.Now > dateTime.AddDays(30.0);
-                    else if (Frequency.Equals("weekly"))
+                    else if (Frequency == "weekly")
                         result = DateTime.Now > dateTime.AddDays(7.0);
-                    else if (Frequency.Equals("daily"))
+                    else if (Frequency == "daily")
                         result = DateTime.Now > dateTime.AddDays(1.0);
                     else
                         result = true;
