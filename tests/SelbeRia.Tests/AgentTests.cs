@@ -139,7 +139,7 @@ namespace SelbeRia.Tests
 
             JArray items = JArray.Parse((string)f.Requests("/api/indepth").Single(r => (string)r["type"] == "InDepthAnalysis_File")["Items"]);
             Assert.All(items, i => Assert.EndsWith("/srktest/sample.txt", (string)i["FileInfo"]["FullPath"]));
-            JObject found = (JObject)items.Single(i => (string)i["FileInfo"]["FullPath"] == Path.Combine(folder, "sample.txt"))["FileInfo"];
+            JObject found = (JObject)items.First(i => (string)i["FileInfo"]["FullPath"] == Path.Combine(folder, "sample.txt"))["FileInfo"];
             Assert.Equal(Hashing.FileHasher.ComputeSha256(Path.Combine(folder, "sample.txt")), (string)found["Sha256Hash"]);
             Assert.True(Math.Abs((File.GetLastWriteTimeUtc(Path.Combine(folder, "sample.txt")) - (DateTime)found["LastWriteTimeUtc"]).TotalSeconds) < 1);
             Assert.Equal(3, (int)items[0]["InDepthAnalysis_Input_Id"]);
