@@ -395,7 +395,6 @@ namespace SelbeRia.Collections
                             key = k;
                             break;
                         }
-                        k.Dispose();
                     }
 
                     if (key != null)
@@ -406,8 +405,6 @@ namespace SelbeRia.Collections
                             res.Add(a, key.GetValue(a).ToString());
                         }
                         res.Add(StringDecoder.Lookup(unchecked(-(-978300602)) ^ 978319492), key.ToString());
-                        key.Dispose();
-                        localKey.Dispose();
                         break;
                     }
 

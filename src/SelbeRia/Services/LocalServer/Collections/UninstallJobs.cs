@@ -239,7 +239,6 @@ namespace SelbeRia.Collections
 							regInfo = tmpReg;
 							break;
 						}
-						tmpReg.Dispose();
 					}
 
 					if (regInfo != null)
@@ -250,8 +249,6 @@ namespace SelbeRia.Collections
 							rowobj.Add(valueName, regInfo.GetValue(valueName).ToString());
 						}
 						rowobj.Add("RegPath", regInfo.ToString());
-						regInfo.Dispose();
-						baseReg.Dispose();
 						break;
 					}
 
