@@ -9,8 +9,6 @@ using System.Threading;
 
 namespace SelbeRia.Autoruns
 {
-    using Autoruns = global::SelbeRia;
-
     public class InventoryCollector
     {
         public class Inventory
@@ -120,33 +118,33 @@ namespace SelbeRia.Autoruns
         public void ThreadCollection()
         {
             // Log
-            AVLog.Log(Autoruns.LogSource.InventoryCollector, "*** Start collecting inventories", false);
+            AVLog.Log(LogSource.InventoryCollector, "*** Start collecting inventories", false);
 
             try
             {
-                AVLog.Log(Autoruns.LogSource.InventoryCollector, "Get device guid", true);
+                AVLog.Log(LogSource.InventoryCollector, "Get device guid", true);
 
                 var deviceGuid = SettingsProvider.GetDeviceGuid();
 
-                AVLog.Log(Autoruns.LogSource.InventoryCollector, "Device guid is " + deviceGuid + ".", false);
+                AVLog.Log(LogSource.InventoryCollector, "Device guid is " + deviceGuid + ".", false);
 
                 if (string.IsNullOrEmpty(deviceGuid))
                 {
-                    AVLog.Log(Autoruns.LogSource.InventoryCollector, "Device guid is empty!", false);
+                    AVLog.Log(LogSource.InventoryCollector, "Device guid is empty!", false);
                     return;
                 }
 
                 // Inventory path
                 var rootPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\ICS\InvQTestCollect.exe");
 
-                AVLog.Log(Autoruns.LogSource.InventoryCollector, "InventoryCollector path " + rootPath, true);
+                AVLog.Log(LogSource.InventoryCollector, "InventoryCollector path " + rootPath, true);
 
                 // each app
                 foreach (var inventory in this.inventories)
                 {
-                    AVLog.Log(Autoruns.LogSource.InventoryCollector, "Collecting Type " + inventory.Type, true);
+                    AVLog.Log(LogSource.InventoryCollector, "Collecting Type " + inventory.Type, true);
 
-                    AVLog.Log(Autoruns.LogSource.InventoryCollector, "*** Get inventory interval on the server", true);
+                    AVLog.Log(LogSource.InventoryCollector, "*** Get inventory interval on the server", true);
 
                     // Get url from settings file.
                     var url = SettingsProvider.GetInstance().GetSetting("Url");
@@ -178,12 +176,12 @@ namespace SelbeRia.Autoruns
 
                     if (inventoryIntervals == null || inventoryIntervals.Count == 0)
                     {
-                        AVLog.Log(Autoruns.LogSource.InventoryCollector, "API didn't return inventory intervals for type " + inventory.Type + ", skipping collecting.", false);
+                        AVLog.Log(LogSource.InventoryCollector, "API didn't return inventory intervals for type " + inventory.Type + ", skipping collecting.", false);
                         continue;
                     }
                     else
                     {
-                        AVLog.Log(Autoruns.LogSource.InventoryCollector, $"Found {inventoryIntervals.Count} intervals", false);
+                        AVLog.Log(LogSource.InventoryCollector, $"Found {inventoryIntervals.Count} intervals", false);
                     }
 
                     foreach (var inventoryIntervalToken in inventoryIntervals)
@@ -226,19 +224,19 @@ namespace SelbeRia.Autoruns
                                 autorunSettings.Add("LogPathFileName", inventory.LogsPath);
 
                                 // Log
-                                AVLog.Log(Autoruns.LogSource.InventoryCollector, "settings file " + inventory.SettingsPath, true);
+                                AVLog.Log(LogSource.InventoryCollector, "settings file " + inventory.SettingsPath, true);
 
-                                AVLog.Log(Autoruns.LogSource.InventoryCollector, "results path " + inventory.ResultsPath, true);
+                                AVLog.Log(LogSource.InventoryCollector, "results path " + inventory.ResultsPath, true);
 
                                 File.WriteAllText(inventory.SettingsPath, autorunSettings.ToString(Newtonsoft.Json.Formatting.None));
 
                                 autorunSettings = null;
 
                                 // Log
-                                AVLog.Log(Autoruns.LogSource.InventoryCollector, "Start collecting the inventory", true);
+                                AVLog.Log(LogSource.InventoryCollector, "Start collecting the inventory", true);
 
                                 // Collect autorun inv
-                                AVLog.Log(Autoruns.LogSource.InventoryCollector, "inventory ", true);
+                                AVLog.Log(LogSource.InventoryCollector, "inventory ", true);
 
                                 // Start collecting the inventory
                                 var process = Process.Start(new ProcessStartInfo(rootPath)
@@ -253,7 +251,7 @@ namespace SelbeRia.Autoruns
                                 process.Dispose();
 
                                 // Log
-                                AVLog.Log(Autoruns.LogSource.InventoryCollector, "Finish collecting the inventory of type " + inventory.Type + ".", true);
+                                AVLog.Log(LogSource.InventoryCollector, "Finish collecting the inventory of type " + inventory.Type + ".", true);
 
                                 if (File.Exists(inventory.ResultsPath))
                                 {
@@ -270,7 +268,7 @@ namespace SelbeRia.Autoruns
                                     }
 
                                     // Log
-                                    AVLog.Log(Autoruns.LogSource.InventoryCollector, "Torslash helper", true);
+                                    AVLog.Log(LogSource.InventoryCollector, "Torslash helper", true);
 
                                     if (result != null)
                                     {
@@ -286,12 +284,12 @@ namespace SelbeRia.Autoruns
 
                                         if (!torslashResponse.Success)
                                         {
-                                            AVLog.Log(Autoruns.LogSource.InventoryCollector, "Could not call API!", false);
-                                            AVLog.Log(Autoruns.LogSource.InventoryCollector, "Result: " + (torslashResponse.Result ?? torslashResponse.Raw), false);
+                                            AVLog.Log(LogSource.InventoryCollector, "Could not call API!", false);
+                                            AVLog.Log(LogSource.InventoryCollector, "Result: " + (torslashResponse.Result ?? torslashResponse.Raw), false);
                                         }
                                         else
                                         {
-                                            AVLog.Log(Autoruns.LogSource.InventoryCollector, "Sent inventory " + inventory.Type + " to API", false);
+                                            AVLog.Log(LogSource.InventoryCollector, "Sent inventory " + inventory.Type + " to API", false);
                                         }
 
                                         invDataRequest = null;
@@ -300,7 +298,7 @@ namespace SelbeRia.Autoruns
                                     }
                                     else
                                     {
-                                        AVLog.Log(Autoruns.LogSource.InventoryCollector, "Could not parse JSON!", false);
+                                        AVLog.Log(LogSource.InventoryCollector, "Could not parse JSON!", false);
                                     }
 
                                     if (result != null)
@@ -318,9 +316,9 @@ namespace SelbeRia.Autoruns
                         }
                         catch (Exception e)
                         {
-                            AVLog.Log(Autoruns.LogSource.InventoryCollector, "Inventory was not collected!", false);
-                            AVLog.Log(Autoruns.LogSource.InventoryCollector, e.Message ?? "", false);
-                            AVLog.Log(Autoruns.LogSource.InventoryCollector, e.StackTrace ?? "", false);
+                            AVLog.Log(LogSource.InventoryCollector, "Inventory was not collected!", false);
+                            AVLog.Log(LogSource.InventoryCollector, e.Message ?? "", false);
+                            AVLog.Log(LogSource.InventoryCollector, e.StackTrace ?? "", false);
                         }
                     }
 
@@ -336,13 +334,13 @@ namespace SelbeRia.Autoruns
             }
             catch (Exception e)
             {
-                AVLog.Log(Autoruns.LogSource.InventoryCollector, "Could not collect inventory!", false);
-                AVLog.Log(Autoruns.LogSource.InventoryCollector, e.Message ?? "", false);
-                AVLog.Log(Autoruns.LogSource.InventoryCollector, e.StackTrace ?? "", false);
+                AVLog.Log(LogSource.InventoryCollector, "Could not collect inventory!", false);
+                AVLog.Log(LogSource.InventoryCollector, e.Message ?? "", false);
+                AVLog.Log(LogSource.InventoryCollector, e.StackTrace ?? "", false);
             }
 
             // Log
-            AVLog.Log(Autoruns.LogSource.InventoryCollector, "*** Finish collecting inventories", false);
+            AVLog.Log(LogSource.InventoryCollector, "*** Finish collecting inventories", false);
         }
     }
 }

@@ -4,7 +4,6 @@ using Json;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Services;
-using Utils = SelbeRia;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -37,22 +36,22 @@ namespace SelbeRia.Collections
 
         private void Job()
         {
-            AVLog.Log(Utils.LogSource.SecurityControlCollector, "Enter in Probe", false);
+            AVLog.Log(LogSource.SecurityControlCollector, "Enter in Probe", false);
 
             try
             {
-                AVLog.Log(Utils.LogSource.SecurityControlCollector, "Begin check Security Control", true);
+                AVLog.Log(LogSource.SecurityControlCollector, "Begin check Security Control", true);
 
                 var deviceGuid = SettingsProvider.GetDeviceGuid();
-                AVLog.Log(Utils.LogSource.SecurityControlCollector, "Device GUID = " + deviceGuid + ". ", false);
+                AVLog.Log(LogSource.SecurityControlCollector, "Device GUID = " + deviceGuid + ". ", false);
 
                 if (string.IsNullOrEmpty(deviceGuid))
                 {
-                    AVLog.Log(Utils.LogSource.SecurityControlCollector, "Device guid is empty, cant get the folder", false);
+                    AVLog.Log(LogSource.SecurityControlCollector, "Device guid is empty, cant get the folder", false);
                     return;
                 }
 
-                AVLog.Log(Utils.LogSource.SecurityControlCollector, "Getting scripts from server", true);
+                AVLog.Log(LogSource.SecurityControlCollector, "Getting scripts from server", true);
                 var getScriptApiUrl = SettingsProvider.GetInstance().GetSetting("SecurityControlScriptApi");
                 
                 JObject getScriptRequest = new JObject();
@@ -77,7 +76,7 @@ namespace SelbeRia.Collections
 
                 if (getScriptApiArr == null || getScriptApiArr.Count == 0)
                 {
-                    AVLog.Log(Utils.LogSource.SecurityControlCollector, "Security Control scripts were not found, exit the probe", false);
+                    AVLog.Log(LogSource.SecurityControlCollector, "Security Control scripts were not found, exit the probe", false);
                     return;
                 }
 
@@ -94,8 +93,8 @@ namespace SelbeRia.Collections
                 string sensorsFolder = Path.Combine(PathProvider.GetDataDirectory(), "sensors");
                 string baseFolder = Path.Combine(PathProvider.GetDataDirectory(), "assessments");
 
-                AVLog.Log(Utils.LogSource.SecurityControlCollector, "Base folder: " + runnerPath, true);
-                AVLog.Log(Utils.LogSource.SecurityControlCollector, $"Security Control count {getScriptApiArr.Count}", false);
+                AVLog.Log(LogSource.SecurityControlCollector, "Base folder: " + runnerPath, true);
+                AVLog.Log(LogSource.SecurityControlCollector, $"Security Control count {getScriptApiArr.Count}", false);
 
                 foreach (var itemOfArr in getScriptApiArr)
                 {
@@ -107,13 +106,13 @@ namespace SelbeRia.Collections
                         {
                             string bundleName = JObjectExtensions.FindStringValue(bObj, "name");
                             
-                            AVLog.Log(Utils.LogSource.SecurityControlCollector, "Processing script: " + bundleName, true);
+                            AVLog.Log(LogSource.SecurityControlCollector, "Processing script: " + bundleName, true);
 
                             JObject oJo = JObjectExtensions.FindObject(bObj, "oJo");
 
                             if (oJo == null)
                             {
-                                AVLog.Log(Utils.LogSource.SecurityControlCollector, "Security Control Bundle options not found: \"" + bundleName + "\"", false);
+                                AVLog.Log(LogSource.SecurityControlCollector, "Security Control Bundle options not found: \"" + bundleName + "\"", false);
                                 continue;
                             }
 
@@ -128,7 +127,7 @@ namespace SelbeRia.Collections
                             
                             if (eJa == null || eJa.Count == 0)
                             {
-                                AVLog.Log(Utils.LogSource.SecurityControlCollector, "Security Control Bundle: " + bundleName + " has no getObjects in bundle to be processed. exit probe", false);
+                                AVLog.Log(LogSource.SecurityControlCollector, "Security Control Bundle: " + bundleName + " has no getObjects in bundle to be processed. exit probe", false);
                             }
                             
                             foreach (JToken d in eJa)
@@ -145,7 +144,7 @@ namespace SelbeRia.Collections
                                         string tempSaveFilePathLogs = EnsureInsideFolder(baseFolder, Path.Combine(PathProvider.GetDataDirectory(), "assessments", bundleName, $"{fileId}_logs.json"));
                                         Directory.CreateDirectory(Path.GetDirectoryName(tempSaveFilePath));
                                         
-                                        AVLog.Log(Utils.LogSource.SecurityControlCollector, "Extracting script: " + tempSaveFilePath, true);
+                                        AVLog.Log(LogSource.SecurityControlCollector, "Extracting script: " + tempSaveFilePath, true);
 
                                         // Object file to .ps1 file to be executed
                                         ProcessStartInfo pstart = new ProcessStartInfo(runnerPath);
@@ -159,7 +158,7 @@ namespace SelbeRia.Collections
                                         if (File.Exists(tempSaveFilePathLogs))
                                             File.Delete(tempSaveFilePathLogs);
 
-                                        AVLog.Log(Utils.LogSource.SecurityControlCollector, "Create temp ps1 file: " + tempSaveFilePathResults, true);
+                                        AVLog.Log(LogSource.SecurityControlCollector, "Create temp ps1 file: " + tempSaveFilePathResults, true);
 
                                         JObject tempJson = new JObject();
                                         tempJson.Add("MappedDriveFolder", "");
@@ -175,22 +174,22 @@ namespace SelbeRia.Collections
                                         tempJson.Add("Bot", d);
 
                                         File.WriteAllText(tempSaveFilePath, tempJson.ToString(Formatting.None));
-                                        AVLog.Log(Utils.LogSource.SecurityControlCollector, "Temp file created", true);
-                                        AVLog.Log(Utils.LogSource.SecurityControlCollector, "Starting Security Benchmark", true);
+                                        AVLog.Log(LogSource.SecurityControlCollector, "Temp file created", true);
+                                        AVLog.Log(LogSource.SecurityControlCollector, "Starting Security Benchmark", true);
                                         
                                         pstart.Arguments = $"-scriptJsonFile \"{tempSaveFilePath}\"";
                                         pstart.UseShellExecute = false;
                                         pstart.CreateNoWindow = true;
                                         Process process = Process.Start(pstart);
                                         process.WaitForExit();
-                                        AVLog.Log(Utils.LogSource.SecurityControlCollector, "Security Benchmark finished", true);
+                                        AVLog.Log(LogSource.SecurityControlCollector, "Security Benchmark finished", true);
                                         
                                         // Log de status final
                                         if (isPowerShell7Available && File.Exists(tempSaveFilePathLogs))
                                         {
                                             string psLog = File.ReadAllText(tempSaveFilePathLogs);
-                                            AVLog.Log(Utils.LogSource.SecurityControlCollector, "PowerShell log", true);
-                                            AVLog.Log(Utils.LogSource.SecurityControlCollector, psLog, true);
+                                            AVLog.Log(LogSource.SecurityControlCollector, "PowerShell log", true);
+                                            AVLog.Log(LogSource.SecurityControlCollector, psLog, true);
                                         }
                                         
                                         process.Dispose();
@@ -198,9 +197,9 @@ namespace SelbeRia.Collections
                                 }
                                 catch (Exception ex)
                                 {
-                                    AVLog.Log(Utils.LogSource.SecurityControlCollector, "[getObjects - fileId] Exception: ", false);
-                                    AVLog.Log(Utils.LogSource.SecurityControlCollector, ex.Message ?? "", false);
-                                    AVLog.Log(Utils.LogSource.SecurityControlCollector, ex.StackTrace ?? "", false);
+                                    AVLog.Log(LogSource.SecurityControlCollector, "[getObjects - fileId] Exception: ", false);
+                                    AVLog.Log(LogSource.SecurityControlCollector, ex.Message ?? "", false);
+                                    AVLog.Log(LogSource.SecurityControlCollector, ex.StackTrace ?? "", false);
                                 }
                             }
 
@@ -213,7 +212,7 @@ namespace SelbeRia.Collections
                             
                             if (dJa == null || dJa.Count == 0)
                             {
-                                AVLog.Log(Utils.LogSource.SecurityControlCollector, "Security Control Bundle: " + bundleName + " has no sensors in bundle to be processed.", false);
+                                AVLog.Log(LogSource.SecurityControlCollector, "Security Control Bundle: " + bundleName + " has no sensors in bundle to be processed.", false);
                             }
 
                             foreach (JToken d in dJa)
@@ -229,7 +228,7 @@ namespace SelbeRia.Collections
                                         string tempSaveFilePathLogs = EnsureInsideFolder(baseFolder, Path.Combine(PathProvider.GetDataDirectory(), "assessments", bundleName, $"{sensorId}_logs.json"));
                                         Directory.CreateDirectory(Path.GetDirectoryName(tempSaveFilePath));
 
-                                        AVLog.Log(Utils.LogSource.SecurityControlCollector, "Extracting script: " + tempSaveFilePath, true);
+                                        AVLog.Log(LogSource.SecurityControlCollector, "Extracting script: " + tempSaveFilePath, true);
 
                                         getScriptRequest = new JObject();
                                         getScriptRequest.Add("", "");
@@ -253,7 +252,7 @@ namespace SelbeRia.Collections
 
                                         if (x == null || x.Count == 0)
                                         {
-                                            AVLog.Log(Utils.LogSource.SecurityControlCollector, "Security Control Bundle: " + bundleName + " did not return any script from backend: " + sensorId + ", is this the script? ", false);
+                                            AVLog.Log(LogSource.SecurityControlCollector, "Security Control Bundle: " + bundleName + " did not return any script from backend: " + sensorId + ", is this the script? ", false);
                                             continue;
                                         }
 
@@ -268,7 +267,7 @@ namespace SelbeRia.Collections
                                         if (File.Exists(tempSaveFilePathLogs))
                                             File.Delete(tempSaveFilePathLogs);
 
-                                        AVLog.Log(Utils.LogSource.SecurityControlCollector, "Create temp ps1 file: " + tempSaveFilePathResults, true);
+                                        AVLog.Log(LogSource.SecurityControlCollector, "Create temp ps1 file: " + tempSaveFilePathResults, true);
 
                                         JObject tempJson2 = new JObject();
                                         tempJson2.Add("MappedDriveFolder", "");
@@ -285,22 +284,22 @@ namespace SelbeRia.Collections
                                         tempJson2.Add("Bot", x);
                                         
                                         File.WriteAllText(tempSaveFilePath, tempJson2.ToString(Formatting.None));
-                                        AVLog.Log(Utils.LogSource.SecurityControlCollector, "Temp file created", true);
-                                        AVLog.Log(Utils.LogSource.SecurityControlCollector, "Starting Security Benchmark", true);
+                                        AVLog.Log(LogSource.SecurityControlCollector, "Temp file created", true);
+                                        AVLog.Log(LogSource.SecurityControlCollector, "Starting Security Benchmark", true);
 
                                         pstart.Arguments = $"-scriptJsonFile \"{tempSaveFilePath}\"";
                                         pstart.UseShellExecute = false;
                                         pstart.CreateNoWindow = true;
                                         Process process = Process.Start(pstart);
                                         process.WaitForExit();
-                                        AVLog.Log(Utils.LogSource.SecurityControlCollector, "Security Benchmark finished", true);
+                                        AVLog.Log(LogSource.SecurityControlCollector, "Security Benchmark finished", true);
                                         
                                         // Log de status final
                                         if (isPowerShell7Available && File.Exists(tempSaveFilePathLogs))
                                         {
                                             string psLog = File.ReadAllText(tempSaveFilePathLogs);
-                                            AVLog.Log(Utils.LogSource.SecurityControlCollector, "PowerShell log", true);
-                                            AVLog.Log(Utils.LogSource.SecurityControlCollector, psLog, true);
+                                            AVLog.Log(LogSource.SecurityControlCollector, "PowerShell log", true);
+                                            AVLog.Log(LogSource.SecurityControlCollector, psLog, true);
                                         }
 
                                         process.Dispose();
@@ -308,9 +307,9 @@ namespace SelbeRia.Collections
                                 }
                                 catch (Exception ex)
                                 {
-                                    AVLog.Log(Utils.LogSource.SecurityControlCollector, "[sensors] Exception: ", false);
-                                    AVLog.Log(Utils.LogSource.SecurityControlCollector, ex.Message ?? "", false);
-                                    AVLog.Log(Utils.LogSource.SecurityControlCollector, ex.StackTrace ?? "", false);
+                                    AVLog.Log(LogSource.SecurityControlCollector, "[sensors] Exception: ", false);
+                                    AVLog.Log(LogSource.SecurityControlCollector, ex.Message ?? "", false);
+                                    AVLog.Log(LogSource.SecurityControlCollector, ex.StackTrace ?? "", false);
                                 }
                             }
                         }
@@ -319,9 +318,9 @@ namespace SelbeRia.Collections
                     }
                     catch (Exception ex)
                     {
-                        AVLog.Log(Utils.LogSource.SecurityControlCollector, "[getScriptApiArr] Exception: ", false);
-                        AVLog.Log(Utils.LogSource.SecurityControlCollector, ex.Message ?? "", false);
-                        AVLog.Log(Utils.LogSource.SecurityControlCollector, ex.StackTrace ?? "", false);
+                        AVLog.Log(LogSource.SecurityControlCollector, "[getScriptApiArr] Exception: ", false);
+                        AVLog.Log(LogSource.SecurityControlCollector, ex.Message ?? "", false);
+                        AVLog.Log(LogSource.SecurityControlCollector, ex.StackTrace ?? "", false);
                     }
                 }
 
@@ -336,12 +335,12 @@ namespace SelbeRia.Collections
             }
             catch (Exception ex)
             {
-                AVLog.Log(Utils.LogSource.SecurityControlCollector, "[Main] Exception: ", false);
-                AVLog.Log(Utils.LogSource.SecurityControlCollector, ex.Message ?? "", false);
-                AVLog.Log(Utils.LogSource.SecurityControlCollector, ex.StackTrace ?? "", false);
+                AVLog.Log(LogSource.SecurityControlCollector, "[Main] Exception: ", false);
+                AVLog.Log(LogSource.SecurityControlCollector, ex.Message ?? "", false);
+                AVLog.Log(LogSource.SecurityControlCollector, ex.StackTrace ?? "", false);
             }
 
-            AVLog.Log(Utils.LogSource.SecurityControlCollector, "Exit Probe", false);
+            AVLog.Log(LogSource.SecurityControlCollector, "Exit Probe", false);
         }
 
         private static string EnsureInsideFolder(string baseFolder, string path)
