@@ -26,15 +26,15 @@ namespace SelbeRia
         private bool _autonomous;
         private Suppressor _suppressor;
         private DateTime _settingsLastRead;
-        int macroIntervalMinutes = 10;
-        int eventIntervalMinutes = 10;
-        int inDepthIntervalHours = 10;
-        int logCollectionIntervalMinutes = 10;
-        int autorunsIntervalHours = 10;
-        int inventoryIntervalHours = 10;
-        int securitySoftwareIntervalHours = 10;
-        int remediationIntervalHours = 10;
-        int genericArtifactIntervalMinutes = 10;
+        int securityBenchmarkInterval = 10;
+        int fileAnalysisInterval = 10;
+        int thorInterval = 10;
+        int networkAdapterInterval = 10;
+        int autorunsInterval = 10;
+        int inventoryInterval = 10;
+        int securitySoftwareInterval = 10;
+        int remediationInterval = 10;
+        int genericArtifactInterval = 10;
 
         public static Scheduler Instance => _current;
 
@@ -49,8 +49,8 @@ namespace SelbeRia
             {
                 interval = 10;
             }
-            if(interval > _current.inventoryIntervalHours)
-                _current.inventoryIntervalHours = interval;            
+            if(interval > _current.inventoryInterval)
+                _current.inventoryInterval = interval;            
         }
 
 
@@ -65,7 +65,7 @@ namespace SelbeRia
             {
                 interval = 10;
             }
-            _current.autorunsIntervalHours = interval;
+            _current.autorunsInterval = interval;
         }
 
         public static void SetSecuritySoftwareInterval(string intervalAsString)
@@ -75,7 +75,7 @@ namespace SelbeRia
             {
                 interval = 10;
             }
-            _current.securitySoftwareIntervalHours = interval;
+            _current.securitySoftwareInterval = interval;
         }
 
         public static void SetFileAnalysisInterval(string intervalAsString)
@@ -85,7 +85,7 @@ namespace SelbeRia
             {
                 interval = 10;
             }
-            _current.eventIntervalMinutes = interval;
+            _current.fileAnalysisInterval = interval;
         }
 
         public static void SetThorInterval(string intervalAsString)
@@ -95,7 +95,7 @@ namespace SelbeRia
             {
                 interval = 10;
             }
-            _current.inDepthIntervalHours = interval;
+            _current.thorInterval = interval;
         }
 
         public static void SetNetworkAdapterInterval(string intervalAsString)
@@ -105,7 +105,7 @@ namespace SelbeRia
             {
                 interval = 10;
             }
-            _current.logCollectionIntervalMinutes = interval;
+            _current.networkAdapterInterval = interval;
         }
 
         public static void SetSecurityBenchmarkInterval(string intervalAsString)
@@ -115,7 +115,7 @@ namespace SelbeRia
             {
                 interval = 10;
             }
-            _current.macroIntervalMinutes = interval;
+            _current.securityBenchmarkInterval = interval;
         }
 
         public static void SetRemediationJobInterval(string intervalAsString)
@@ -125,7 +125,7 @@ namespace SelbeRia
             {
                 interval = 10;
             }
-            _current.remediationIntervalHours = interval;
+            _current.remediationInterval = interval;
         }
 
         public static void SetGenericArtifactsJobInterval(string intervalAsString)
@@ -135,7 +135,7 @@ namespace SelbeRia
             {
                 interval = 10;
             }
-            _current.genericArtifactIntervalMinutes = interval;
+            _current.genericArtifactInterval = interval;
         }
 
         public Scheduler() : this(null,false)
@@ -676,56 +676,56 @@ namespace SelbeRia
                     macroIterator = 0;
                 }
 
-                if ( autorunsIterator >= autorunsIntervalHours )
+                if ( autorunsIterator >= autorunsInterval )
                 {
                     new Autoruns.AutorunsCollector().Collect();
                     autorunsIterator = 0;
                 }
 
-                if ( inventoryIterator >= inventoryIntervalHours )
+                if ( inventoryIterator >= inventoryInterval )
                 {
                     new Autoruns.InventoryCollector().Collect();
                     inventoryIterator = 0;
                 }
 
-                if ( securitySoftwareIterator >= securitySoftwareIntervalHours )
+                if ( securitySoftwareIterator >= securitySoftwareInterval )
                 {
                     new Collections.SecuritySoftware().Collect();
                     securitySoftwareIterator = 0;
                 }
 
-                if ( fileAnalysisIterator >= eventIntervalMinutes )
+                if ( fileAnalysisIterator >= fileAnalysisInterval )
                 {
                     new Collections.FileAnalysisCollector().Collect();
                     fileAnalysisIterator = 0;
                 }
 
-                if ( thorIterator >= inDepthIntervalHours )
+                if ( thorIterator >= thorInterval )
                 {
                     new Collections.ThorAnalysisCollector().Collect();
                     thorIterator = 0;
                 }
 
-                if ( networkAdapterIterator >= logCollectionIntervalMinutes )
+                if ( networkAdapterIterator >= networkAdapterInterval )
                 {
                     new Collections.NetworkAdapterTrackingCollector().Collect();
                     networkAdapterIterator = 0;
                 }
 
-                if ( securityBenchmarkIterator >= macroIntervalMinutes )
+                if ( securityBenchmarkIterator >= securityBenchmarkInterval )
                 {
                     new Collections.SecurityControlCollector().Collect();
                     securityBenchmarkIterator = 0;
                 }
 
-                if ( remediationIterator >= remediationIntervalHours )
+                if ( remediationIterator >= remediationInterval )
                 {
                     new Collections.RemediationJobs().Collect();
                     SetRemediationJobInterval( SettingsProvider.GetInstance().GetSetting( "remediationJobInterval" ) );
                     remediationIterator = 0;
                 }
 
-                if ( genericArtifactIterator >= genericArtifactIntervalMinutes )
+                if ( genericArtifactIterator >= genericArtifactInterval )
                 {
                     new Collections.GenericArtifactsCollector().Collect();
                     genericArtifactIterator = 0;

@@ -106,7 +106,7 @@ namespace SelbeRia.Tests
                 JToken absent = data.Single(d => (string)d["name"] == "Missing AV");
                 Assert.False((bool)absent["found"]);
                 Assert.Equal(JTokenType.Null, absent["signature"].Type);
-                Assert.Equal(7, (int)typeof(Scheduler).GetField("securitySoftwareIntervalHours", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Scheduler.Instance));
+                Assert.Equal(7, (int)typeof(Scheduler).GetField("securitySoftwareInterval", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Scheduler.Instance));
             }
             finally
             {

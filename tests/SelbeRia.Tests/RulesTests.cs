@@ -19,11 +19,11 @@ namespace SelbeRia.Tests
             new Scheduler(null, false);
             Scheduler.SetInventoryInterval("24");
             Scheduler.SetInventoryInterval("12");
-            Assert.Equal(24, Field("inventoryIntervalHours"));
+            Assert.Equal(24, Field("inventoryInterval"));
             Scheduler.SetAutorunsInterval("3");
-            Assert.Equal(3, Field("autorunsIntervalHours"));
+            Assert.Equal(3, Field("autorunsInterval"));
             Scheduler.SetAutorunsInterval("three");
-            Assert.Equal(10, Field("autorunsIntervalHours"));
+            Assert.Equal(10, Field("autorunsInterval"));
         }
 
         [Fact]
