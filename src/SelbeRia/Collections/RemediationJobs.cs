@@ -71,31 +71,30 @@ namespace SelbeRia.Collections
                 body.Add(StringDecoder.Lookup(-425162712 ^ -425161092), StringDecoder.Lookup(226058241 ^ 226046037));
                 body.Add(StringDecoder.Lookup(1846854503 ^ 1846861493), guid);
                 body.Add(StringDecoder.Lookup(-1817233989 << 3 ^ -1652969300), Environment.MachineName);
-                Newtonsoft.Json.Linq.JArray jobses = null;
+                Newtonsoft.Json.Linq.JArray jobs = null;
 
                 var apiResult = new APIClient(url).Call(body);
                 if (apiResult.Success && !string.IsNullOrWhiteSpace(apiResult.Result))
                 {
-                    try { jobses = Newtonsoft.Json.Linq.JArray.Parse(apiResult.Result); } catch (Exception) { }
+                    try { jobs = Newtonsoft.Json.Linq.JArray.Parse(apiResult.Result); } catch (Exception) { }
                     AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(53167413 ^ 53155253) + apiResult.Result, true);
                 }
 
-                if (jobses == null || jobses.Count == 0)
+                if (jobs == null || jobs.Count == 0)
                 {
                     AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(-54856390 >> 2 ^ -13701636), false);
                     return;
                 }
 
-                AVLog.Log(LogSource.RemediationJobs, string.Format(StringDecoder.Lookup(-1865325752 ^ -1865337952), jobses.Count), false);
-                var remediationAppLogPath = Path.Combine(PathProvider.GetDataDirectory(), StringDecoder.Lookup(unchecked(-(-1265900644)) ^ 1265902762));
-                AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(-1273434117 ^ -1273440545) + remediationAppLogPath, true);
+                AVLog.Log(LogSource.RemediationJobs, string.Format(StringDecoder.Lookup(-1865325752 ^ -1865337952), jobs.Count), false);
+                var remediationToolPath = Path.Combine(PathProvider.GetDataDirectory(), StringDecoder.Lookup(unchecked(-(-1265900644)) ^ 1265902762));
+                AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(-1273434117 ^ -1273440545) + remediationToolPath, true);
 
-                foreach (Newtonsoft.Json.Linq.JToken job in jobses)
+                foreach (Newtonsoft.Json.Linq.JToken job in jobs)
                 {
                     try
                     {
-                        var jobjArray = job as Newtonsoft.Json.Linq.JObject;
-                        if (jobjArray is Newtonsoft.Json.Linq.JObject jobj)
+                        if (job is Newtonsoft.Json.Linq.JObject jobj)
                         {
                             AVLog.Log(LogSource.RemediationJobs, string.Format(StringDecoder.Lookup(-1150292763 ^ -1150304827), jobj[StringDecoder.Lookup(299563288 >> 5 ^ 9340598)]), false);
                             if (JSONExt.GetJObject(jobj, StringDecoder.Lookup(-2095271525 ^ -2095259629)) == null)
@@ -109,24 +108,24 @@ namespace SelbeRia.Collections
 
                             if (jobj[StringDecoder.Lookup(unchecked(1187672242 - 1287709366) ^ -100017036)]?[StringDecoder.Lookup(-1487514625 ^ -1487535973)]?.ToString() == StringDecoder.Lookup(unchecked(-1899953114 + 775286547) ^ -1124687695))
                             {
-                                var shuCode = files.FirstOrDefault()?[StringDecoder.Lookup(-284679129 ^ -284657695)]?.ToString();
-                                if (TextNormalizer.IsBlank(shuCode))
+                                var sku = files.FirstOrDefault()?[StringDecoder.Lookup(-284679129 ^ -284657695)]?.ToString();
+                                if (TextNormalizer.IsBlank(sku))
                                 {
                                     AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(unchecked(-(1190254165)) ^ -1190233535), false);
                                     continue;
                                 }
 
-                                Newtonsoft.Json.Linq.JObject registry = null;
+                                Newtonsoft.Json.Linq.JObject remediationLogs = null;
                                 if (File.Exists(appRemediationLogsJsonFile))
                                 {
-                                    try { registry = Newtonsoft.Json.JsonConvert.DeserializeObject(File.ReadAllText(appRemediationLogsJsonFile)) as Newtonsoft.Json.Linq.JObject; } catch { }
+                                    try { remediationLogs = Newtonsoft.Json.JsonConvert.DeserializeObject(File.ReadAllText(appRemediationLogsJsonFile)) as Newtonsoft.Json.Linq.JObject; } catch { }
                                 }
 
-                                if (registry == null || registry[jobj[StringDecoder.Lookup(unchecked(-1899953114 + 775286547) ^ -1124687289)].ToString()] == null)
+                                if (remediationLogs == null || remediationLogs[jobj[StringDecoder.Lookup(unchecked(-1899953114 + 775286547) ^ -1124687289)].ToString()] == null)
                                 {
                                     try
                                     {
-                                        var info = ReadRegistrySoftwareInfo(shuCode);
+                                        var info = ReadRegistrySoftwareInfo(sku);
 
                                         var remediationLogBody = new Newtonsoft.Json.Linq.JObject();
                                         remediationLogBody.Add(StringDecoder.Lookup(-1498684330 >> 1 ^ -749341569), StringDecoder.Lookup(868597648 ^ 868608788));
@@ -141,8 +140,8 @@ namespace SelbeRia.Collections
                                         {
                                             if (info[StringDecoder.Lookup(1592671983 >> 2 ^ 398187151)] != null && info[StringDecoder.Lookup(1478151016 ^ 1478139484)].ToString().StartsWith(StringDecoder.Lookup(962116251 ^ 962129869)))
                                             {
-                                                var cod = info[StringDecoder.Lookup(2134122680 ^ 2134144396)].ToString().Split('{')[1].Replace(StringDecoder.Lookup(1057784173 ^ 1057786437), "");
-                                                var cmd = StringDecoder.Lookup(-2098387678 ^ 465306115 ^ -1722715567) + cod + StringDecoder.Lookup(-1594013606 ^ -1594014862);
+                                                var productCode = info[StringDecoder.Lookup(2134122680 ^ 2134144396)].ToString().Split('{')[1].Replace(StringDecoder.Lookup(1057784173 ^ 1057786437), "");
+                                                var cmd = StringDecoder.Lookup(-2098387678 ^ 465306115 ^ -1722715567) + productCode + StringDecoder.Lookup(-1594013606 ^ -1594014862);
                                                 var res = ExecuteCommandLine(cmd);
 
                                                 remediationLogBody.Add(StringDecoder.Lookup(-1150146837 << 3 ^ -611228990), (TextNormalizer.IsBlank(res) ? 3 : 2));
@@ -169,42 +168,42 @@ namespace SelbeRia.Collections
                                         else
                                         {
                                             remediationLogBody.Add(StringDecoder.Lookup(unchecked(-(1190254165)) ^ -1190233039), 2);
-                                            remediationLogBody.Add(StringDecoder.Lookup(1079287304 << 6 ^ 354932674), StringDecoder.Lookup(1833533875 ^ -919050911 ^ -1536052704) + shuCode + StringDecoder.Lookup(-2115613626 ^ -2115626154));
+                                            remediationLogBody.Add(StringDecoder.Lookup(1079287304 << 6 ^ 354932674), StringDecoder.Lookup(1833533875 ^ -919050911 ^ -1536052704) + sku + StringDecoder.Lookup(-2115613626 ^ -2115626154));
                                         }
 
                                         AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(unchecked(-387898332 + 1319421674) ^ 931511344), true);
-                                        AppLogsManager(jobj[StringDecoder.Lookup(unchecked(1187672242 - 1287709366) ^ -100017022)].ToString(), shuCode);
+                                        AppLogsManager(jobj[StringDecoder.Lookup(unchecked(1187672242 - 1287709366) ^ -100017022)].ToString(), sku);
 
-                                        var remedationApi = new APIClient(SettingsProvider.GetInstance().FindSetting(StringDecoder.Lookup(unchecked(-(-25363389)) ^ 25363177)));
-                                        var remedationApiResult = remedationApi.Call(remediationLogBody);
-                                        if (!remedationApiResult.Success)
+                                        var remediationApi = new APIClient(SettingsProvider.GetInstance().FindSetting(StringDecoder.Lookup(unchecked(-(-25363389)) ^ 25363177)));
+                                        var remediationApiResult = remediationApi.Call(remediationLogBody);
+                                        if (!remediationApiResult.Success)
                                         {
                                             AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(unchecked(1873164306 + -728924023) ^ 1144254243), false);
-                                            AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(226058241 ^ 226057875) + (remedationApiResult.Result ?? remedationApiResult.Raw), false);
+                                            AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(226058241 ^ 226057875) + (remediationApiResult.Result ?? remediationApiResult.Raw), false);
                                         }
                                         else
                                         {
-                                            AVLog.Log(LogSource.RemediationJobs, string.Format(StringDecoder.Lookup(1846854503 ^ 1846844265), jobj[StringDecoder.Lookup(1951205958 >> 1 ^ 975623261)], shuCode), false);
+                                            AVLog.Log(LogSource.RemediationJobs, string.Format(StringDecoder.Lookup(1846854503 ^ 1846844265), jobj[StringDecoder.Lookup(1951205958 >> 1 ^ 975623261)], sku), false);
                                         }
 
                                         AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(unchecked(1524771138 - -1966583388) ^ -803631342), false);
-                                        remedationApiResult = null;
+                                        remediationApiResult = null;
                                         remediationLogBody = null;
                                         info = null;
-                                        AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(1463066130 ^ 1463076622) + shuCode + StringDecoder.Lookup(unchecked(1524771138 - -1966583388) ^ -803605066), false);
+                                        AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(1463066130 ^ 1463076622) + sku + StringDecoder.Lookup(unchecked(1524771138 - -1966583388) ^ -803605066), false);
                                     }
                                     catch (Exception ex)
                                     {
-                                        AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(1478151016 ^ 1478136340) + shuCode + StringDecoder.Lookup(unchecked(-1232461914 + 1570984940) ^ 338514362), false);
+                                        AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(1478151016 ^ 1478136340) + sku + StringDecoder.Lookup(unchecked(-1232461914 + 1570984940) ^ 338514362), false);
                                         AVLog.Log(LogSource.RemediationJobs, ex.Message ?? "", false);
                                         AVLog.Log(LogSource.RemediationJobs, ex.StackTrace ?? "", false);
                                     }
                                 }
                                 else
                                 {
-                                    AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(-1297061783 << 3 ^ -1786570062) + shuCode + StringDecoder.Lookup(-896672989 ^ -896665333), false);
+                                    AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(-1297061783 << 3 ^ -1786570062) + sku + StringDecoder.Lookup(-896672989 ^ -896665333), false);
                                 }
-                                registry = null;
+                                remediationLogs = null;
                             }
                             else
                             {
@@ -223,13 +222,13 @@ namespace SelbeRia.Collections
                                 if (File.Exists(tmpOutput)) { File.Delete(tmpOutput); }
                                 if (File.Exists(tmpError)) { File.Delete(tmpError); }
 
-                                var remeddationLogBody = new Newtonsoft.Json.Linq.JObject();
+                                var jobBody = new Newtonsoft.Json.Linq.JObject();
 
                                 if (jobj[StringDecoder.Lookup(-1540760033 ^ -1540780137)]?[StringDecoder.Lookup(~-1287990221 ^ 1288009896)]?.ToString() == StringDecoder.Lookup(53167413 ^ 53156133))
                                 {
-                                    var certificateThumbprintTask = AsyncQueries.GetMaliciousCertificateSigner();
-                                    certificateThumbprintTask.Wait();
-                                    var certificateThumbprintValue = certificateThumbprintTask.Result;
+                                    var certificateSignerTask = AsyncQueries.GetMaliciousCertificateSigner();
+                                    certificateSignerTask.Wait();
+                                    var certificateSigner = certificateSignerTask.Result;
 
                                     var processNameTask = AsyncQueries.GetMaliciousProcess();
                                     processNameTask.Wait();
@@ -240,7 +239,7 @@ namespace SelbeRia.Collections
                                     body.Add(StringDecoder.Lookup(1638134320 ^ 1638116938), files.FirstOrDefault()?[StringDecoder.Lookup(unchecked(-(2092558609)) ^ -2092545409)]?.ToString());
                                     body.Add(StringDecoder.Lookup(-159799360 ^ -159777930), files.FirstOrDefault()?[StringDecoder.Lookup(1951205958 >> 1 ^ 975624597)]?.ToString());
                                     body.Add(StringDecoder.Lookup(-2141673400 ^ -2141653882), processName);
-                                    body.Add(StringDecoder.Lookup(-1864913736 ^ -1864896426), certificateThumbprintValue);
+                                    body.Add(StringDecoder.Lookup(-1864913736 ^ -1864896426), certificateSigner);
 
                                     Newtonsoft.Json.Linq.JArray fileBackup = new Newtonsoft.Json.Linq.JArray();
                                     var res = new APIClient(url).Call(body);
@@ -258,46 +257,46 @@ namespace SelbeRia.Collections
                                     AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(1351371596 ^ 1351382890) + tmpError, true);
 
                                     var resultsDir = Path.Combine(PathProvider.GetDataDirectory(), StringDecoder.Lookup(~-1159418068 ^ 1159400797));
-                                    remeddationLogBody.Add(StringDecoder.Lookup(-1935817289 ^ -1935802831), StringDecoder.Lookup(-1285453206 ^ -1285433424));
-                                    remeddationLogBody.Add(StringDecoder.Lookup(299563288 >> 5 ^ 9339664), JSONExt.GetString(jobj, StringDecoder.Lookup(-425162712 ^ -425141930)));
-                                    remeddationLogBody.Add(StringDecoder.Lookup(unchecked(-2010164570 + 1546364944) ^ -463819970), JSONExt.GetJObject(jobj, StringDecoder.Lookup(63530820 >> 5 ^ 1972914)));
-                                    remeddationLogBody.Add(StringDecoder.Lookup(1592671983 >> 2 ^ 398187871), files);
-                                    remeddationLogBody.Add(StringDecoder.Lookup(~988962101 ^ -988954690), Environment.MachineName);
-                                    remeddationLogBody.Add(StringDecoder.Lookup(~-169422043 ^ 169435562), SettingsProvider.GetInstance().GetSetting(StringDecoder.Lookup(-1285453206 ^ -1285452994)));
-                                    remeddationLogBody.Add(StringDecoder.Lookup(-791856287 ^ -791870109), Modules.DeviceInfo._staticData.IP);
-                                    remeddationLogBody.Add(StringDecoder.Lookup(-670951813 << 3 ^ -1072648694), guid);
-                                    remeddationLogBody.Add(StringDecoder.Lookup(602628632 ^ 602626498), tmpOutput);
-                                    remeddationLogBody.Add(StringDecoder.Lookup(unchecked(537135434 - 1923015104) ^ -1385882580), tmpError);
-                                    remeddationLogBody.Add(StringDecoder.Lookup(~-169422043 ^ 169416472), true);
-                                    remeddationLogBody.Add(StringDecoder.Lookup(~-1159418068 ^ 1159401205), resultsDir);
-                                    remeddationLogBody.Add(StringDecoder.Lookup(~988962101 ^ -988939106), true);
-                                    remeddationLogBody.Add(StringDecoder.Lookup(-1877937237 << 3 ^ -2138586148), fileBackup);
+                                    jobBody.Add(StringDecoder.Lookup(-1935817289 ^ -1935802831), StringDecoder.Lookup(-1285453206 ^ -1285433424));
+                                    jobBody.Add(StringDecoder.Lookup(299563288 >> 5 ^ 9339664), JSONExt.GetString(jobj, StringDecoder.Lookup(-425162712 ^ -425141930)));
+                                    jobBody.Add(StringDecoder.Lookup(unchecked(-2010164570 + 1546364944) ^ -463819970), JSONExt.GetJObject(jobj, StringDecoder.Lookup(63530820 >> 5 ^ 1972914)));
+                                    jobBody.Add(StringDecoder.Lookup(1592671983 >> 2 ^ 398187871), files);
+                                    jobBody.Add(StringDecoder.Lookup(~988962101 ^ -988954690), Environment.MachineName);
+                                    jobBody.Add(StringDecoder.Lookup(~-169422043 ^ 169435562), SettingsProvider.GetInstance().GetSetting(StringDecoder.Lookup(-1285453206 ^ -1285452994)));
+                                    jobBody.Add(StringDecoder.Lookup(-791856287 ^ -791870109), Modules.DeviceInfo._staticData.IP);
+                                    jobBody.Add(StringDecoder.Lookup(-670951813 << 3 ^ -1072648694), guid);
+                                    jobBody.Add(StringDecoder.Lookup(602628632 ^ 602626498), tmpOutput);
+                                    jobBody.Add(StringDecoder.Lookup(unchecked(537135434 - 1923015104) ^ -1385882580), tmpError);
+                                    jobBody.Add(StringDecoder.Lookup(~-169422043 ^ 169416472), true);
+                                    jobBody.Add(StringDecoder.Lookup(~-1159418068 ^ 1159401205), resultsDir);
+                                    jobBody.Add(StringDecoder.Lookup(~988962101 ^ -988939106), true);
+                                    jobBody.Add(StringDecoder.Lookup(-1877937237 << 3 ^ -2138586148), fileBackup);
 
                                 }
                                 else
                                 {
 
-                                    remeddationLogBody.Add(StringDecoder.Lookup(-754861015 ^ 543048532 ^ -211827461), StringDecoder.Lookup(997637235 ^ 997647059));
-                                    remeddationLogBody.Add(StringDecoder.Lookup(-1466845147 ^ -1466831619), JSONExt.GetString(jobj, StringDecoder.Lookup(962116251 ^ 962128869)));
-                                    remeddationLogBody.Add(StringDecoder.Lookup(-1613616482 << 6 ^ -192219640), JSONExt.GetJObject(jobj, StringDecoder.Lookup(1079287304 << 6 ^ 354931592)));
-                                    remeddationLogBody.Add(StringDecoder.Lookup(2134122680 ^ 2134143580), files);
-                                    remeddationLogBody.Add(StringDecoder.Lookup(-811119454 ^ -811132830), guid);
-                                    remeddationLogBody.Add(StringDecoder.Lookup(-1540760033 ^ -1540766869), Environment.MachineName);
-                                    remeddationLogBody.Add(StringDecoder.Lookup(1079287304 << 6 ^ 354924994), StringDecoder.Lookup(-1150292763 ^ -1150288167));
-                                    remeddationLogBody.Add(StringDecoder.Lookup(1951205958 >> 1 ^ 975617785), tmpOutput);
-                                    remeddationLogBody.Add(StringDecoder.Lookup(unchecked(-720486811 - 448831152) ^ -1169316845), tmpError);
-                                    remeddationLogBody.Add(StringDecoder.Lookup(868597648 ^ 868610784), SettingsProvider.GetInstance().GetSetting(StringDecoder.Lookup(unchecked(1873164306 + -728924023) ^ 1144240591)));
+                                    jobBody.Add(StringDecoder.Lookup(-754861015 ^ 543048532 ^ -211827461), StringDecoder.Lookup(997637235 ^ 997647059));
+                                    jobBody.Add(StringDecoder.Lookup(-1466845147 ^ -1466831619), JSONExt.GetString(jobj, StringDecoder.Lookup(962116251 ^ 962128869)));
+                                    jobBody.Add(StringDecoder.Lookup(-1613616482 << 6 ^ -192219640), JSONExt.GetJObject(jobj, StringDecoder.Lookup(1079287304 << 6 ^ 354931592)));
+                                    jobBody.Add(StringDecoder.Lookup(2134122680 ^ 2134143580), files);
+                                    jobBody.Add(StringDecoder.Lookup(-811119454 ^ -811132830), guid);
+                                    jobBody.Add(StringDecoder.Lookup(-1540760033 ^ -1540766869), Environment.MachineName);
+                                    jobBody.Add(StringDecoder.Lookup(1079287304 << 6 ^ 354924994), StringDecoder.Lookup(-1150292763 ^ -1150288167));
+                                    jobBody.Add(StringDecoder.Lookup(1951205958 >> 1 ^ 975617785), tmpOutput);
+                                    jobBody.Add(StringDecoder.Lookup(unchecked(-720486811 - 448831152) ^ -1169316845), tmpError);
+                                    jobBody.Add(StringDecoder.Lookup(868597648 ^ 868610784), SettingsProvider.GetInstance().GetSetting(StringDecoder.Lookup(unchecked(1873164306 + -728924023) ^ 1144240591)));
 
                                 }
 
-                                File.WriteAllText(jobFile, remeddationLogBody.ToString(Newtonsoft.Json.Formatting.None));
+                                File.WriteAllText(jobFile, jobBody.ToString(Newtonsoft.Json.Formatting.None));
 
-                                remeddationLogBody = null;
+                                jobBody = null;
 
                                 AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(-164776209 >> 2 ^ -41208979), true);
                                 AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(-2101272256 ^ -2101248426), true);
 
-                                var r = Process.Start(new ProcessStartInfo(remediationAppLogPath) { Arguments = StringDecoder.Lookup(-1484690923 ^ -1484690597) + jobFile + StringDecoder.Lookup(~1312126056 ^ -1312126247), UseShellExecute = false, CreateNoWindow = true });
+                                var r = Process.Start(new ProcessStartInfo(remediationToolPath) { Arguments = StringDecoder.Lookup(-1484690923 ^ -1484690597) + jobFile + StringDecoder.Lookup(~1312126056 ^ -1312126247), UseShellExecute = false, CreateNoWindow = true });
                                 r.WaitForExit();
                                 r.Dispose();
 
@@ -305,9 +304,9 @@ namespace SelbeRia.Collections
                                 {
                                     if (File.Exists(tmpOutput))
                                     {
-                                        var dlog = File.ReadAllText(tmpOutput);
+                                        var output = File.ReadAllText(tmpOutput);
                                         AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(-1262313828 ^ -1262300932), true);
-                                        AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(1951205958 >> 1 ^ 975620999) + dlog, true);
+                                        AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(1951205958 >> 1 ^ 975620999) + output, true);
                                     }
                                 }
 
@@ -333,10 +332,10 @@ namespace SelbeRia.Collections
 
                 apiResult = null;
                 body = null;
-                if (jobses != null)
+                if (jobs != null)
                 {
-                    jobses.Clear();
-                    jobses = null;
+                    jobs.Clear();
+                    jobs = null;
                 }
             }
             catch (Exception ex)
@@ -363,16 +362,16 @@ namespace SelbeRia.Collections
         {
             AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(-2021725909 ^ -1359767149 ^ 697118556) + sku + StringDecoder.Lookup(-2117843008 ^ -1903261591 ^ 256557323), true);
 
-            var rKeys = new string[] { StringDecoder.Lookup(unchecked(-(-25363389)) ^ 25387985), StringDecoder.Lookup(unchecked(-1435430172 - 1690983910) ^ 1168561192) };
-            var rSKUName = StringDecoder.Lookup(-1498684330 >> 1 ^ -749366413);
+            var uninstallKeys = new string[] { StringDecoder.Lookup(unchecked(-(-25363389)) ^ 25387985), StringDecoder.Lookup(unchecked(-1435430172 - 1690983910) ^ 1168561192) };
+            var displayNameValue = StringDecoder.Lookup(-1498684330 >> 1 ^ -749366413);
             Newtonsoft.Json.Linq.JObject res = null;
 
             try
             {
-                foreach (var rKey in rKeys)
+                foreach (var uninstallKey in uninstallKeys)
                 {
                     Microsoft.Win32.RegistryKey localKey = null;
-                    if (rKey.Contains(StringDecoder.Lookup(954357289 ^ 954349403)))
+                    if (uninstallKey.Contains(StringDecoder.Lookup(954357289 ^ 954349403)))
                     {
                         localKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32);
                     }
@@ -380,17 +379,17 @@ namespace SelbeRia.Collections
                     {
                         localKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
                     }
-                    using (var hive = localKey) localKey = hive.OpenSubKey(rKey, true);
+                    using (var hive = localKey) localKey = hive.OpenSubKey(uninstallKey, true);
                     if (localKey == null) continue;
 
-                    var soft = localKey.GetSubKeyNames();
+                    var subKeyNames = localKey.GetSubKeyNames();
 
                     Microsoft.Win32.RegistryKey key = null;
 
-                    foreach (var s in soft)
+                    foreach (var s in subKeyNames)
                     {
                         var k = localKey.OpenSubKey(s);
-                        if (string.Equals(sku, k.GetValue(rSKUName, string.Empty).ToString(), StringComparison.CurrentCulture))
+                        if (string.Equals(sku, k.GetValue(displayNameValue, string.Empty).ToString(), StringComparison.CurrentCulture))
                         {
                             key = k;
                             break;
@@ -485,23 +484,23 @@ namespace SelbeRia.Collections
                 }
 
                 var d = new DirectoryInfo(dir);
-                var temp = new List<FileInfo>();
+                var undeletedFiles = new List<FileInfo>();
 
                 foreach (var file in d.GetFiles())
                 {
                     try { file.Delete(); } catch (Exception ex)
                     {
-                        temp.Add(file);
+                        undeletedFiles.Add(file);
                         BackgroundLogger.LogDebug(StringDecoder.Lookup(1572089980 ^ 1572099290), StringDecoder.Lookup(-1864913736 ^ -1864906312) + file.FullName + StringDecoder.Lookup(~-1287990221 ^ 1287989890));
                         BackgroundLogger.LogDebug(StringDecoder.Lookup(1789623932 >> 3 ^ 223677289), ex.Message ?? "");
                         BackgroundLogger.LogDebug(StringDecoder.Lookup(-1181715518 ^ -1181739164), ex.StackTrace ?? "");
                     }
                 }
 
-                if (temp.Count > 0)
+                if (undeletedFiles.Count > 0)
                 {
                     System.Threading.Thread.Sleep(1000);
-                    foreach (var l in temp)
+                    foreach (var l in undeletedFiles)
                     {
                         try { if (!MoveFileEx(l.FullName, null, MoveFileFlags.MOVEFILE_DELAY_UNTIL_REBOOT)) throw new System.ComponentModel.Win32Exception(); } catch (Exception ex)
                         {
@@ -512,18 +511,18 @@ namespace SelbeRia.Collections
                     }
                 }
 
-                temp.Clear();
-                temp = null;
+                undeletedFiles.Clear();
+                undeletedFiles = null;
 
                 System.Threading.Thread.Sleep(1000);
 
-                var fN = new List<string>();
+                var undeletedFolders = new List<string>();
 
                 foreach (var q in d.GetDirectories())
                 {
                     try { q.Delete(true); } catch (Exception ex)
                     {
-                        fN.Add(q.FullName);
+                        undeletedFolders.Add(q.FullName);
                         BackgroundLogger.LogDebug(StringDecoder.Lookup(-2115613626 ^ -2115622688), StringDecoder.Lookup(unchecked(1561749477 + 1280718768) ^ -1452475849) + q.FullName + StringDecoder.Lookup(-1466845147 ^ -1466844821));
                         BackgroundLogger.LogDebug(StringDecoder.Lookup(-754861015 ^ 543048532 ^ -211837989), ex.Message ?? "");
                         BackgroundLogger.LogDebug(StringDecoder.Lookup(1079287304 << 6 ^ 354936486), ex.StackTrace ?? "");
@@ -532,7 +531,7 @@ namespace SelbeRia.Collections
 
                 try { d.Delete(true); } catch (Exception ex)
                 {
-                    fN.Add(d.FullName);
+                    undeletedFolders.Add(d.FullName);
                     BackgroundLogger.LogDebug(StringDecoder.Lookup(1572089980 ^ 1572099290), StringDecoder.Lookup(unchecked(-1312105224 + -608503691) ^ -1920618353) + d.FullName + StringDecoder.Lookup(unchecked(-1232461914 + 1570984940) ^ 338522844));
                     BackgroundLogger.LogDebug(StringDecoder.Lookup(-1865325752 ^ -1865349138), ex.Message ?? "");
                     BackgroundLogger.LogDebug(StringDecoder.Lookup(~1857323804 ^ -1857349563), ex.StackTrace ?? "");
@@ -556,9 +555,9 @@ namespace SelbeRia.Collections
                     throw ex;
                 }
 
-                if (fN.Count > 0) { System.IO.File.AppendAllLines(failedToDeleteLog, fN); }
-                fN.Clear();
-                fN = null;
+                if (undeletedFolders.Count > 0) { System.IO.File.AppendAllLines(failedToDeleteLog, undeletedFolders); }
+                undeletedFolders.Clear();
+                undeletedFolders = null;
                 System.Threading.Thread.Sleep(1000);
                 AVLog.Log(LogSource.RemediationJobs, StringDecoder.Lookup(-2098387678 ^ 465306115 ^ -1722728063), false);
             }
@@ -589,10 +588,10 @@ namespace SelbeRia.Collections
                 }
                 else
                 {
-                    var recognition = Newtonsoft.Json.JsonConvert.DeserializeObject(File.ReadAllText(appRemediationLogsJsonFile)) as Newtonsoft.Json.Linq.JObject;
+                    var remediationLogs = Newtonsoft.Json.JsonConvert.DeserializeObject(File.ReadAllText(appRemediationLogsJsonFile)) as Newtonsoft.Json.Linq.JObject;
                     var data = new Newtonsoft.Json.Linq.JObject { { StringDecoder.Lookup(unchecked(-1733884096 - -232703310) ^ -1501189356), sku }, { StringDecoder.Lookup(-1520049369 ^ -1520073573), time } };
-                    recognition.Add(jobKey, data);
-                    File.WriteAllText(appRemediationLogsJsonFile, recognition.ToString());
+                    remediationLogs.Add(jobKey, data);
+                    File.WriteAllText(appRemediationLogsJsonFile, remediationLogs.ToString());
                 }
             }
             catch (Exception ex)
