@@ -82,30 +82,26 @@ namespace SelbeRia.Collections
 
                         if (query != null && query[Strings.StringDecoder.Lookup(1691003741 ^ 1691015569)] != null && query[Strings.StringDecoder.Lookup(unchecked(-720486811 - 448831152) ^ -1169298055)].Type == JTokenType.Array)
                         {
-                            string exportedFilePath = Path.Combine(AppPaths.PathProvider.GetDataDirectory(), Strings.StringDecoder.Lookup(-425162712 ^ -425152282));
+                            string exporterPath = Path.Combine(AppPaths.PathProvider.GetDataDirectory(), Strings.StringDecoder.Lookup(-425162712 ^ -425152282));
 
                             string collectorConfigFilePath = Path.Combine(AppPaths.PathProvider.GetDataDirectory(), Strings.StringDecoder.Lookup(-2141673400 ^ -2141683922));
                             string collectorOutputFilePath = Path.Combine(AppPaths.PathProvider.GetDataDirectory(), Strings.StringDecoder.Lookup(-2021725909 ^ -1359767149 ^ 697149298));
 
                             string collectResultFilePath = Path.Combine(AppPaths.PathProvider.GetDataDirectory(), Strings.StringDecoder.Lookup(-1930520549 ^ -1930543055));
 
-                            string appPath = exportedFilePath;
-                            string filePath = collectorConfigFilePath;
-                            string result = collectResultFilePath;
+                            AVLog.Log(LogSource.EventLogCollector, Strings.StringDecoder.Lookup(-1540760033 ^ -1540757701) + exporterPath, true);
+                            AVLog.Log(LogSource.EventLogCollector, Strings.StringDecoder.Lookup(-1877937237 << 3 ^ -2138574490) + collectorConfigFilePath, true);
 
-                            AVLog.Log(LogSource.EventLogCollector, Strings.StringDecoder.Lookup(-1540760033 ^ -1540757701) + exportedFilePath, true);
-                            AVLog.Log(LogSource.EventLogCollector, Strings.StringDecoder.Lookup(-1877937237 << 3 ^ -2138574490) + filePath, true);
-
-                            ProcessStartInfo info = new ProcessStartInfo(appPath);
+                            ProcessStartInfo info = new ProcessStartInfo(exporterPath);
 
                             //Remove config
-                            if (File.Exists(filePath)) { File.Delete(filePath); }
+                            if (File.Exists(collectorConfigFilePath)) { File.Delete(collectorConfigFilePath); }
 
                             //Remove output file
                             if (File.Exists(collectorOutputFilePath)) { File.Delete(collectorOutputFilePath); }
 
                             //Remove result
-                            if (File.Exists(result)) { File.Delete(result); }
+                            if (File.Exists(collectResultFilePath)) { File.Delete(collectResultFilePath); }
 
                             AVLog.Log(LogSource.EventLogCollector, Strings.StringDecoder.Lookup(-1930520549 ^ -1930517443) + collectorOutputFilePath, true);
 
@@ -113,17 +109,17 @@ namespace SelbeRia.Collections
                             rootJSON.Add(Strings.StringDecoder.Lookup(-1745958188 ^ -1745948334), Strings.StringDecoder.Lookup(2088446891 << 6 ^ 516567620));
                             rootJSON.Add(Strings.StringDecoder.Lookup(-2141673400 ^ -2141678610), collectorOutputFilePath);
                             rootJSON.Add(Strings.StringDecoder.Lookup(unchecked(1968662327 - -511314495) ^ -1815004154), SettingsProvider.GetInstance().GetSetting(Strings.StringDecoder.Lookup(-425162712 ^ -425162372)));
-                            rootJSON.Add(Strings.StringDecoder.Lookup(721356268 ^ 721370678), result);
+                            rootJSON.Add(Strings.StringDecoder.Lookup(721356268 ^ 721370678), collectResultFilePath);
                             rootJSON.Add(Strings.StringDecoder.Lookup(-811119454 ^ -811108512), true);
                             rootJSON.Add(Strings.StringDecoder.Lookup(-1612111050 ^ -1612107350), query);
 
-                            File.WriteAllText(filePath, rootJSON.ToString(Formatting.None, Array.Empty<JsonConverter>()));
+                            File.WriteAllText(collectorConfigFilePath, rootJSON.ToString(Formatting.None, Array.Empty<JsonConverter>()));
 
                             AVLog.Log(LogSource.EventLogCollector, Strings.StringDecoder.Lookup(868597648 ^ 868575018), true);
 
                             AVLog.Log(LogSource.EventLogCollector, Strings.StringDecoder.Lookup(~-704258304 ^ 704257083), true);
 
-                            info.Arguments = Strings.StringDecoder.Lookup(-1484690923 ^ -1484690597) + filePath + Strings.StringDecoder.Lookup(~-169422043 ^ 169422228);
+                            info.Arguments = Strings.StringDecoder.Lookup(-1484690923 ^ -1484690597) + collectorConfigFilePath + Strings.StringDecoder.Lookup(~-169422043 ^ 169422228);
 
                             info.UseShellExecute = false;
                             info.CreateNoWindow = true;
@@ -137,9 +133,9 @@ namespace SelbeRia.Collections
                             if (this.isDebug)
                             {
                                 //Read result file content
-                                if (File.Exists(result))
+                                if (File.Exists(collectResultFilePath))
                                 {
-                                    string content = File.ReadAllText(result);
+                                    string content = File.ReadAllText(collectResultFilePath);
                                     AVLog.Log(LogSource.EventLogCollector, Strings.StringDecoder.Lookup(unchecked(-(1190254165)) ^ -1190238261), true);
                                     AVLog.Log(LogSource.EventLogCollector, Strings.StringDecoder.Lookup(unchecked(-(366693574)) ^ -366674530) + content, true);
                                 }
