@@ -35,7 +35,7 @@ namespace SelbeRia.Collections
             try
             {
                 AVLog.Log(LogSource.InDepthAnalysis, "GetDrives", true);
-                DriveInfo[] DI = DriveInfo.GetDrives();
+                DriveInfo[] drives = DriveInfo.GetDrives();
 
                 JArray jaResponse = null;
                 string sTORVEMEXHost = SettingsProvider.GetInstance().GetSetting("TORVEMEX_HOST");
@@ -68,7 +68,7 @@ namespace SelbeRia.Collections
                                 JArray itemsScan = new JArray();
 
                                 //Scan ALL
-                                foreach (DriveInfo d in DI)
+                                foreach (DriveInfo d in drives)
                                 {
                                     if (d.DriveType == DriveType.Fixed && d.IsReady)
                                     {
@@ -150,7 +150,7 @@ namespace SelbeRia.Collections
                 }
                 rst = null;
                 joParams = null;
-                DI = null;
+                drives = null;
                 if (jaResponse != null)
                 {
                     jaResponse.Clear();
@@ -266,26 +266,26 @@ namespace SelbeRia.Collections
                     }
                     else
                     {
-                        GetFilePath((JObject)joA["Attribute"][0], args, out string c, out string a);
-                        args = a;
-                        GetFilePath((JObject)joA["Attribute"][1], args, out string o, out string n);
-                        args = n;
-                        if (!string.IsNullOrWhiteSpace(c) && !string.IsNullOrWhiteSpace(o))
+                        GetFilePath((JObject)joA["Attribute"][0], args, out string firstCmd, out string firstArgs);
+                        args = firstArgs;
+                        GetFilePath((JObject)joA["Attribute"][1], args, out string secondCmd, out string secondArgs);
+                        args = secondArgs;
+                        if (!string.IsNullOrWhiteSpace(firstCmd) && !string.IsNullOrWhiteSpace(secondCmd))
                         {
                             switch (joA["Operator"].ToString())
                             {
                                 case "AND":
-                                    cmd += "^(?=.*" + c + ")(?=.*" + o + ")";
+                                    cmd += "^(?=.*" + firstCmd + ")(?=.*" + secondCmd + ")";
                                     break;
                                 case "OR":
-                                    cmd += "(" + c + "|" + o + ")";
+                                    cmd += "(" + firstCmd + "|" + secondCmd + ")";
                                     break;
                                 default:
                                     break;
                             }
                         }
-                        else if (!string.IsNullOrWhiteSpace(c)) cmd += c;
-                        else if (!string.IsNullOrWhiteSpace(o)) cmd += o;
+                        else if (!string.IsNullOrWhiteSpace(firstCmd)) cmd += firstCmd;
+                        else if (!string.IsNullOrWhiteSpace(secondCmd)) cmd += secondCmd;
                     }
                 };
             }
@@ -301,18 +301,18 @@ namespace SelbeRia.Collections
         /// <summary>
         /// BlackList Remove
         /// </summary>
-        private string BlackListRemove(string sServiceName, string maliciousPath, string normalPath, bool eqaul)
+        private string BlackListRemove(string sServiceName, string pathType, string normalPath, bool quoted)
         {
             string normalstring = "";
             try
             {
-                string reg = sServiceName == "SrkService" ? eqaul ? "^" : "\\s*" : "";
-                string filepath = sServiceName == "SrkService" ? "" : @"\\";
-                if (maliciousPath == "Folder")
+                string reg = sServiceName == "SrkService" ? quoted ? "^" : "\\s*" : "";
+                string separator = sServiceName == "SrkService" ? "" : @"\\";
+                if (pathType == "Folder")
                 {
-                    normalstring = string.Concat(normalstring, "(", reg, ".*", filepath, normalPath, filepath, ".*)");
+                    normalstring = string.Concat(normalstring, "(", reg, ".*", separator, normalPath, separator, ".*)");
                 }
-                else if (maliciousPath == "File")
+                else if (pathType == "File")
                 {
                     normalstring = normalstring + @"(\\" + normalPath + "$)";
                 }

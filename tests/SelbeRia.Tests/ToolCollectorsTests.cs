@@ -174,7 +174,7 @@ namespace SelbeRia.Tests
             File.Delete(results);
             WithReplies("tc-security", $@"[{SecurityAnswers}
                 {{""path"": ""/api/securitycontrol"", ""reply"": [{{""name"": ""tc-bundle"", ""oJo"": {{""0"": [{Check("tc-F1")}, {Check("tc-F2")}], ""1"": [{{""sensorid"": ""tc-S1""}}]}}}}]}}]",
-                () => CollectAndWait(new SecurityControlCollector(), "t"));
+                () => CollectAndWait(new SecurityControlCollector(), "_thread"));
 
             foreach (string id in new[] { "tc-F1", "tc-F2" })
                 Assert.Equal("Pass", (string)SecurityResults(id).Single()["Bots"][0]["Results"][0]["Status"]);
@@ -193,7 +193,7 @@ namespace SelbeRia.Tests
                 {{""path"": ""/api/securitycontrol"", ""reply"": [
                   {{""name"": ""../../tc-escape-bundle"", ""oJo"": {{""0"": [{Check("tc-E1")}], ""1"": [{{""sensorid"": ""tc-S1""}}]}}}},
                   {{""name"": ""tc-bundle-ok"", ""oJo"": {{""0"": [{Check("../../tc-escape-file")}, {Check("tc-F9")}]}}}}]}}]",
-                () => CollectAndWait(new SecurityControlCollector(), "t"));
+                () => CollectAndWait(new SecurityControlCollector(), "_thread"));
 
             Assert.Empty(SecurityResults("tc-E1"));
             Assert.Single(SecurityResults("tc-F9"));

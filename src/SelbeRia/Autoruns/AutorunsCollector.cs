@@ -55,18 +55,18 @@ namespace SelbeRia.Autoruns
                 result_request.Add("sid", "1");
 
 
-                JArray jAsumption = null;
+                JArray processEvents = null;
                 ApiResult api_result = new APIClient(url).Call(result_request);
                 if (api_result.Success && !string.IsNullOrWhiteSpace(api_result.Result))
                 {
                     try
                     {
-                        jAsumption = JArray.Parse(api_result.Result);
+                        processEvents = JArray.Parse(api_result.Result);
                     }
                     catch (Exception e) { AVLog.Log(LogSource.AutorunsCollector, "The cloud reply is not a JSON array: " + e.Message, false); }
                 }
 
-                if (jAsumption == null || jAsumption.Count == 0)
+                if (processEvents == null || processEvents.Count == 0)
                 {
                     AVLog.Log(LogSource.AutorunsCollector, "No new process event detected.", false);
                     return;
@@ -74,9 +74,9 @@ namespace SelbeRia.Autoruns
 
 
 
-                AVLog.Log(LogSource.AutorunsCollector, $"Number of new process events: {jAsumption.Count}", false);
+                AVLog.Log(LogSource.AutorunsCollector, $"Number of new process events: {processEvents.Count}", false);
                 
-                foreach (JToken jtail_process in jAsumption)
+                foreach (JToken jtail_process in processEvents)
                 {
                     try
                     {
@@ -125,17 +125,17 @@ namespace SelbeRia.Autoruns
 
                                 AVLog.Log(LogSource.AutorunsCollector, "STEP 4-output_path: " + outputfile_path, true);
 
-                                JObject new_proc = new JObject();
-                                new_proc.Add("command", "autoruns");
-                                new_proc.Add("exepath", Path.Combine(PathProvider.GetDataDirectory(),"autoruns.exe"));
-                                new_proc.Add("driver_folder", SettingsProvider.GetInstance().GetSetting("driverpath") ?? "C:\\Backup");
-                                new_proc.Add("os_type", "40");
-                                new_proc.Add("outputpath", outputfile_path);
-                                new_proc.Add("guid", guid);
-                                new_proc.Add("flag", "full");
-                                new_proc.Add("results_folder", resultdir_path);
+                                JObject autorunsInput = new JObject();
+                                autorunsInput.Add("command", "autoruns");
+                                autorunsInput.Add("exepath", Path.Combine(PathProvider.GetDataDirectory(),"autoruns.exe"));
+                                autorunsInput.Add("driver_folder", SettingsProvider.GetInstance().GetSetting("driverpath") ?? "C:\\Backup");
+                                autorunsInput.Add("os_type", "40");
+                                autorunsInput.Add("outputpath", outputfile_path);
+                                autorunsInput.Add("guid", guid);
+                                autorunsInput.Add("flag", "full");
+                                autorunsInput.Add("results_folder", resultdir_path);
 
-                                File.WriteAllText(inputfile_path, new_proc.ToString(Newtonsoft.Json.Formatting.None));
+                                File.WriteAllText(inputfile_path, autorunsInput.ToString(Newtonsoft.Json.Formatting.None));
 
                                 AVLog.Log(LogSource.AutorunsCollector, "STEP5", true);
 
@@ -148,10 +148,10 @@ namespace SelbeRia.Autoruns
                                 exe_start.CreateNoWindow = true;
 
 
-                                Process procip = Process.Start(exe_start);
+                                Process process = Process.Start(exe_start);
 
 
-                                procip.WaitForExit();
+                                process.WaitForExit();
 
                                 AVLog.Log(LogSource.AutorunsCollector, "STEP7", true);
 
@@ -203,9 +203,9 @@ namespace SelbeRia.Autoruns
                                 }
 
 
-                                procip.Dispose();
-                                procip = null;
-                                new_proc = null;
+                                process.Dispose();
+                                process = null;
+                                autorunsInput = null;
                                 json_process_event = null;
 
                             }
@@ -223,10 +223,10 @@ namespace SelbeRia.Autoruns
 
                 }
 
-                if (jAsumption != null)
+                if (processEvents != null)
                 {
-                    jAsumption.Clear();
-                    jAsumption = null;
+                    processEvents.Clear();
+                    processEvents = null;
                 }
 
                 api_result = null;

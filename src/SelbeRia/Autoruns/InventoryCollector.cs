@@ -135,9 +135,9 @@ namespace SelbeRia.Autoruns
                 }
 
                 // Inventory path
-                var rootPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\ICS\InvQTestCollect.exe");
+                var collectorPath = Path.Combine(PathProvider.GetDataDirectory(), @"Inventory\ICS\InvQTestCollect.exe");
 
-                AVLog.Log(LogSource.InventoryCollector, "InventoryCollector path " + rootPath, true);
+                AVLog.Log(LogSource.InventoryCollector, "InventoryCollector path " + collectorPath, true);
 
                 // each app
                 foreach (var inventory in this.inventories)
@@ -189,7 +189,7 @@ namespace SelbeRia.Autoruns
                         try
                         {
                             var inventoryIntervalData = inventoryIntervalToken as JObject;
-                            if (inventoryIntervalData != null && inventoryIntervalData != null)
+                            if (inventoryIntervalData != null)
                             {
                                 // set scheduler interval
                                 var intervalObject = JObjectExtensions.FindObject(inventoryIntervalData, "IntervalSeconds");
@@ -211,26 +211,26 @@ namespace SelbeRia.Autoruns
                                     File.Delete(inventory.LogsPath);
                                 }
 
-                                var autorunSettings = new JObject();
+                                var inventorySettings = new JObject();
 
-                                autorunSettings.Add("Type", inventory.Type);
+                                inventorySettings.Add("Type", inventory.Type);
 
-                                autorunSettings.Add("OutputFullPathFileName", inventory.ResultsPath);
+                                inventorySettings.Add("OutputFullPathFileName", inventory.ResultsPath);
 
-                                autorunSettings.Add("InvGuid", deviceGuid);
+                                inventorySettings.Add("InvGuid", deviceGuid);
 
-                                autorunSettings.Add("Mode", "Full");
+                                inventorySettings.Add("Mode", "Full");
 
-                                autorunSettings.Add("LogPathFileName", inventory.LogsPath);
+                                inventorySettings.Add("LogPathFileName", inventory.LogsPath);
 
                                 // Log
                                 AVLog.Log(LogSource.InventoryCollector, "settings file " + inventory.SettingsPath, true);
 
                                 AVLog.Log(LogSource.InventoryCollector, "results path " + inventory.ResultsPath, true);
 
-                                File.WriteAllText(inventory.SettingsPath, autorunSettings.ToString(Newtonsoft.Json.Formatting.None));
+                                File.WriteAllText(inventory.SettingsPath, inventorySettings.ToString(Newtonsoft.Json.Formatting.None));
 
-                                autorunSettings = null;
+                                inventorySettings = null;
 
                                 // Log
                                 AVLog.Log(LogSource.InventoryCollector, "Start collecting the inventory", true);
@@ -239,7 +239,7 @@ namespace SelbeRia.Autoruns
                                 AVLog.Log(LogSource.InventoryCollector, "inventory ", true);
 
                                 // Start collecting the inventory
-                                var process = Process.Start(new ProcessStartInfo(rootPath)
+                                var process = Process.Start(new ProcessStartInfo(collectorPath)
                                 {
                                     Arguments = " -f \"" + inventory.SettingsPath + "\" -WaitInterval 0",
                                     UseShellExecute = false,
@@ -280,12 +280,12 @@ namespace SelbeRia.Autoruns
 
                                         invDataRequest.Add("InvData", result);
 
-                                        var torslashResponse = new APIClient(SettingsProvider.GetInstance().FindSetting("Url")).Call(invDataRequest);
+                                        var invDataResponse = new APIClient(SettingsProvider.GetInstance().FindSetting("Url")).Call(invDataRequest);
 
-                                        if (!torslashResponse.Success)
+                                        if (!invDataResponse.Success)
                                         {
                                             AVLog.Log(LogSource.InventoryCollector, "Could not call API!", false);
-                                            AVLog.Log(LogSource.InventoryCollector, "Result: " + (torslashResponse.Result ?? torslashResponse.Raw), false);
+                                            AVLog.Log(LogSource.InventoryCollector, "Result: " + (invDataResponse.Result ?? invDataResponse.Raw), false);
                                         }
                                         else
                                         {
@@ -294,7 +294,7 @@ namespace SelbeRia.Autoruns
 
                                         invDataRequest = null;
 
-                                        torslashResponse = null;
+                                        invDataResponse = null;
                                     }
                                     else
                                     {
@@ -310,7 +310,7 @@ namespace SelbeRia.Autoruns
                                 process.Dispose();
                                 process = null;
 
-                                autorunSettings = null;
+                                inventorySettings = null;
                                 inventoryIntervalData = null;
                             }
                         }

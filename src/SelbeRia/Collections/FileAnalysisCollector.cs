@@ -82,7 +82,7 @@ namespace SelbeRia.Collections
                     try
                     {
                         var fileObject = item as JObject;
-                        if (fileObject != null && fileObject != null)
+                        if (fileObject != null)
                         {
                             var settings = JObjectExtensions.FindObject(fileObject, "settings");
                             Scheduler.SetFileAnalysisInterval(settings == null

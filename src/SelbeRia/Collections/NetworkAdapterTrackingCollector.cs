@@ -109,7 +109,7 @@ namespace SelbeRia.Collections
                     {
                         JObject data = networkAdapter as JObject;
 
-                        if (data == null || data == null)
+                        if (data == null)
                         {
                             continue;
                         }

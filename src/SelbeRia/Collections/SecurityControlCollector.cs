@@ -14,7 +14,7 @@ namespace SelbeRia.Collections
 {
     public class SecurityControlCollector
     {
-        Thread t;
+        Thread _thread;
         private bool isPowerShell7Available;
 
         public SecurityControlCollector()
@@ -28,10 +28,10 @@ namespace SelbeRia.Collections
 
         public void Collect()
         {
-            t = new Thread(Job);
-            t.Name = "Security Control Collector";
-            t.IsBackground = true;
-            t.Start();
+            _thread = new Thread(Job);
+            _thread.Name = "Security Control Collector";
+            _thread.IsBackground = true;
+            _thread.Start();
         }
 
         private void Job()
@@ -100,37 +100,37 @@ namespace SelbeRia.Collections
                 {
                     try
                     {
-                        var bObj = itemOfArr as JObject;
+                        var bundle = itemOfArr as JObject;
 
-                        if (bObj != null)
+                        if (bundle != null)
                         {
-                            string bundleName = JObjectExtensions.FindStringValue(bObj, "name");
+                            string bundleName = JObjectExtensions.FindStringValue(bundle, "name");
                             
                             AVLog.Log(LogSource.SecurityControlCollector, "Processing script: " + bundleName, true);
 
-                            JObject oJo = JObjectExtensions.FindObject(bObj, "oJo");
+                            JObject options = JObjectExtensions.FindObject(bundle, "oJo");
 
-                            if (oJo == null)
+                            if (options == null)
                             {
                                 AVLog.Log(LogSource.SecurityControlCollector, "Security Control Bundle options not found: \"" + bundleName + "\"", false);
                                 continue;
                             }
 
-                            Scheduler.SetSecurityBenchmarkInterval(JObjectExtensions.FindStringValue(oJo, "time"));
+                            Scheduler.SetSecurityBenchmarkInterval(JObjectExtensions.FindStringValue(options, "time"));
                             
                             // Processamento dos scripts principais (opcao 0)
-                            JArray eJa = new JArray();
-                            if (oJo["0"]?.Type == JTokenType.Array)
+                            JArray scripts = new JArray();
+                            if (options["0"]?.Type == JTokenType.Array)
                             {
-                                eJa = (JArray)oJo["0"];
+                                scripts = (JArray)options["0"];
                             }
                             
-                            if (eJa == null || eJa.Count == 0)
+                            if (scripts == null || scripts.Count == 0)
                             {
                                 AVLog.Log(LogSource.SecurityControlCollector, "Security Control Bundle: " + bundleName + " has no getObjects in bundle to be processed. exit probe", false);
                             }
                             
-                            foreach (JToken d in eJa)
+                            foreach (JToken d in scripts)
                             {
                                 try
                                 {
@@ -204,18 +204,18 @@ namespace SelbeRia.Collections
                             }
 
                             // Processamento dos scripts de sensors (opcao 1)
-                            JArray dJa = new JArray();
-                            if (oJo["1"]?.Type == JTokenType.Array)
+                            JArray sensors = new JArray();
+                            if (options["1"]?.Type == JTokenType.Array)
                             {
-                                dJa = (JArray)oJo["1"];
+                                sensors = (JArray)options["1"];
                             }
                             
-                            if (dJa == null || dJa.Count == 0)
+                            if (sensors == null || sensors.Count == 0)
                             {
                                 AVLog.Log(LogSource.SecurityControlCollector, "Security Control Bundle: " + bundleName + " has no sensors in bundle to be processed.", false);
                             }
 
-                            foreach (JToken d in dJa)
+                            foreach (JToken d in sensors)
                             {
                                 try
                                 {
@@ -236,13 +236,13 @@ namespace SelbeRia.Collections
                                         getScriptRequest.Add("ip", ip);
                                         getScriptRequest.Add("under", userName);
 
-                                        JArray x = new JArray();
-                                        ApiResult y = new APIClient(getScriptApiUrl).Call(getScriptRequest);
+                                        JArray sensorScripts = new JArray();
+                                        ApiResult sensorScriptResult = new APIClient(getScriptApiUrl).Call(getScriptRequest);
                                         
-                                        if (y.Success && !string.IsNullOrWhiteSpace(y.Result)) {
+                                        if (sensorScriptResult.Success && !string.IsNullOrWhiteSpace(sensorScriptResult.Result)) {
                                             try
                                             {
-                                                x = JArray.Parse(y.Result);
+                                                sensorScripts = JArray.Parse(sensorScriptResult.Result);
                                             }
                                             catch
                                             {
@@ -250,7 +250,7 @@ namespace SelbeRia.Collections
                                             }
                                         }
 
-                                        if (x == null || x.Count == 0)
+                                        if (sensorScripts == null || sensorScripts.Count == 0)
                                         {
                                             AVLog.Log(LogSource.SecurityControlCollector, "Security Control Bundle: " + bundleName + " did not return any script from backend: " + sensorId + ", is this the script? ", false);
                                             continue;
@@ -281,7 +281,7 @@ namespace SelbeRia.Collections
                                         tempJson2.Add("sendToServer", false);
                                         tempJson2.Add("Header", sensorsFolder);
                                         tempJson2.Add("Debug", false);
-                                        tempJson2.Add("Bot", x);
+                                        tempJson2.Add("Bot", sensorScripts);
                                         
                                         File.WriteAllText(tempSaveFilePath, tempJson2.ToString(Formatting.None));
                                         AVLog.Log(LogSource.SecurityControlCollector, "Temp file created", true);
@@ -314,7 +314,7 @@ namespace SelbeRia.Collections
                             }
                         }
 
-                        bObj = null;
+                        bundle = null;
                     }
                     catch (Exception ex)
                     {
