@@ -126,24 +126,24 @@ namespace SelbeRia.Collections
 							{
 								string execGuid;
 								if (regInfo["UninstallString"] != null
-									&& ((string)regInfo["UninstallString"]).ToString().StartsWith("MsiExec"))
+									&& ((string)regInfo["UninstallString"]).StartsWith("MsiExec"))
 								{
-									execGuid = ((string)regInfo["UninstallString"]).ToString().Split('{')[1].Replace("}", "");
+									execGuid = ((string)regInfo["UninstallString"]).Split('{')[1].Replace("}", "");
 									var msiResult = ExecUninstaller("msiexec.exe /x {" + execGuid + "} /qn");
 									appendobj.Add("ExecResult", msiResult != null ? 0 : 1);
 									appendobj.Add("ExecMsg", msiResult);
 								}
 								else if (regInfo["UninstallString"] != null)
 								{
-									string exeResult = ExecUninstaller(((string)regInfo["UninstallString"]).ToString());
+									string exeResult = ExecUninstaller((string)regInfo["UninstallString"]);
 									appendobj.Add("ExecResult", exeResult != null ? 0 : 1);
 									appendobj.Add("ExecMsg", exeResult);
 								}
 								else if (regInfo["InstallLocation"] != null)
 								{
-									string delResullt = ExecUninstaller(((string)regInfo["InstallLocation"]).ToString(), ((string)regInfo["RegPath"]).ToString());
-									appendobj.Add("ExecResult", delResullt != null ? 0 : 1);
-									appendobj.Add("ExecMsg", delResullt);
+									string deleteResult = ExecUninstaller((string)regInfo["InstallLocation"], (string)regInfo["RegPath"]);
+									appendobj.Add("ExecResult", deleteResult != null ? 0 : 1);
+									appendobj.Add("ExecMsg", deleteResult);
 								}
 								else
 								{
@@ -209,7 +209,7 @@ namespace SelbeRia.Collections
 		{
 			AVLog.Log(LogSource.UninstallJobs, string.Format("GetUninstallRegInfo: {0}..", appName), true);
 			string[] regPaths = new string[] { @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall", @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall" };
-			string pathkey = "DisplayName";
+			string displayNameValue = "DisplayName";
 			JObject rowobj = null;
 
 			try
@@ -234,7 +234,7 @@ namespace SelbeRia.Collections
 					foreach (String key in subKeys)
 					{
 						RegistryKey tmpReg = baseReg.OpenSubKey(key);
-						if (string.Equals(appName, (tmpReg.GetValue(pathkey, string.Empty)).ToString(), StringComparison.CurrentCulture))
+						if (string.Equals(appName, (tmpReg.GetValue(displayNameValue, string.Empty)).ToString(), StringComparison.CurrentCulture))
 						{
 							regInfo = tmpReg;
 							break;
