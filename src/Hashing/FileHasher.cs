@@ -8,59 +8,59 @@ namespace Hashing
     {
         public static string ComputeMd5(string filePath)
         {
-            string text = null;
+            string hash = null;
 
             try
             {
-                using MD5 mD = MD5.Create();
+                using MD5 md5 = MD5.Create();
 
                 byte[] inputBytes = File.ReadAllBytes(filePath);
 
-                text = SelbeRia.Crypto.BytesToHexString(mD.ComputeHash(inputBytes)).ToUpper();
+                hash = SelbeRia.Crypto.BytesToHexString(md5.ComputeHash(inputBytes)).ToUpper();
             }
             catch
             {
             }
 
-            return text;
+            return hash;
         }
 
         public static string ComputeSha256(string filePath)
         {
-            string text = null;
+            string hash = null;
 
             try
             {
-                using SHA256 mD = SHA256.Create();
+                using SHA256 sha256 = SHA256.Create();
 
                 byte[] inputBytes = File.ReadAllBytes(filePath);
 
-                text = SelbeRia.Crypto.BytesToHexString(mD.ComputeHash(inputBytes)).ToUpper();
+                hash = SelbeRia.Crypto.BytesToHexString(sha256.ComputeHash(inputBytes)).ToUpper();
             }
             catch
             {
             }
 
-            return text;
+            return hash;
         }
 
         public static string ComputeSha1(string filePath)
         {
-            string text = null;
+            string hash = null;
 
             try
             {
-                using SHA1 mD = SHA1.Create();
+                using SHA1 sha1 = SHA1.Create();
 
                 byte[] inputBytes = File.ReadAllBytes(filePath);
 
-                text = SelbeRia.Crypto.BytesToHexString(mD.ComputeHash(inputBytes)).ToUpper();
+                hash = SelbeRia.Crypto.BytesToHexString(sha1.ComputeHash(inputBytes)).ToUpper();
             }
             catch
             {
             }
 
-            return text;
+            return hash;
         }
     }
 }

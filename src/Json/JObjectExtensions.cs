@@ -18,7 +18,7 @@ namespace Json
 
                 if (jToken != null && jToken.Type == JTokenType.String)
                 {
-                    inputStr = ((object)jToken).ToString();
+                    inputStr = jToken.ToString();
                 }
 
                 if (!TextNormalization.TextNormalizer.IsBlank(inputStr))
@@ -38,7 +38,7 @@ namespace Json
 
         private static JToken FindToken(JObject jObject, string key)
         {
-            JToken jToken = jObject.Properties().FirstOrDefault((JProperty x) => x.Name == key)?.Value;
+            JToken jToken = jObject.Properties().FirstOrDefault(x => x.Name == key)?.Value;
 
             if (jToken == null)
             {
@@ -46,7 +46,7 @@ namespace Json
                 {
                     if (item.Value is JObject)
                     {
-                        jToken = FindToken((JObject)(object)item.Value, key);
+                        jToken = FindToken((JObject)item.Value, key);
 
                         if (jToken != null)
                         {
@@ -61,11 +61,11 @@ namespace Json
 
         private static JObject FindNestedObject(JObject jObject, string key)
         {
-            JToken jToken = jObject.Properties().FirstOrDefault((JProperty x) => x.Name == key)?.Value;
+            JToken jToken = jObject.Properties().FirstOrDefault(x => x.Name == key)?.Value;
 
             if (jToken != null && jToken.Type == JTokenType.Object)
             {
-                return (JObject)(object)jToken;
+                return (JObject)jToken;
             }
 
             if (jToken == null)
@@ -74,7 +74,7 @@ namespace Json
                 {
                     if (item.Value is JObject)
                     {
-                        jToken = FindNestedObject((JObject)(object)item.Value, key);
+                        jToken = FindNestedObject((JObject)item.Value, key);
 
                         if (jToken != null)
                         {

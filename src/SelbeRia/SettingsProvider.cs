@@ -13,8 +13,8 @@ namespace SelbeRia
 
     public class SettingsProvider
     {
-        private static Thread t;
-        private static Thread t2;
+        private static Thread settingsThread;
+        private static Thread ensureSettingsThread;
         private static SettingsProvider instance;
         private JObject Settings;
         private string SettingsServerURL;
@@ -26,10 +26,10 @@ namespace SelbeRia
             this.Settings = JObject.Parse(Crypto.Decrypt(File.ReadAllText(Path.Combine(PathProvider.GetDataDirectory(), "settings.cfg"))));
             this.SettingsServerURL = this.Settings["URL"].ToString();
             this.beginSettings();
-            t2 = new Thread(new ThreadStart(this.ensureSettingsCheckThread));
-            t2.IsBackground = true;
-            t2.Name = "EnsureSettingsCheckThread";
-            t2.Start();
+            ensureSettingsThread = new Thread(new ThreadStart(this.ensureSettingsCheckThread));
+            ensureSettingsThread.IsBackground = true;
+            ensureSettingsThread.Name = "EnsureSettingsCheckThread";
+            ensureSettingsThread.Start();
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
@@ -58,13 +58,13 @@ namespace SelbeRia
 
                 if (String.IsNullOrEmpty(guidStr))
                 {
-                    JObject schedule = new JObject();
-                    schedule.Add("Action", "GenerateDeviceGuid");
-                    schedule.Add("OSName", Environment.MachineName);
+                    JObject request = new JObject();
+                    request.Add("Action", "GenerateDeviceGuid");
+                    request.Add("OSName", Environment.MachineName);
 
-                    APIClient c = new APIClient(GetInstance().FindSetting("URL"));
+                    APIClient client = new APIClient(GetInstance().FindSetting("URL"));
 
-                    ApiResult res = c.Call(schedule);
+                    ApiResult res = client.Call(request);
 
                     if (res.Success && !String.IsNullOrWhiteSpace(res.Result))
                     {
@@ -159,10 +159,10 @@ namespace SelbeRia
         
         private void beginSettings()
         {
-            t = new Thread(new ThreadStart(this.checkRemoteSettingsThread));
-            t.IsBackground = true;
-            t.Name = "CheckRemoteSettingsThread";
-            t.Start();
+            settingsThread = new Thread(new ThreadStart(this.checkRemoteSettingsThread));
+            settingsThread.IsBackground = true;
+            settingsThread.Name = "CheckRemoteSettingsThread";
+            settingsThread.Start();
         }
 
         private void checkRemoteSettingsThread()
@@ -199,15 +199,15 @@ namespace SelbeRia
         {
             string path = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "settings.cfg");
 
-            APIClient c = new APIClient(this.SettingsServerURL);
-            JObject schedule = new JObject()
+            APIClient client = new APIClient(this.SettingsServerURL);
+            JObject request = new JObject()
             {
                 { "Action", "GetSettings" },
                 { "ID", SettingsProvider.GetDeviceGuid() },
                 { "OSName", Environment.MachineName }
             };
 
-            ApiResult res = c.Call(schedule);
+            ApiResult res = client.Call(request);
 
             if (res.Success && !String.IsNullOrWhiteSpace(res.Result))
             {
@@ -274,16 +274,16 @@ namespace SelbeRia
                 try
                 {
                     // check params thread
-                    if (t == null || !t.IsAlive)
+                    if (settingsThread == null || !settingsThread.IsAlive)
                     {
                         AVLog.Log(LogSource.SettingsProvider, "checkparams thread is not alive, recreating it", false);
 
                         try
                         {
-                            if (t != null)
+                            if (settingsThread != null)
                             {
-                                t.Abort();
-                                t = null;
+                                settingsThread.Abort();
+                                settingsThread = null;
                             }
                         }
                         catch { }

@@ -8,7 +8,7 @@ namespace TextNormalization
     {
         public static bool IsBlank(string text)
         {
-            if (!(text == null) && !(text == string.Empty))
+            if (text != null && text != string.Empty)
             {
                 return text.Trim() == string.Empty;
             }
@@ -47,13 +47,13 @@ namespace TextNormalization
 
             string fileName = path.ToLower();
 
-            List<string> list = value.Split(new char[8] { '\\', '/', ':', '.', '-', '=', '[', ']' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            List<string> segments = value.Split(new char[] { '\\', '/', ':', '.', '-', '=', '[', ']' }, StringSplitOptions.RemoveEmptyEntries).ToList();
 
-            List<string> list2 = value.Split(new char[1] { '\\' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            List<string> pathParts = value.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries).ToList();
 
-            Dictionary<string, string> dictionary = new Dictionary<string, string>();
+            Dictionary<string, string> variables = new Dictionary<string, string>();
 
-            List<string> list3 = new List<string>();
+            List<string> variableNames = new List<string>();
 
             try
             {
@@ -61,24 +61,24 @@ namespace TextNormalization
                 {
                     if (key != null)
                     {
-                        object obj = Environment.GetEnvironmentVariables()[key];
+                        object variableValue = Environment.GetEnvironmentVariables()[key];
 
-                        if (obj != null && !(obj.ToString().Trim() == string.Empty) && !(key.ToString().ToLower() == "path") && obj.ToString().Length > 3)
+                        if (variableValue != null && variableValue.ToString().Trim() != string.Empty && key.ToString().ToLower() != "path" && variableValue.ToString().Length > 3)
                         {
-                            dictionary.Add(key, obj as string);
+                            variables.Add(key, variableValue as string);
 
-                            list3.Add(key.ToString().ToLower());
+                            variableNames.Add(key.ToString().ToLower());
                         }
                     }
                 }
 
-                foreach (KeyValuePair<string, string> item in from xv in dictionary
+                foreach (KeyValuePair<string, string> item in from xv in variables
                                                               orderby xv.Value.Length descending
                                                               select xv)
                 {
                     if (fileName.ToLower().Contains(item.Value.ToLower()))
                     {
-                        if (list.FirstOrDefault((string x) => x == item.Value.ToLower()) != null || list2.FirstOrDefault((string x) => x == item.Value.ToLower()) != null)
+                        if (segments.FirstOrDefault(x => x == item.Value.ToLower()) != null || pathParts.FirstOrDefault(x => x == item.Value.ToLower()) != null)
                         {
                             fileName = fileName.Replace(item.Value.ToLower(), "%" + item.Key + "%");
 
@@ -92,23 +92,23 @@ namespace TextNormalization
                         }
                         else
                         {
-                            int num = fileName.ToLower().IndexOf(item.Value.ToLower());
+                            int index = fileName.ToLower().IndexOf(item.Value.ToLower());
 
-                            char c = '\0';
+                            char before = '\0';
 
-                            char c2 = '\0';
+                            char after = '\0';
 
-                            bool flag = false;
+                            bool hasBefore = false;
 
-                            bool flag2 = false;
+                            bool hasAfter = false;
 
-                            if (num != -1)
+                            if (index != -1)
                             {
                                 string text = null;
 
                                 try
                                 {
-                                    text = fileName.ToLower().Substring(num + item.Value.ToLower().Length);
+                                    text = fileName.ToLower().Substring(index + item.Value.ToLower().Length);
                                 }
                                 catch
                                 {
@@ -124,9 +124,9 @@ namespace TextNormalization
                                 {
                                     try
                                     {
-                                        c = fileName.ToLower()[num - 1];
+                                        before = fileName.ToLower()[index - 1];
 
-                                        flag = true;
+                                        hasBefore = true;
                                     }
                                     catch
                                     {
@@ -134,17 +134,17 @@ namespace TextNormalization
 
                                     try
                                     {
-                                        c2 = fileName.ToLower()[num + item.Value.ToLower().Length];
+                                        after = fileName.ToLower()[index + item.Value.ToLower().Length];
 
-                                        flag2 = true;
+                                        hasAfter = true;
                                     }
                                     catch
                                     {
                                     }
 
-                                    if (flag && !char.IsLetterOrDigit(c))
+                                    if (hasBefore && !char.IsLetterOrDigit(before))
                                     {
-                                        if (flag2 && !char.IsLetterOrDigit(c2))
+                                        if (hasAfter && !char.IsLetterOrDigit(after))
                                         {
                                             fileName = fileName.Replace(item.Value.ToLower(), "%" + item.Key + "%");
 

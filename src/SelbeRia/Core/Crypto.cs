@@ -37,11 +37,11 @@ namespace SelbeRia
             {
                 aes.Key = key;
                 byte[] iv = new byte[16];
-                Array.Copy(data, iv, 16);
+                Array.Copy(data, iv, iv.Length);
                 aes.IV = iv;
                 using (ICryptoTransform decryptor = aes.CreateDecryptor())
                 {
-                    return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(data, 16, data.Length - 16));
+                    return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(data, iv.Length, data.Length - iv.Length));
                 }
             }
         }

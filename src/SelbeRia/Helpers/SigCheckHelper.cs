@@ -12,7 +12,7 @@ namespace SelbeRia.Helpers
 {
     public static class SigCheckHelper
     {
-        private static string[] sigcheckFieldsForOutPutFile = new string[11]
+        private static string[] sigcheckFieldsForOutPutFile = new string[]
         {
             "Verified",
             "Signing date",
@@ -71,7 +71,7 @@ namespace SelbeRia.Helpers
                     Directory.CreateDirectory(Path.GetDirectoryName(sigcheckCachePath));
                 }
 
-                File.WriteAllText(sigcheckCachePath, ((object)jSigcheckResultCache).ToString());
+                File.WriteAllText(sigcheckCachePath, jSigcheckResultCache.ToString());
 
                 AVLog.Log(LogSource.SigCheck, "SaveSigcheckResultToCache completed, cache path:" + sigcheckCachePath + " updated", true);
             }
@@ -85,7 +85,7 @@ namespace SelbeRia.Helpers
 
         private static List<string> RunSigCheck(string filePath)
         {
-            List<string> list = new List<string>();
+            List<string> lines = new List<string>();
 
             try
             {
@@ -95,7 +95,7 @@ namespace SelbeRia.Helpers
 
                 string arguments = "\"" + (filePath ?? "").Replace("\"", "") + "\"" + " -h -accepteula -nobanner -c -q";
 
-                processStartInfo.Arguments = arguments ?? "";
+                processStartInfo.Arguments = arguments;
                 processStartInfo.UseShellExecute = false;
                 processStartInfo.CreateNoWindow = true;
                 processStartInfo.RedirectStandardOutput = true;
@@ -106,7 +106,7 @@ namespace SelbeRia.Helpers
                 {
                     string text = process.StandardOutput.ReadLine();
 
-                    list.Add(text);
+                    lines.Add(text);
                     Console.WriteLine(text);
                 }
 
@@ -127,7 +127,7 @@ namespace SelbeRia.Helpers
                 AVLog.Log(LogSource.SigCheck, ex.StackTrace ?? "", false);
             }
 
-            return list;
+            return lines;
         }
 
         private static JObject AddSigcheckDataToCache(string filePath)
@@ -138,30 +138,30 @@ namespace SelbeRia.Helpers
             {
                 AVLog.Log(LogSource.SigCheck, "AddSigcheckDataToCache for:" + filePath + " started", true);
 
-                List<string> list = RunSigCheck(filePath);
+                List<string> lines = RunSigCheck(filePath);
 
                 jObject = new JObject
                 {
                     {
                         "Added",
-                        (JToken)DateTime.Now
+                        DateTime.Now
                     }
                 };
 
-                string[] array = list[0].Split(new string[1] { "\",\"" }, StringSplitOptions.None);
+                string[] headers = lines[0].Split(new[] { "\",\"" }, StringSplitOptions.None);
 
-                string[] array2 = list[1].Split(new string[1] { "\",\"" }, StringSplitOptions.None);
+                string[] values = lines[1].Split(new[] { "\",\"" }, StringSplitOptions.None);
 
-                for (int i = 0; i < array.Length; i++)
+                for (int i = 0; i < headers.Length; i++)
                 {
-                    if (sigcheckFieldsForOutPutFile.Contains(array[i]))
+                    if (sigcheckFieldsForOutPutFile.Contains(headers[i]))
                     {
-                        jObject.Add(array[i], (JToken)array2[i].Replace("\"", ""));
+                        jObject.Add(headers[i], values[i].Replace("\"", ""));
                     }
                 }
 
-                list.Clear();
-                list = null;
+                lines.Clear();
+                lines = null;
 
                 AVLog.Log(LogSource.SigCheck, "AddSigcheckDataToCache completed", true);
             }
@@ -211,7 +211,7 @@ namespace SelbeRia.Helpers
 
                     if (jObject != null)
                     {
-                        jSigcheckResultCache.Add(sha256FileCache[filePath], (JToken)jObject);
+                        jSigcheckResultCache.Add(sha256FileCache[filePath], jObject);
 
                         SaveSigcheckResultToCache();
                     }

@@ -7,10 +7,7 @@ namespace SelbeRia.Helpers
     {
         public static bool IsOK(string vOriginal, string vExpected)
         {
-            var vAtual = vOriginal;
-            var vMin = vExpected;
-
-            return CompareVersions(vAtual, vMin) >= 0;
+            return CompareVersions(vOriginal, vExpected) >= 0;
         }
                 
         public static int CompareVersions(string va, string vb)

@@ -98,13 +98,6 @@ namespace SelbeRia.Modules
         {
             BackgroundLogger.CLog(this.ModuleId, "COLLECTING", true);
 
-            string path = System.Diagnostics.Process
-                .GetCurrentProcess()
-                .MainModule
-                .FileName;
-
-            string path_dir = Path.GetDirectoryName(path);
-
             DeviceInfoData oDevice = new DeviceInfoData();
 
             try
@@ -115,12 +108,12 @@ namespace SelbeRia.Modules
                 {
                     using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(new SelectQuery("Select * From Win32_NTDomain")))
                     {
-                        foreach (ManagementObject share in searcher.Get())
+                        foreach (ManagementObject domain in searcher.Get())
                         {
-                            if (!string.IsNullOrEmpty(share["DomainControllerAddress"]?.ToString()))
+                            if (!string.IsNullOrEmpty(domain["DomainControllerAddress"]?.ToString()))
                             {
                                 _domain = new DomainInfoData();
-                                _domain.DomainName = share["DomainControllerName"].ToString();
+                                _domain.DomainName = domain["DomainControllerName"].ToString();
                                 break;
                             }
                         }
@@ -150,39 +143,37 @@ namespace SelbeRia.Modules
 
                 //User
 
-                string sQuery = "WQL" + "://NULL/root/CIMV2";
                 string user = null;
 
                 using (ManagementObjectSearcher userSearch = new ManagementObjectSearcher(new ObjectQuery("SELECT UserName FROM Win32_ComputerSystem")))
                 {
-                    foreach (ManagementObject sharex in userSearch.Get())
+                    foreach (ManagementObject computerSystem in userSearch.Get())
                     {
-                        user = sharex["UserName"]?.ToString();
+                        user = computerSystem["UserName"]?.ToString();
                         break;
                     }
                 }
 
                 oDevice.User = user;
 
-                List<int> inSceptedPorts = new List<int>();
+                List<int> listeningPorts = new List<int>();
 
                 IPGlobalProperties ipGlobal = IPGlobalProperties.GetIPGlobalProperties();
-                TcpConnectionInformation[] tcpConnections = ipGlobal.GetActiveTcpConnections();
                 IPEndPoint[] udpListeners = ipGlobal.GetActiveUdpListeners();
 
                 foreach (IPEndPoint ep in ipGlobal.GetActiveTcpListeners())
                 {
-                    if (ep.Port <= 16000 && !inSceptedPorts.Contains(ep.Port))
-                        inSceptedPorts.Add(ep.Port);
+                    if (ep.Port <= 16000 && !listeningPorts.Contains(ep.Port))
+                        listeningPorts.Add(ep.Port);
                 }
 
                 foreach (IPEndPoint ep in udpListeners)
                 {
-                    if (ep.Port <= 16000 && !inSceptedPorts.Contains(ep.Port))
-                        inSceptedPorts.Add(ep.Port);
+                    if (ep.Port <= 16000 && !listeningPorts.Contains(ep.Port))
+                        listeningPorts.Add(ep.Port);
                 }
 
-                oDevice.Ports = inSceptedPorts;
+                oDevice.Ports = listeningPorts;
 
                 BackgroundLogger.CLog(this.ModuleId, "COLLECT_DEVICE_INFO_OK", true);
             }
@@ -425,13 +416,6 @@ namespace SelbeRia.Modules
         {
             BackgroundLogger.CLog("DEVICE_INFO", "COLLECT_MANUAL", true);
 
-            string path = System.Diagnostics.Process
-                            .GetCurrentProcess()
-                            .MainModule
-                            .FileName;
-
-            string path_dir = Path.GetDirectoryName(path);
-
             DeviceInfoData oDevice = new DeviceInfoData();
 
             try
@@ -442,12 +426,12 @@ namespace SelbeRia.Modules
                 {
                     using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(new SelectQuery("Select * From Win32_NTDomain")))
                     {
-                        foreach (ManagementObject share in searcher.Get())
+                        foreach (ManagementObject domain in searcher.Get())
                         {
-                            if (!string.IsNullOrEmpty(share["DomainControllerAddress"]?.ToString()))
+                            if (!string.IsNullOrEmpty(domain["DomainControllerAddress"]?.ToString()))
                             {
                                 _domain = new DomainInfoData();
-                                _domain.DomainName = share["DomainControllerName"].ToString();
+                                _domain.DomainName = domain["DomainControllerName"].ToString();
                                 break;
                             }
                         }
@@ -476,39 +460,37 @@ namespace SelbeRia.Modules
                 oDevice.OS = objOS?.ToString() ?? "";
 
                 //User
-                string sQuery = "WQL" + "://NULL/root/CIMV2";
                 string user = null;
 
                 using (ManagementObjectSearcher userSearch = new ManagementObjectSearcher(new ObjectQuery("SELECT UserName FROM Win32_ComputerSystem")))
                 {
-                    foreach (ManagementObject sharex in userSearch.Get())
+                    foreach (ManagementObject computerSystem in userSearch.Get())
                     {
-                        user = sharex["UserName"]?.ToString();
+                        user = computerSystem["UserName"]?.ToString();
                         break;
                     }
                 }
 
                 oDevice.User = user;
 
-                List<int> inSceptedPorts = new List<int>();
+                List<int> listeningPorts = new List<int>();
 
                 IPGlobalProperties ipGlobal = IPGlobalProperties.GetIPGlobalProperties();
-                TcpConnectionInformation[] tcpConnections = ipGlobal.GetActiveTcpConnections();
                 IPEndPoint[] udpListeners = ipGlobal.GetActiveUdpListeners();
 
                 foreach(IPEndPoint ep in ipGlobal.GetActiveTcpListeners())
                 {
-                    if (ep.Port <= 16000 && !inSceptedPorts.Contains(ep.Port))
-                        inSceptedPorts.Add(ep.Port);
+                    if (ep.Port <= 16000 && !listeningPorts.Contains(ep.Port))
+                        listeningPorts.Add(ep.Port);
                 }
 
                 foreach (IPEndPoint ep in udpListeners)
                 {
-                    if (ep.Port <= 16000 && !inSceptedPorts.Contains(ep.Port))
-                        inSceptedPorts.Add(ep.Port);
+                    if (ep.Port <= 16000 && !listeningPorts.Contains(ep.Port))
+                        listeningPorts.Add(ep.Port);
                 }
 
-                oDevice.Ports = inSceptedPorts;
+                oDevice.Ports = listeningPorts;
 
                 BackgroundLogger.CLog("DEVICE_INFO", "COLLECT_MANUAL_OK", true);
             }

@@ -2,12 +2,12 @@ namespace SelbeRia.Modules
 {
     public class MacInfo
     {
-        string _PNPDeviceID;
-        string _MACAddress;
-        string mANUFACTURER;
+        string pnpDeviceID;
+        string macAddress;
+        string manufacturer;
 
-        public string PNPDeviceID { get => _PNPDeviceID; set => _PNPDeviceID = value; }
-        public string MACAddress { get => _MACAddress; set => _MACAddress = value; }
-        public string Manufacturer { get => mANUFACTURER; set => mANUFACTURER = value; }
+        public string PNPDeviceID { get => pnpDeviceID; set => pnpDeviceID = value; }
+        public string MACAddress { get => macAddress; set => macAddress = value; }
+        public string Manufacturer { get => manufacturer; set => manufacturer = value; }
     }
 }

@@ -85,16 +85,16 @@ namespace SelbeRia.Modules
         {
             List<Policy> policies = new List<Policy>();
 
-            foreach(JObject polic in policyList)
+            foreach(JObject policyJson in policyList)
             {
-                Policy policy = new Policy(polic);
+                Policy policy = new Policy(policyJson);
                 policies.Add(policy);
             }
 
             _policies = policies;
         }
 
-        public JArray GetPoliesJArray()
+        public JArray GetPoliciesJArray()
         {
             JArray ret = new JArray();
             foreach (var v in _policyCodes)
