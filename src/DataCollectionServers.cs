@@ -98,12 +98,12 @@ namespace SelbeRia
 
             try
             {
-                string[] currentServerUrl = SettingsProvider.GetInstance().GetSetting("DefaultDeltaServer").Split('/');
+                string[] defaultServerUrl = SettingsProvider.GetInstance().GetSetting("DefaultDeltaServer").Split('/');
 
                 // Check if protocol is already specified
                 if (!normalizedUrl.StartsWith("http"))
                 {
-                    normalizedUrl = $"{currentServerUrl[0]}//{normalizedUrl}";
+                    normalizedUrl = $"{defaultServerUrl[0]}//{normalizedUrl}";
                 }
 
                 // check if port is specified
@@ -111,7 +111,7 @@ namespace SelbeRia
                 string hostPart = hostStart >= 0 ? normalizedUrl.Substring(hostStart + 2) : normalizedUrl;
                 if (!hostPart.Contains(":"))
                 {
-                    normalizedUrl = $"{normalizedUrl}:{currentServerUrl[2].Split(':')[1]}/{string.Join("/", currentServerUrl.Skip(3))}";
+                    normalizedUrl = $"{normalizedUrl}:{defaultServerUrl[2].Split(':')[1]}/{string.Join("/", defaultServerUrl.Skip(3))}";
                 }
             }
             catch (Exception ex)

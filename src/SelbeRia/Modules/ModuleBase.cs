@@ -13,7 +13,7 @@ namespace SelbeRia.Modules
         APIClient apiClient;
         bool isRunning = false;
 
-        Thread task;
+        Thread thread;
         int cycleInterval = 10000;
 
         protected List<string> _policyCodes;
@@ -35,7 +35,7 @@ namespace SelbeRia.Modules
         {
             ApiClient = apiclient;
 
-            task = new Thread(() =>
+            thread = new Thread(() =>
             {
                 try
                 {
@@ -59,9 +59,9 @@ namespace SelbeRia.Modules
 
             });
 
-            task.IsBackground = true;
+            thread.IsBackground = true;
             isRunning = true;
-            task.Start();
+            thread.Start();
         }
 
         public void Stop()
@@ -69,9 +69,9 @@ namespace SelbeRia.Modules
             isRunning = false;
             try
             {
-                if (task != null)
+                if (thread != null)
                 {
-                    task.Abort();
+                    thread.Abort();
                 }
             }
             catch (Exception)
